@@ -1,0 +1,2 @@
+// Stand-in for AutoCAD.
+namespace Autodesk.AutoCAD.ApplicationServices { }

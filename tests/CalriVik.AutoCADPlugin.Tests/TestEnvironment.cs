@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace CalriVik.AutoCADPlugin.Tests
+{
+    /// <summary>
+    /// Points the user's data folders at a temporary folder before any test runs, so no test
+    /// writes to the real plug-in data folder.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "calrivik-tests-" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Directory.CreateDirectory(Root);
+            foreach (string name in new[] { "APPDATA", "LOCALAPPDATA", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "HOME" })
+                Environment.SetEnvironmentVariable(name, Root);
+        }
+    }
+}
