@@ -182,7 +182,7 @@ namespace CalriVik.AutoCADPlugin
         {
             try
             {
-                var commands = _catalog.GetAll(refresh: true);
+                var commands = _catalog.GetAll(forceRefresh: true);
                 // The settings window reloads from the catalog cache just refreshed above, not
                 // from disk.
                 _settings?.ReloadCommandCatalogFromCache();
@@ -351,8 +351,8 @@ namespace CalriVik.AutoCADPlugin
                     CommandCategoryCatalog.Categorize(new CadCommandInfo { DisplayName = "QD", GlobalName = "YX_Q", Group = "ACADMacros", IsCoreCommand = true }) == "第三方命令" &&
                     CommandCategoryCatalog.Categorize(new CadCommandInfo { DisplayName = "本地命令", GlobalName = "SUN-017", Group = "LOCAL_RUNTIME", IsCoreCommand = false }) == "第三方命令" &&
                     CommandCategoryCatalog.Categorize(new CadCommandInfo { DisplayName = "直线", GlobalName = "LINE", Group = "ACAD", IsCoreCommand = true }) != "第三方命令";
-                var pgpOnlyDimension = CadCommandCatalog.CreatePgpOnlyCommand("DIMALIGNED", "acad.pgp", isOfficialPgpCommand: true);
-                var pgpOnlyCustomCommand = CadCommandCatalog.CreatePgpOnlyCommand("YX_Q", "acad.pgp", isOfficialPgpCommand: false);
+                var pgpOnlyDimension = CadCommandCatalog.CreatePgpOnlyCommand("DIMALIGNED", "acad.pgp", isCoreCommand: true);
+                var pgpOnlyCustomCommand = CadCommandCatalog.CreatePgpOnlyCommand("YX_Q", "acad.pgp", isCoreCommand: false);
                 bool pgpOnlyCommandsUseAutomaticCategories =
                     CommandCategoryCatalog.Categorize(pgpOnlyDimension) == "标注与文字" &&
                     CommandCategoryCatalog.Categorize(pgpOnlyCustomCommand) == "第三方命令";
@@ -406,11 +406,11 @@ namespace CalriVik.AutoCADPlugin
                     ImeCommandCatalog.ExtractLispCommand("C:YX_Q") == "YX_Q" &&
                     ImeCommandCatalog.ExtractLispCommand("(defun c:YX_Q () (princ))") == "";
                 bool focusPreferenceChoosesEnglish = ImeAutoSwitchService.ResolveCommandPreference(
-                    null, contentAwareEnglish: false, directInputUsesEnglish: true, new ImeSwitchConfig()) is true &&
-                    ImeAutoSwitchService.ResolveCommandPreference(false, contentAwareEnglish: false,
-                        directInputUsesEnglish: true, new ImeSwitchConfig()) is false &&
-                    ImeAutoSwitchService.ResolveCommandPreference(null, contentAwareEnglish: true,
-                        directInputUsesEnglish: false, new ImeSwitchConfig()) is true;
+                    null, selectedForChinese: false, parentPreference: true, new ImeSwitchConfig()) is true &&
+                    ImeAutoSwitchService.ResolveCommandPreference(false, selectedForChinese: false,
+                        parentPreference: true, new ImeSwitchConfig()) is false &&
+                    ImeAutoSwitchService.ResolveCommandPreference(null, selectedForChinese: true,
+                        parentPreference: false, new ImeSwitchConfig()) is true;
                 bool existingTextPolicyCorrect =
                     ImeTextEditPolicy.IsExistingTextEditCommand("DDEDIT") &&
                     ImeTextEditPolicy.IsExistingTextEditCommand("_TEXTEDIT") &&

@@ -6,35 +6,8 @@ using System.Windows.Forms;
 
 namespace CalriVik.AutoCADPlugin
 {
-    internal sealed class ImeSettingsDialog : Form
+    internal sealed partial class ImeSettingsDialog : Form
     {
-        private static readonly Color Canvas = Color.FromArgb(242, 245, 248);
-        private static readonly Color Surface = Color.White;
-        private static readonly Color Ink = Color.FromArgb(30, 41, 53);
-        private static readonly Color Muted = Color.FromArgb(99, 115, 129);
-        private static readonly Color Border = Color.FromArgb(215, 223, 230);
-        private static readonly Color Accent = Color.FromArgb(0, 146, 174);
-        private static readonly Color Header = Color.FromArgb(28, 38, 49);
-
-        private readonly Action<ImeSwitchConfig> _saved;
-        private bool _loadingLanguage;
-        private bool _configuredInputMethodUnavailable;
-
-        private readonly CheckBox _enabled = new CheckBox();
-        private readonly Panel _enabledCard = new Panel();
-        private readonly CheckBox _directInputUsesEnglish = new CheckBox();
-        private readonly CheckBox _otherCommandsUseEnglish = new CheckBox();
-        private readonly CheckBox _commandEndUsesEnglish = new CheckBox();
-        private readonly CheckBox _documentActivatedUsesEnglish = new CheckBox();
-        private readonly CheckBox _showErrorReport = new CheckBox();
-        private readonly ComboBox _inputMethod = new ComboBox();
-        private readonly Label _inputMethodWarning = new Label();
-        private readonly CheckedListBox _recommendedCommands = new CheckedListBox();
-        private readonly ListBox _customCommands = new ListBox();
-        private readonly TextBox _customCommand = new TextBox();
-        private readonly Label _status = new Label();
-        private readonly Label _enabledHint = new Label();
-
         public ImeSettingsDialog(ImeSwitchConfig source, Action<ImeSwitchConfig> saved)
         {
             // A null callback becomes a no-op, so SaveAndClose never has to check it.
@@ -129,56 +102,6 @@ namespace CalriVik.AutoCADPlugin
             Controls.Add(header);
             AcceptButton = save;
             CancelButton = cancel;
-        }
-
-        private Control BuildEnabledCard()
-        {
-            _enabledCard.Dock = DockStyle.Top;
-            _enabledCard.Height = 72;
-            _enabledCard.Margin = new Padding(0, 0, 0, 10);
-            _enabledCard.Padding = new Padding(16, 11, 16, 8);
-            _enabledCard.BackColor = Surface;
-            _enabledCard.BorderStyle = BorderStyle.FixedSingle;
-            _enabled.Text = "启用输入法自动切换";
-            _enabled.Dock = DockStyle.Top;
-            _enabled.Height = 27;
-            _enabled.Font = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold);
-            _enabled.ForeColor = Ink;
-            _enabled.CheckedChanged += delegate { UpdateEnabledState(); };
-            _enabledHint.Text = "编辑已有文字按内容判断；新建文字和其他命令按下方名单。";
-            _enabledHint.Dock = DockStyle.Fill;
-            _enabledHint.ForeColor = Muted;
-            _enabledCard.Controls.Add(_enabledHint);
-            _enabledCard.Controls.Add(_enabled);
-            return _enabledCard;
-        }
-
-        private Control BuildBehaviorCard()
-        {
-            var card = CreateCard(164);
-            var heading = CreateSectionTitle("输入偏好与切换规则");
-            var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3, Padding = new Padding(0, 4, 0, 0) };
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            // The three row percentages add up to 100.
-            grid.RowStyles.Add(new RowStyle(SizeType.Percent, 33.33F));
-            grid.RowStyles.Add(new RowStyle(SizeType.Percent, 33.33F));
-            grid.RowStyles.Add(new RowStyle(SizeType.Percent, 33.34F));
-            ConfigureCheck(_directInputUsesEnglish, "命令行直接输入时首选英文");
-            ConfigureCheck(_otherCommandsUseEnglish, "进入普通命令时切换一次英文");
-            ConfigureCheck(_commandEndUsesEnglish, "命令结束、取消或失败后切一次英文");
-            ConfigureCheck(_documentActivatedUsesEnglish, "切换图纸时回到英文");
-            ConfigureCheck(_showErrorReport, "输入法异常时显示非阻塞文本报告（默认关闭）");
-            _showErrorReport.CheckedChanged += delegate { UpdateStatus(); };
-            grid.Controls.Add(_directInputUsesEnglish, 0, 0);
-            grid.Controls.Add(_otherCommandsUseEnglish, 1, 0);
-            grid.Controls.Add(_commandEndUsesEnglish, 0, 1);
-            grid.Controls.Add(_documentActivatedUsesEnglish, 1, 1);
-            grid.Controls.Add(_showErrorReport, 0, 2);
-            grid.SetColumnSpan(_showErrorReport, 2);
-            card.Controls.Add(grid);
-            card.Controls.Add(heading);
-            return card;
         }
 
         private Control BuildLanguageCard()
@@ -303,40 +226,6 @@ namespace CalriVik.AutoCADPlugin
             return card;
         }
 
-        private void LoadConfiguration(ImeSwitchConfig config)
-        {
-            // Choices are limited to Chinese input methods. Those with a TSF profile come first,
-            // then the rest, ordered by display name in the current culture ignoring case.
-            foreach (var choice in ImeNativeBridge.GetInstalledLanguages(true)
-                .Where(choice => choice.IsChinese && choice.IsInputMethod)
-                .OrderByDescending(choice => choice.TsfProfile != null)
-                .ThenBy(choice => choice.DisplayName, StringComparer.CurrentCultureIgnoreCase))
-                _inputMethod.Items.Add(choice);
-            // Loading the existing selection is not a user edit, even if the
-            // saved system input method has been uninstalled.
-            _loadingLanguage = true;
-            // True only when a stored profile id matches no listed choice. The warning and the
-            // status colour depend on this flag.
-            _configuredInputMethodUnavailable = SelectLanguage(_inputMethod,
-                config.InputMethodLayoutId, config.InputMethodProfileId);
-            _loadingLanguage = false;
-            UpdateLanguageWarning();
-            _enabled.Checked = config.Enabled;
-            _directInputUsesEnglish.Checked = config.DirectInputUsesEnglish;
-            _otherCommandsUseEnglish.Checked = config.OtherCommandsUseEnglish;
-            _commandEndUsesEnglish.Checked = config.CommandEndUsesEnglish;
-            _documentActivatedUsesEnglish.Checked = config.DocumentActivatedUsesEnglish;
-            _showErrorReport.Checked = config.ShowErrorReport;
-            // A null command list counts as empty. Matching ignores case, so a stored "mtext"
-            // still ticks a recommended "MTEXT".
-            var enabled = new HashSet<string>(config.TextCommands ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
-            foreach (string command in ImeCommandCatalog.Recommended)
-                _recommendedCommands.Items.Add(command, enabled.Contains(command));
-            foreach (string command in ImeCommandCatalog.CustomCommands(config))
-                _customCommands.Items.Add(command);
-            UpdateStatus();
-        }
-
         private void SaveAndClose()
         {
             // A selected input method is required only while switching is enabled. A disabled
@@ -408,29 +297,6 @@ namespace CalriVik.AutoCADPlugin
             UpdateStatus();
         }
 
-        private void AddCustomCommand()
-        {
-            string command = ImeCommandCatalog.Normalize(_customCommand.Text);
-            if (!CadCommandCatalog.IsSafeCommandName(command))
-            {
-                MessageBox.Show(this, "只填写英文完整命令名，例如 HZQ-155、SUN-TEXT 或 MYTEXT。", "命令格式无效", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-            // The index in Recommended is also the index in _recommendedCommands. This holds
-            // because LoadConfiguration fills the list from Recommended in the same order and
-            // nothing reorders it.
-            int recommendedIndex = ImeCommandCatalog.Recommended.Select((item, index) => new { item, index })
-                .FirstOrDefault(pair => pair.item.Equals(command, StringComparison.OrdinalIgnoreCase))?.index ?? -1;
-            // A name that is already recommended gets its box ticked and is never added to the
-            // custom list, so no command appears in both lists.
-            if (recommendedIndex >= 0)
-                _recommendedCommands.SetItemChecked(recommendedIndex, true);
-            else if (!_customCommands.Items.Cast<object>().Any(item => item.ToString().Equals(command, StringComparison.OrdinalIgnoreCase)))
-                _customCommands.Items.Add(command);
-            _customCommand.Clear();
-            UpdateStatus();
-        }
-
         private void DeleteCustomCommand()
         {
             int selected = _customCommands.SelectedIndex;
@@ -441,29 +307,6 @@ namespace CalriVik.AutoCADPlugin
             // of 3 items selects index 1; removing the only item leaves nothing selected.
             if (_customCommands.Items.Count > 0)
                 _customCommands.SelectedIndex = Math.Min(selected, _customCommands.Items.Count - 1);
-            UpdateStatus();
-        }
-
-        private void SetAllRecommendedCommands(bool value)
-        {
-            for (int i = 0; i < _recommendedCommands.Items.Count; i++)
-                _recommendedCommands.SetItemChecked(i, value);
-            UpdateStatus();
-        }
-
-        private void InvertRecommendedCommands()
-        {
-            for (int i = 0; i < _recommendedCommands.Items.Count; i++)
-                _recommendedCommands.SetItemChecked(i, !_recommendedCommands.GetItemChecked(i));
-            UpdateStatus();
-        }
-
-        private void UpdateEnabledState()
-        {
-            _enabledCard.BackColor = _enabled.Checked ? Color.FromArgb(231, 247, 249) : Surface;
-            _enabledHint.Text = _enabled.Checked
-                ? "已启用：已有文字按内容判断；新建文字按下方名单；只切一次，不锁定。"
-                : "当前已停用。保存后不会自动切换输入法。";
             UpdateStatus();
         }
 
@@ -490,16 +333,15 @@ namespace CalriVik.AutoCADPlugin
             _status.ForeColor = !hasLanguages || _configuredInputMethodUnavailable ? Color.FromArgb(190, 70, 45) : Muted;
         }
 
-        private void UpdateLanguageWarning()
-        {
-            _inputMethodWarning.Text = _configuredInputMethodUnavailable
-                ? "当前设置不可用；运行时将直接沿用 Windows 当前输入法，只有保存后才会更新选择。"
-                : "";
-        }
-
         // The stored profile is matched first, then the active profile, then
         // the stored layout and finally the first Chinese choice. Returns true
         // when a stored profile could not be found among the choices.
+        /// <summary>
+        /// Picks a combo entry and returns true only when a saved profile was given but could not
+        /// be selected. Order of preference: the saved profile, then the profile active in Windows,
+        /// then the saved layout, then the first Chinese entry, then the first entry. With no
+        /// entries the selection stays as it is and the result is false.
+        /// </summary>
         private static bool SelectLanguage(ComboBox combo, string layoutId, string profileId)
         {
             string profile = (profileId ?? "").Trim();
@@ -572,33 +414,6 @@ namespace CalriVik.AutoCADPlugin
             return false;
         }
 
-        /// <summary>
-        /// The copy always forces TextCommandsUseChinese to true and RestoreOnShutdown to false,
-        /// whatever the source holds. The command list is copied, so editing it cannot reach the
-        /// caller's list.
-        /// </summary>
-        private static ImeSwitchConfig Clone(ImeSwitchConfig source)
-        {
-            return new ImeSwitchConfig
-            {
-                Enabled = source.Enabled,
-                DirectInputUsesEnglish = source.DirectInputUsesEnglish,
-                TextCommandsUseChinese = true,
-                OtherCommandsUseEnglish = source.OtherCommandsUseEnglish,
-                CommandEndUsesEnglish = source.CommandEndUsesEnglish,
-                DocumentActivatedUsesEnglish = source.DocumentActivatedUsesEnglish,
-                ShowErrorReport = source.ShowErrorReport,
-                RestoreOnShutdown = false,
-                InputMethodLayoutId = source.InputMethodLayoutId,
-                InputMethodProfileId = source.InputMethodProfileId,
-                EnglishLayoutId = source.EnglishLayoutId,
-                ChineseLayoutId = source.ChineseLayoutId,
-                EnglishProfileId = source.EnglishProfileId,
-                ChineseProfileId = source.ChineseProfileId,
-                TextCommands = (source.TextCommands ?? new List<string>()).ToList()
-            };
-        }
-
         private static Panel CreateCard(int height)
         {
             return new Panel
@@ -622,27 +437,6 @@ namespace CalriVik.AutoCADPlugin
                 Font = new Font("Microsoft YaHei UI", 9.5F, FontStyle.Bold),
                 ForeColor = Ink
             };
-        }
-
-        private static Label CreateFieldLabel(string text)
-        {
-            return new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Ink };
-        }
-
-        private static void ConfigureCheck(CheckBox check, string text)
-        {
-            check.Text = text;
-            check.Dock = DockStyle.Fill;
-            check.AutoSize = true;
-            check.ForeColor = Ink;
-        }
-
-        private static void ConfigureLanguageCombo(ComboBox combo)
-        {
-            combo.DropDownStyle = ComboBoxStyle.DropDownList;
-            combo.Dock = DockStyle.Fill;
-            combo.IntegralHeight = false;
-            combo.DropDownHeight = 180;
         }
 
         private static Button CreateButton(string text, int width, bool primary = false)

@@ -69,32 +69,6 @@ namespace CalriVik.AutoCADPlugin
             return row;
         }
 
-        private Control BuildMenuOpacityEditor()
-        {
-            var row = new TableLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                ColumnCount = 2,
-                Height = 38,
-                ColumnStyles =
-                {
-                    new ColumnStyle(SizeType.Percent, 100F),
-                    new ColumnStyle(SizeType.Absolute, 52F)
-                }
-            };
-            // Menu opacity is limited to 20–100 so the menu can never be made fully invisible.
-            // Background opacity below may go to 0.
-            _menuOpacity.Minimum = 20;
-            _menuOpacity.Maximum = 100;
-            _menuOpacity.TickStyle = TickStyle.None;
-            _menuOpacity.Dock = DockStyle.Fill;
-            _menuOpacityValue.Dock = DockStyle.Fill;
-            _menuOpacityValue.TextAlign = ContentAlignment.MiddleLeft;
-            row.Controls.Add(_menuOpacity, 0, 0);
-            row.Controls.Add(_menuOpacityValue, 1, 0);
-            return row;
-        }
-
         private Control BuildTextColorPicker()
         {
             var colors = new TableLayoutPanel
@@ -181,82 +155,6 @@ namespace CalriVik.AutoCADPlugin
             panel.Controls.Add(clearCell);
             panel.Controls.Add(clearWheel);
             return panel;
-        }
-
-        private Control BuildSettingsTools()
-        {
-            var panel = new FlowLayoutPanel
-            {
-                Dock = DockStyle.Top,
-                Height = 62,
-                Padding = new Padding(0, 12, 0, 8),
-                FlowDirection = FlowDirection.LeftToRight,
-                WrapContents = false
-            };
-            var export = new Button { Text = "导出设置备份", AutoSize = true };
-            export.Click += (_, __) => ExportSettingsBackup();
-            var import = new Button { Text = "导入设置备份", AutoSize = true };
-            import.Click += (_, __) => ImportSettingsBackup();
-            var reset = new Button { Text = "恢复默认设置", AutoSize = true, Tag = "danger" };
-            reset.Click += (_, __) => ResetSettings();
-            panel.Controls.Add(export);
-            panel.Controls.Add(import);
-            panel.Controls.Add(reset);
-            return panel;
-        }
-
-        private Control BuildBackgroundPicker()
-        {
-            var row = new TableLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                ColumnCount = 3,
-                RowCount = 1,
-                Height = 36,
-                ColumnStyles =
-                {
-                    new ColumnStyle(SizeType.Percent, 100F),
-                    new ColumnStyle(SizeType.Absolute, 70F),
-                    new ColumnStyle(SizeType.Absolute, 82F)
-                }
-            };
-            _backgroundPath.Dock = DockStyle.Fill;
-            // The background path is read-only. It changes only through ChooseBackground and
-            // ClearBackground.
-            _backgroundPath.ReadOnly = true;
-            var choose = new Button { Text = "选图", Dock = DockStyle.Fill };
-            choose.Click += (_, __) => ChooseBackground();
-            var clear = new Button { Text = "清除背景", Dock = DockStyle.Fill };
-            clear.Click += (_, __) => ClearBackground();
-            row.Controls.Add(_backgroundPath, 0, 0);
-            row.Controls.Add(choose, 1, 0);
-            row.Controls.Add(clear, 2, 0);
-            return row;
-        }
-
-        private Control BuildBackgroundOpacityEditor()
-        {
-            var row = new TableLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                ColumnCount = 2,
-                RowCount = 1,
-                Height = 38,
-                ColumnStyles =
-                {
-                    new ColumnStyle(SizeType.Percent, 100F),
-                    new ColumnStyle(SizeType.Absolute, 52F)
-                }
-            };
-            _backgroundOpacity.Minimum = 0;
-            _backgroundOpacity.Maximum = 100;
-            _backgroundOpacity.TickStyle = TickStyle.None;
-            _backgroundOpacity.Dock = DockStyle.Fill;
-            _backgroundOpacityValue.Dock = DockStyle.Fill;
-            _backgroundOpacityValue.TextAlign = ContentAlignment.MiddleLeft;
-            row.Controls.Add(_backgroundOpacity, 0, 0);
-            row.Controls.Add(_backgroundOpacityValue, 1, 0);
-            return row;
         }
 
         private Panel BuildAssignmentBar(
@@ -512,17 +410,6 @@ namespace CalriVik.AutoCADPlugin
             UpdateCatalogStatus();
         }
 
-        private void ResetCatalogTreeToTop()
-        {
-            _catalogTree.SelectedNode = null;
-            if (_catalogTree.Nodes.Count == 0)
-            {
-                return;
-            }
-            _catalogTree.TopNode = _catalogTree.Nodes[0];
-            _catalogTree.Nodes[0].EnsureVisible();
-        }
-
         private void ShowCatalogDetails()
         {
             if (_catalogTree.SelectedNode?.Tag is CadCommandInfo command)
@@ -624,26 +511,6 @@ namespace CalriVik.AutoCADPlugin
                 return overrideName.Trim();
             }
             return command.DisplayName;
-        }
-
-        private void RenameSelectedCatalogCommand()
-        {
-            if (_catalogTree.SelectedNode?.Tag is CadCommandInfo command)
-            {
-                RenameBuiltInCommand(command);
-                return;
-            }
-            if (_catalogTree.SelectedNode?.Tag is CustomCommandConfig custom)
-            {
-                RenameCustomCommand(custom);
-                return;
-            }
-            MessageBox.Show(
-                this,
-                "请选择一个具体命令后再改名。分类名称请使用“新建分类”或分类管理功能。",
-                "未选择命令",
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Information);
         }
 
         private void RenameBuiltInCommand(CadCommandInfo command)

@@ -8,51 +8,6 @@ namespace CalriVik.AutoCADPlugin;
 
 internal sealed partial class SettingsWindow : Form
 {
-    private static readonly Color Canvas = Color.FromArgb(242, 245, 248);
-    private static readonly Color Surface = Color.White;
-    private static readonly Color Ink = Color.FromArgb(30, 41, 53);
-    private static readonly Color Muted = Color.FromArgb(99, 115, 129);
-    private static readonly Color Border = Color.FromArgb(215, 223, 230);
-    private static readonly Color Accent = Color.FromArgb(0, 146, 174);
-    private static readonly Color AccentDark = Color.FromArgb(0, 104, 125);
-    private static readonly Color Header = Color.FromArgb(28, 38, 49);
-
-    private sealed record Choice(string Value, string Label);
-
-    private sealed record CategoryNodeTag(string Name, bool CanDelete);
-
-    private sealed class AssignmentTarget
-    {
-        public NumericUpDown Ring { get; } = new();
-        public NumericUpDown Slot { get; } = new();
-        public Label Status { get; } = new();
-    }
-
-    private sealed record WheelRow(int RingIndex, int SlotIndex, int Ring, int Slot, string Label, string Command);
-
-    /// <summary>
-    /// Picks the first free slot of the "cad.global" menu for the preview, scanning enabled rings
-    /// in ascending Index order and slots from 0 up. A slot counts as free when no item in that
-    /// ring claims its number.
-    /// </summary>
-    private void SelectFirstEmptyWheelCell()
-    {
-        if (!_config.Menus.TryGetValue("cad.global", out var menu)) return;
-        foreach (var ring in menu.Rings.Where(ring => ring.Enabled).OrderBy(ring => ring.Index))
-        {
-            for (var slot = 0; slot < ring.Slots; slot++)
-                if (ring.Items.All(item => item.Slot != slot))
-                {
-                    _preview.SelectCell(ring.Index, slot);
-                    return;
-                }
-        }
-        // When every enabled slot is taken, the preview falls back to slot 0 of the lowest enabled
-        // ring. If no ring is enabled, or that ring has zero slots, nothing gets selected.
-        var first = menu.Rings.Where(ring => ring.Enabled).OrderBy(ring => ring.Index).FirstOrDefault();
-        if (first is not null && first.Slots > 0) _preview.SelectCell(first.Index, 0);
-    }
-
     /// <summary>
     /// Copies the control values into the shared config first, so they are saved even when the
     /// "cad.global" menu is absent. Only the size, centre radius and background go on to the menu
@@ -89,7 +44,7 @@ internal sealed partial class SettingsWindow : Form
         // The preview draws from the config, so the current control values must be written into it
         // before SetMenu.
         ApplyAppearanceToConfig();
-        _preview.SetMenu(_config, menu, editMode: false, interactive: false);
+        _preview.SetMenu(_config, menu, false, false);
     }
 
     /// <summary>
@@ -115,27 +70,6 @@ internal sealed partial class SettingsWindow : Form
             e.Bounds,
             selected ? Ink : Muted,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-    }
-
-    private static void StyleGrid(DataGridView grid)
-    {
-        grid.BackgroundColor = Surface;
-        grid.BorderStyle = BorderStyle.None;
-        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        grid.GridColor = Border;
-        grid.EnableHeadersVisualStyles = false;
-        grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
-        grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(232, 238, 242);
-        grid.ColumnHeadersDefaultCellStyle.ForeColor = Ink;
-        grid.ColumnHeadersDefaultCellStyle.Font = new Font("Microsoft YaHei UI", 9F, FontStyle.Bold);
-        grid.ColumnHeadersDefaultCellStyle.Padding = new Padding(6, 0, 6, 0);
-        grid.ColumnHeadersHeight = 38;
-        grid.DefaultCellStyle.BackColor = Surface;
-        grid.DefaultCellStyle.ForeColor = Ink;
-        grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(214, 238, 243);
-        grid.DefaultCellStyle.SelectionForeColor = Ink;
-        grid.DefaultCellStyle.Padding = new Padding(6, 0, 6, 0);
-        grid.RowTemplate.Height = 34;
     }
 
     /// <summary>
@@ -221,30 +155,5 @@ internal sealed partial class SettingsWindow : Form
 
             ApplyTheme(control);
         }
-    }
-
-    /// <summary>
-    /// Grows the table's RowCount until the given row exists. Rows can therefore be added out of
-    /// order, and a gap leaves empty rows in between.
-    /// </summary>
-    private static void AddEditorRow(TableLayoutPanel table, int row, string label, Control control)
-    {
-        while (table.RowCount <= row) table.RowCount++;
-        var caption = new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-        control.Dock = DockStyle.Fill;
-        table.Controls.Add(caption, 0, row);
-        table.Controls.Add(control, 1, row);
-    }
-
-    /// <summary>
-    /// The minimum is set before the maximum. If a raised range's minimum were above the old
-    /// maximum, the control would reject it.
-    /// </summary>
-    private static void ConfigureNumeric(NumericUpDown control, int minimum, int maximum, int increment)
-    {
-        control.Minimum = minimum;
-        control.Maximum = maximum;
-        control.Increment = increment;
-        control.Width = 78;
     }
 }

@@ -84,6 +84,10 @@ namespace CalriVik.AutoCADPlugin
             return page;
         }
 
+        /// <summary>
+        /// Puts the cell font size box next to the auto-fit checkbox in a single row, with the checkbox
+        /// given a fixed 116 px.
+        /// </summary>
         private WinForms.Control BuildCellFontSizeEditor()
         {
             var panel = new WinForms.TableLayoutPanel
@@ -107,22 +111,10 @@ namespace CalriVik.AutoCADPlugin
             return panel;
         }
 
-        private WinForms.Control BuildImeBasicEditor()
-        {
-            var panel = new WinForms.TableLayoutPanel { Dock = WinForms.DockStyle.Fill, ColumnCount = 2, RowCount = 1, Height = 38 };
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Percent, 100));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 132));
-            _imeBasicStatus.Dock = WinForms.DockStyle.Fill;
-            _imeBasicStatus.TextAlign = ContentAlignment.MiddleLeft;
-            _imeBasicStatus.ForeColor = Muted;
-            _imeBasicStatus.Tag = "muted";
-            var open = new WinForms.Button { Text = "打开输入法设置", Dock = WinForms.DockStyle.Fill, Tag = "primary" };
-            open.Click += (_, _) => OpenImeSettingsFromBasicPage();
-            panel.Controls.Add(_imeBasicStatus, 0, 0);
-            panel.Controls.Add(open, 1, 0);
-            return panel;
-        }
-
+        /// <summary>
+        /// Opens the input-method dialog modally. It creates a default config first so the dialog never
+        /// receives null.
+        /// </summary>
         private void OpenImeSettingsFromBasicPage()
         {
             // The dialog receives the live ImeSwitch object, so a null is replaced with a fresh
@@ -139,6 +131,9 @@ namespace CalriVik.AutoCADPlugin
             dialog.ShowDialog(this);
         }
 
+        /// <summary>
+        /// Tolerates a missing ImeSwitch or command list. Both count as disabled, with zero commands.
+        /// </summary>
         private void UpdateImeBasicStatus()
         {
             // Comparing with "== true" makes a missing ImeSwitch read as disabled instead of
@@ -154,6 +149,10 @@ namespace CalriVik.AutoCADPlugin
             _imeBasicStatus.ForeColor = enabled ? AccentDark : Muted;
         }
 
+        /// <summary>
+        /// Builds the font row: family picker, apply to current cell, apply to all cells, and a reset
+        /// link for the selected cell.
+        /// </summary>
         private WinForms.Control BuildFontFamilyEditor()
         {
             var panel = new WinForms.TableLayoutPanel
@@ -193,84 +192,6 @@ namespace CalriVik.AutoCADPlugin
             return panel;
         }
 
-        private void LoadInstalledFontFamilies()
-        {
-            // "宋体" is added before enumeration so the list always has it, even when the catch
-            // below swallows a failure. Distinct then drops the copy that the installed-font list
-            // also reports, and the OrderBy keeps it as the first entry.
-            var fonts = new List<string> { "宋体" };
-            try
-            {
-                using var installedFonts = new System.Drawing.Text.InstalledFontCollection();
-                fonts.AddRange(installedFonts.Families.Select(family => family.Name));
-            }
-            catch
-            {
-                // Current plugin font is still available when font enumeration is blocked.
-            }
-
-            _fontFamily.Items.Clear();
-            foreach (var fontName in fonts
-                .Where(name => !string.IsNullOrWhiteSpace(name))
-                .Distinct(StringComparer.CurrentCultureIgnoreCase)
-                .OrderBy(name => name.Equals("宋体", StringComparison.CurrentCultureIgnoreCase) ? 0 : 1)
-                .ThenBy(name => name, StringComparer.CurrentCultureIgnoreCase))
-            {
-                _fontFamily.Items.Add(fontName);
-            }
-
-            // Selection has to happen after the items are filled, because the DropDownList style
-            // below only accepts a value that is already in the list.
-            SelectFontFamilyInEditor("宋体");
-        }
-
-        private WinForms.Control BuildTextStyleEditor()
-        {
-            var panel = new WinForms.TableLayoutPanel
-            {
-                Dock = WinForms.DockStyle.Fill,
-                ColumnCount = 6,
-                RowCount = 1,
-                Height = 36
-            };
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 62));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Percent, 100));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 80));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 80));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 56));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 82));
-            _fontBold.Text = "加粗";
-            _fontBold.Dock = WinForms.DockStyle.Fill;
-            _fontBold.TextAlign = ContentAlignment.MiddleLeft;
-            _textEffect.Dock = WinForms.DockStyle.Fill;
-            _textEffect.DropDownStyle = WinForms.ComboBoxStyle.DropDownList;
-            _textEffect.DisplayMember = nameof(Choice.Label);
-            foreach (var item in TextEffects.All)
-                _textEffect.Items.Add(new Choice(item.Key, item.Value));
-            _applyCurrentTextStyle.Text = "当前格";
-            _applyCurrentTextStyle.Dock = WinForms.DockStyle.Fill;
-            _applyCurrentTextStyle.Click += (_, _) => ApplySelectedCellTextStyle();
-            _applyAllTextStyles.Text = "全部格";
-            _applyAllTextStyles.Dock = WinForms.DockStyle.Fill;
-            _applyAllTextStyles.Click += (_, _) => ApplyAllCellTextStyles();
-            _resetTextStyle.Text = "恢复";
-            _resetTextStyle.AutoSize = false;
-            _resetTextStyle.Dock = WinForms.DockStyle.Fill;
-            _resetTextStyle.TextAlign = ContentAlignment.MiddleCenter;
-            _resetTextStyle.LinkColor = AccentDark;
-            _resetTextStyle.Click += (_, _) => ResetSelectedCellTextStyle();
-            _applyPlainTextStyle.Text = "普通文字";
-            _applyPlainTextStyle.Dock = WinForms.DockStyle.Fill;
-            _applyPlainTextStyle.Click += (_, _) => ApplyPlainTextStyle();
-            panel.Controls.Add(_fontBold, 0, 0);
-            panel.Controls.Add(_textEffect, 1, 0);
-            panel.Controls.Add(_applyCurrentTextStyle, 2, 0);
-            panel.Controls.Add(_applyAllTextStyles, 3, 0);
-            panel.Controls.Add(_resetTextStyle, 4, 0);
-            panel.Controls.Add(_applyPlainTextStyle, 5, 0);
-            return panel;
-        }
-
         private WinForms.Control BuildMenuOpacityEditor()
         {
             var panel = new WinForms.TableLayoutPanel { Dock = WinForms.DockStyle.Fill, ColumnCount = 2, Height = 38 };
@@ -286,84 +207,6 @@ namespace CalriVik.AutoCADPlugin
             _menuOpacityValue.TextAlign = ContentAlignment.MiddleLeft;
             panel.Controls.Add(_menuOpacity, 0, 0);
             panel.Controls.Add(_menuOpacityValue, 1, 0);
-            return panel;
-        }
-
-        private WinForms.Control BuildTextColorPicker()
-        {
-            var panel = new WinForms.TableLayoutPanel
-            {
-                Dock = WinForms.DockStyle.Fill,
-                ColumnCount = 4,
-                RowCount = 2,
-                Height = 72,
-                MinimumSize = new Size(0, 72)
-            };
-            panel.RowStyles.Add(new WinForms.RowStyle(WinForms.SizeType.Absolute, 36));
-            panel.RowStyles.Add(new WinForms.RowStyle(WinForms.SizeType.Absolute, 36));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Percent, 100));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 96));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 96));
-            panel.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Absolute, 64));
-            // The colour text is read-only, so it changes only through the colour pickers. That
-            // keeps the stored colour from being edited as free-form text.
-            _textColor.ReadOnly = true;
-            _textColor.Dock = WinForms.DockStyle.Fill;
-            _textColorSwatch.Dock = WinForms.DockStyle.Fill;
-            _textColorSwatch.Margin = new WinForms.Padding(6, 4, 6, 4);
-            _textColorSwatch.BorderStyle = WinForms.BorderStyle.FixedSingle;
-            _textColorSwatch.Cursor = WinForms.Cursors.Hand;
-            _textColorSwatch.AccessibleName = "打开当前格文字色盘";
-            // Clicking the swatch and clicking the "current cell" link both open the picker for
-            // the selected cell only. Passing true, as the "all cells" link does, applies the
-            // colour to every cell.
-            _textColorSwatch.Click += (_, _) => ChooseTextColor(false);
-            _chooseTextColor.Text = "当前格色盘";
-            _chooseTextColor.AutoSize = false;
-            _chooseTextColor.Dock = WinForms.DockStyle.Fill;
-            _chooseTextColor.TextAlign = ContentAlignment.MiddleCenter;
-            _chooseTextColor.LinkColor = AccentDark;
-            _chooseTextColor.Click += (_, _) => ChooseTextColor(false);
-            _chooseAllTextColor.Text = "全部格色盘";
-            _chooseAllTextColor.AutoSize = false;
-            _chooseAllTextColor.Dock = WinForms.DockStyle.Fill;
-            _chooseAllTextColor.TextAlign = ContentAlignment.MiddleCenter;
-            _chooseAllTextColor.LinkColor = AccentDark;
-            _chooseAllTextColor.Click += (_, _) => ChooseTextColor(true);
-            _resetTextColor.Text = "恢复";
-            _resetTextColor.AutoSize = false;
-            _resetTextColor.Dock = WinForms.DockStyle.Fill;
-            _resetTextColor.TextAlign = ContentAlignment.MiddleCenter;
-            _resetTextColor.LinkColor = AccentDark;
-            _resetTextColor.Click += (_, _) => ResetSelectedCellTextColor();
-            panel.Controls.Add(_textColor, 0, 0);
-            // The read-only colour text spans the first three columns of row 0 and the swatch
-            // takes column 3. In row 1, column 0 is left empty so the three links sit under the
-            // text and the swatch.
-            panel.SetColumnSpan(_textColor, 3);
-            panel.Controls.Add(_textColorSwatch, 3, 0);
-            panel.Controls.Add(_chooseTextColor, 1, 1);
-            panel.Controls.Add(_chooseAllTextColor, 2, 1);
-            panel.Controls.Add(_resetTextColor, 3, 1);
-            return panel;
-        }
-
-        private WinForms.Control BuildWheelClearTools()
-        {
-            var panel = new WinForms.FlowLayoutPanel
-            {
-                Dock = WinForms.DockStyle.Top,
-                Height = 58,
-                Padding = new WinForms.Padding(0, 10, 0, 6),
-                FlowDirection = WinForms.FlowDirection.LeftToRight,
-                WrapContents = false
-            };
-            var clearCell = new WinForms.Button { Text = "清空当前格子", AutoSize = true };
-            clearCell.Click += (_, _) => ClearSelectedWheelCell();
-            var clearWheel = new WinForms.Button { Text = "清空当前轮盘", AutoSize = true, Tag = "danger" };
-            clearWheel.Click += (_, _) => ClearCurrentWheel();
-            panel.Controls.Add(clearCell);
-            panel.Controls.Add(clearWheel);
             return panel;
         }
 
@@ -431,35 +274,6 @@ namespace CalriVik.AutoCADPlugin
             panel.Controls.Add(_backgroundOpacity, 0, 0);
             panel.Controls.Add(_backgroundOpacityValue, 1, 0);
             return panel;
-        }
-
-        private WinForms.Panel BuildAssignmentBar(string buttonText, AssignmentTarget assignment, Action action)
-        {
-            var bar = new WinForms.Panel { Dock = WinForms.DockStyle.Bottom, Height = 58, Padding = new WinForms.Padding(10), BackColor = Color.FromArgb(235, 242, 245), Tag = "assignment" };
-            var actionButton = new WinForms.Button { Text = buttonText, AutoSize = true, Dock = WinForms.DockStyle.Right, Tag = "primary" };
-            actionButton.Click += (_, _) => action();
-            // The ring range of 1 to 4 matches the range allowed for _ringCount on the general
-            // tab, so an assignment can target any ring that can exist.
-            ConfigureNumeric(assignment.Ring, 1, 4, 1);
-            ConfigureNumeric(assignment.Slot, 1, 32, 1);
-            // Each time the ring changes, the slot limit is recalculated, because different rings
-            // can hold different numbers of cells. The fixed range of 1 to 32 set above is only
-            // the outer bound.
-            assignment.Ring.ValueChanged += (_, _) => UpdateAssignmentSlotLimit(assignment);
-            // Ring and Slot stay hidden. The position is chosen by clicking the wheel and shown
-            // only through the Status text, but these controls still hold the selected values.
-            assignment.Ring.Visible = false;
-            assignment.Slot.Visible = false;
-            assignment.Status.Dock = WinForms.DockStyle.Fill;
-            assignment.Status.TextAlign = ContentAlignment.MiddleLeft;
-            assignment.Status.ForeColor = AccentDark;
-            assignment.Status.Text = "位置：第 1 圈 / 第 1 格（点右侧轮盘选择）";
-            // The Fill-docked status label is added before the Right-docked button so the button
-            // keeps its space on the right and the label takes what is left. In the opposite order
-            // the label would be laid out first and could cover the button.
-            bar.Controls.Add(assignment.Status);
-            bar.Controls.Add(actionButton);
-            return bar;
         }
     }
 }

@@ -1,35 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+
 namespace CalriVik.AutoCADPlugin;
 
 internal sealed partial class SettingsWindow : Form
 {
-    private void DeleteCatalogSelection()
-    {
-        if (_batchMode)
-        {
-            DeleteCheckedCatalogItems();
-            return;
-        }
-        if (_catalogTree.SelectedNode?.Tag is CategoryNodeTag)
-        {
-            DeleteSelectedCategory();
-            return;
-        }
-        if (_catalogTree.SelectedNode?.Tag is CustomCommandConfig command)
-        {
-            // The matching entry is selected in the custom list because `DeleteSelectedCustom`
-            // works on that selection. If no id matches, the selection becomes null.
-            _customList.SelectedItem = _config.CustomCommands.FirstOrDefault(item => item.Id == command.Id);
-            DeleteSelectedCustom();
-            return;
-        }
-        if (_catalogTree.SelectedNode?.Tag is CadCommandInfo)
-        {
-            MessageBox.Show(this, "AutoCAD 命令不能删除。可进入“批量操作”修改分类。", "不能删除", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return;
-        }
-        MessageBox.Show(this, "请选择要删除的自定义分类或自定义命令。", "没有选择", MessageBoxButtons.OK, MessageBoxIcon.Information);
-    }
-
     private string AddCategory()
     {
         var category = PromptCategoryName();
@@ -166,23 +144,6 @@ internal sealed partial class SettingsWindow : Form
         }
     }
 
-    private void SelectAllBatchChecks()
-    {
-        _checkingCatalogTree = true;
-        try
-        {
-            foreach (TreeNode node in EnumerateTreeNodes(_catalogTree.Nodes))
-            {
-                if (node.Tag is CadCommandInfo or CustomCommandConfig) node.Checked = true;
-            }
-        }
-        finally
-        {
-            _checkingCatalogTree = false;
-        }
-        UpdateBatchStatus();
-    }
-
     private void InvertBatchChecks()
     {
         _checkingCatalogTree = true;
@@ -254,76 +215,6 @@ internal sealed partial class SettingsWindow : Form
         return dialog.ShowDialog(this) == DialogResult.OK ? CommandCategoryCatalog.NormalizeName(combo.SelectedItem as string) : "";
     }
 
-    private void DeleteCheckedCatalogItems()
-    {
-        var checkedNodes = EnumerateTreeNodes(_catalogTree.Nodes).Where(node => node.Checked).ToList();
-        // Only categories with `CanDelete` are collected. Checked built-in categories are silently
-        // ignored here rather than rejected.
-        var categories = checkedNodes.Select(node => node.Tag).OfType<CategoryNodeTag>()
-            .Where(category => category.CanDelete)
-            .Select(category => category.Name)
-            .Distinct(StringComparer.CurrentCultureIgnoreCase)
-            .ToHashSet(StringComparer.CurrentCultureIgnoreCase);
-        var commandIds = checkedNodes.Select(node => node.Tag).OfType<CustomCommandConfig>()
-            .Select(command => command.Id)
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // A checked category also takes every custom command filed under it, including commands
-        // whose own nodes are unchecked. The confirmation text says so.
-        foreach (var command in _config.CustomCommands.Where(command => categories.Contains(command.Category))) commandIds.Add(command.Id);
-        if (categories.Count == 0 && commandIds.Count == 0)
-        {
-            MessageBox.Show(this, "请先勾选要删除的自定义分类或自定义命令。AutoCAD 内置分类和命令不会被删除。", "没有可删除项目", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return;
-        }
-        var message = $"确定批量删除 {categories.Count} 个自定义分类和 {commandIds.Count} 个自定义命令吗？\n\n勾选分类时，该分类内的自定义命令会一并删除。";
-        if (MessageBox.Show(this, message, "批量删除", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        _config.CustomCommands.RemoveAll(command => commandIds.Contains(command.Id));
-        _config.CommandCategories.RemoveAll(category => categories.Contains(category));
-        // Dropping overrides that point at a deleted category sends those CAD commands back to
-        // automatic categorisation. They are not left pointing at a missing name.
-        foreach (var key in _config.CommandCategoryOverrides.Where(pair => categories.Contains(pair.Value)).Select(pair => pair.Key).ToList()) _config.CommandCategoryOverrides.Remove(key);
-        // Wheel items that reference a deleted custom command by id are removed from every ring of
-        // every menu. This keeps the menus from holding dangling ids.
-        foreach (var menu in _config.Menus.Values) foreach (var ring in menu.Rings) ring.Items.RemoveAll(item => item.Kind == "custom-command" && commandIds.Contains(item.Value));
-        // The edit id is cleared before `BeginNewCustom`, because the command being edited may
-        // just have been deleted.
-        _editingCustomId = "";
-        _saved(_config);
-        BeginNewCustom();
-        RefreshCustomList();
-        RefreshWheelGrid();
-        RefreshPreview();
-        FilterCatalog();
-        MessageBox.Show(this, $"已删除 {categories.Count} 个分类、{commandIds.Count} 个命令。", "批量删除完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
-    }
-
-    /// <summary>
-    /// Depth-first, pre-order and lazy: each parent is yielded before its children. Callers that
-    /// change `Checked` while iterating do not add or remove nodes.
-    /// </summary>
-    private static IEnumerable<TreeNode> EnumerateTreeNodes(TreeNodeCollection nodes)
-    {
-        foreach (TreeNode node in nodes)
-        {
-            yield return node;
-            foreach (var child in EnumerateTreeNodes(node.Nodes)) yield return child;
-        }
-    }
-
-    private void SelectCategoryNode(string category)
-    {
-        // Only top-level nodes are searched. Category nodes are expected at the root of the tree.
-        foreach (TreeNode node in _catalogTree.Nodes)
-        {
-            if (node.Tag is CategoryNodeTag tag && tag.Name.Equals(category, StringComparison.CurrentCultureIgnoreCase))
-            {
-                _catalogTree.SelectedNode = node;
-                node.EnsureVisible();
-                return;
-            }
-        }
-    }
-
     private void SaveCommandImportTemplate()
     {
         using var dialog = new SaveFileDialog
@@ -346,49 +237,5 @@ internal sealed partial class SettingsWindow : Form
             // The exception message is shown as-is, and the full exception goes to the log.
             MessageBox.Show(this, ex.Message, "保存模板失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
-    }
-
-    private void ShowShortcutUsageReport()
-    {
-        var report = BuildShortcutUsageReport();
-        using var dialog = new Form
-        {
-            Text = "快捷命令重复 / 占用查询",
-            StartPosition = FormStartPosition.CenterParent,
-            MinimumSize = new Size(760, 520),
-            Size = new Size(900, 640),
-            Font = Font,
-            BackColor = Canvas,
-            ShowInTaskbar = false
-        };
-        var text = new RichTextBox
-        {
-            Dock = DockStyle.Fill,
-            ReadOnly = true,
-            BorderStyle = BorderStyle.FixedSingle,
-            BackColor = Surface,
-            ForeColor = Ink,
-            Font = new Font("Microsoft YaHei UI", 9.5f),
-            Text = report,
-            DetectUrls = false
-        };
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, Padding = new Padding(8), FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-        var close = new Button { Text = "关闭", AutoSize = true, DialogResult = DialogResult.OK, Tag = "primary" };
-        var copy = new Button { Text = "复制结果", AutoSize = true };
-        copy.Click += (_, _) =>
-        {
-            // Clipboard access can throw if another process holds the clipboard. The failure is
-            // only logged and the dialog stays open.
-            try { Clipboard.SetText(report); } catch (Exception ex) { Logger.Error("复制快捷命令查询结果失败。", ex); }
-        };
-        // With right-to-left flow, the first control added sits at the far right. So Close is
-        // rightmost and Copy is to its left.
-        buttons.Controls.Add(close);
-        buttons.Controls.Add(copy);
-        dialog.Controls.Add(text);
-        dialog.Controls.Add(buttons);
-        dialog.AcceptButton = close;
-        ApplyTheme(dialog);
-        dialog.ShowDialog(this);
     }
 }

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
 using System.ComponentModel;
 
 namespace CalriVik.AutoCADPlugin;
@@ -277,13 +282,6 @@ internal sealed partial class SettingsWindow : Form
         }
     }
 
-    private void SaveAndApply()
-    {
-        ApplyAppearanceToConfig();
-        _saved(_config);
-        MessageBox.Show(this, "配置已保存并立即应用。", "完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
-    }
-
     private void RefreshWheelGrid()
     {
         if (!_config.Menus.TryGetValue("cad.global", out var global))
@@ -311,32 +309,6 @@ internal sealed partial class SettingsWindow : Form
         _wheelSummary.Text = bindingRows.Count == 0
             ? "暂无命令，可从“命令库”或“自定义命令”添加"
             : $"已配置 {bindingRows.Count} 个位置 · 所有 CAD 环境共用";
-    }
-
-    private void RemoveSelectedWheelItem()
-    {
-        if (_wheelGrid.CurrentRow?.DataBoundItem is not WheelRow row) return;
-        if (!_config.Menus.TryGetValue("cad.global", out var global)) return;
-        var ring = global.Rings.FirstOrDefault(item => item.Index == row.RingIndex);
-        if (ring == null) return;
-        // Every item in that slot of the ring is removed, not just the first one.
-        ring.Items.RemoveAll(item => item.Slot == row.SlotIndex);
-        _saved(_config);
-        RefreshWheelGrid();
-        RefreshPreview();
-    }
-
-    private void ChooseBackground()
-    {
-        using var dialog = new OpenFileDialog
-        {
-            Title = "选择轮盘背景图片",
-            Filter = "图片文件|*.png;*.jpg;*.jpeg;*.bmp;*.gif|所有文件|*.*",
-            CheckFileExists = true
-        };
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        _backgroundPath.Text = dialog.FileName;
-        RefreshPreview();
     }
 
     private void ClearBackground()
@@ -375,24 +347,6 @@ internal sealed partial class SettingsWindow : Form
         // The colour is stored as #RRGGBB. Alpha is dropped.
         var color = $"#{dialog.Color.R:X2}{dialog.Color.G:X2}{dialog.Color.B:X2}";
         ApplyTextColor(color, applyToAll);
-    }
-
-    private void ApplyTextColor(string color, bool applyToAll)
-    {
-        if (applyToAll)
-        {
-            _config.TextColor = color;
-            // Clearing per-cell colours makes the new global colour apply to every cell. An empty
-            // TextColor means the cell inherits the global colour.
-            foreach (var item in GetAllWheelItems()) item.TextColor = "";
-        }
-        else
-        {
-            if (!TryGetSelectedWheelItem(out var item)) return;
-            item.TextColor = color;
-        }
-
-        SaveCellAppearanceChanges();
     }
 
     private void ResetSelectedCellTextColor()
@@ -506,29 +460,6 @@ internal sealed partial class SettingsWindow : Form
         // An effect that is unknown after normalisation selects the first entry instead of leaving
         // the box unselected.
         _textEffect.SelectedIndex = Math.Max(0, selectedIndex);
-    }
-
-    private string SelectedTextEffect()
-    {
-        return _textEffect.SelectedItem is Choice choice ? choice.Value : "none";
-    }
-
-    private void ApplySelectedCellTextStyle()
-    {
-        if (!TryGetSelectedWheelItem(out var item))
-        {
-            MessageBox.Show(
-                this,
-                "当前格子没有命令。请先添加命令，或在右侧预览选择一个已有命令的格子。",
-                "无法设置文字样式",
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Information);
-            return;
-        }
-
-        item.FontBold = _fontBold.Checked;
-        item.TextEffect = SelectedTextEffect();
-        SaveCellAppearanceChanges();
     }
 
     private void ApplyAllCellTextStyles()

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
 using System.Collections;
 using System.Runtime.InteropServices;
 
@@ -82,14 +87,6 @@ internal sealed partial class SettingsWindow : Form
         }
 
         return scene.Rings.SelectMany(ring => ring.Items);
-    }
-    
-    private void SaveCellAppearanceChanges()
-    {
-        _saved(_config);
-        LoadSelectedCellAppearance();
-        RefreshWheelGrid();
-        RefreshPreview();
     }
 
     private void ApplySelectedCellFontSize()
@@ -367,29 +364,6 @@ internal sealed partial class SettingsWindow : Form
         SelectFirstEmptyWheelCell();
     }
 
-    private void HookPreviewEvents()
-    {
-        _preview.EnableCellSelection = true;
-        _preview.CellSelected += (_, e) => SelectWheelCell(e.RingIndex, e.Slot);
-
-        _menuSize.ValueChanged += (_, _) => ApplyWheelGeometry();
-        _centerRadius.ValueChanged += (_, _) => ApplyWheelGeometry();
-        _cellFontSize.ValueChanged += (_, _) => ApplySelectedCellFontSize();
-        _autoFitCellFont.CheckedChanged += (_, _) => ApplySelectedCellFontSize();
-        _menuOpacity.ValueChanged += (_, _) =>
-        {
-            _menuOpacityValue.Text = _menuOpacity.Value + "%";
-            RefreshPreview();
-        };
-        _backgroundOpacity.ValueChanged += (_, _) =>
-        {
-            _backgroundOpacityValue.Text = _backgroundOpacity.Value + "%";
-            RefreshPreview();
-        };
-        _backgroundPath.TextChanged += (_, _) => RefreshPreview();
-        _ringCount.ValueChanged += (_, _) => ApplyRingCount();
-    }
-
     private void ApplyRingCount()
     {
         if (_loadingUi || _updatingRingLayout || !_config.Menus.TryGetValue("cad.global", out SceneMenuConfig? scene))
@@ -550,54 +524,6 @@ internal sealed partial class SettingsWindow : Form
         }
     }
 
-    private void ApplyRingEditor(int index)
-    {
-        if (_loadingUi || _updatingRingLayout || !_config.Menus.TryGetValue("cad.global", out SceneMenuConfig? scene))
-        {
-            return;
-        }
-
-        RingConfig? ring = scene.Rings.FirstOrDefault(item => item.Index == index);
-        if (ring == null || index >= _ringSlotEditors.Count || index >= _ringDiameterEditors.Count)
-        {
-            return;
-        }
-
-        ring.Slots = (int)_ringSlotEditors[index].Value;
-        ring.DiameterPx = (int)_ringDiameterEditors[index].Value;
-
-        List<RingConfig> enabledRings = scene.Rings
-            .Where(item => item.Enabled)
-            .OrderBy(item => item.Index)
-            .ToList();
-        // The outermost enabled ring's diameter defines the whole menu size. The flag stops
-        // _menuSize.ValueChanged from running ApplyWheelGeometry against a half-updated scene. The
-        // value is clamped because _menuSize has its own range.
-        if (enabledRings.Count > 0 && ReferenceEquals(ring, enabledRings[enabledRings.Count - 1]))
-        {
-            _updatingRingLayout = true;
-            try
-            {
-                _menuSize.Value = RuntimeCompat.Clamp(ring.DiameterPx, (int)_menuSize.Minimum, (int)_menuSize.Maximum);
-                _config.MenuSizePx = (int)_menuSize.Value;
-                scene.MenuSizePx = _config.MenuSizePx;
-            }
-            finally
-            {
-                _updatingRingLayout = false;
-            }
-        }
-
-        RingDiameterLayout.Normalize(scene);
-        UpdateAssignmentSlotLimit(_catalogTarget);
-        UpdateAssignmentSlotLimit(_customTarget);
-        // Rebuild so every editor's min/max reflects the new diameters and menu size. This also
-        // replaces the editor that raised this event.
-        RebuildRingEditors();
-        RefreshPreview();
-        SelectFirstEmptyWheelCell();
-    }
-
     private void ApplyWheelGeometry()
     {
         if (_loadingUi || _updatingRingLayout || !_config.Menus.TryGetValue("cad.global", out SceneMenuConfig? scene))
@@ -651,6 +577,11 @@ internal sealed partial class SettingsWindow : Form
         }
     }
 
+    /// <summary>
+    /// Picks the first free slot of the "cad.global" menu for the preview, scanning enabled rings
+    /// in ascending Index order and slots from 0 up. A slot counts as free when no item in that
+    /// ring claims its number.
+    /// </summary>
     private void SelectFirstEmptyWheelCell()
     {
         if (!_config.Menus.TryGetValue("cad.global", out SceneMenuConfig? scene))
@@ -677,70 +608,6 @@ internal sealed partial class SettingsWindow : Form
         if (first != null && first.Slots > 0)
         {
             _preview.SelectCell(first.Index, 0);
-        }
-    }
-
-    private void ApplyAppearanceToConfig()
-    {
-        _config.TriggerMode = (_trigger.SelectedItem as Choice)?.Value ?? "shift-right-hold";
-        _config.HoldDelayMs = (int)_holdDelay.Value;
-        _config.MenuSizePx = (int)_menuSize.Value;
-        _config.CenterRadiusPx = (int)_centerRadius.Value;
-        _config.OpacityPercent = _menuOpacity.Value;
-        _config.ExpandSearchCommandTree = _expandSearchCommandTree.Checked;
-
-        if (_config.Menus.TryGetValue("cad.global", out SceneMenuConfig? scene))
-        {
-            scene.MenuSizePx = _config.MenuSizePx;
-            scene.CenterRadiusPx = _config.CenterRadiusPx;
-            scene.BackgroundImagePath = _backgroundPath.Text.Trim();
-            scene.BackgroundOpacityPercent = _backgroundOpacity.Value;
-            RingDiameterLayout.Normalize(scene);
-        }
-    }
-
-    private void RefreshPreview()
-    {
-        // During loading, ApplyAppearanceToConfig would copy half-filled controls into the config,
-        // so the preview waits.
-        if (_loadingUi)
-        {
-            return;
-        }
-
-        if (!_config.Menus.TryGetValue("cad.global", out SceneMenuConfig? scene))
-        {
-            return;
-        }
-
-        // Refreshing the preview also commits the current control values to the config and
-        // normalizes the ring diameters.
-        ApplyAppearanceToConfig();
-        _preview.SetMenu(_config, scene, false, false);
-    }
-
-    private static void DrawTab(object? sender, DrawItemEventArgs e)
-    {
-        if (sender is not TabControl tabs)
-        {
-            return;
-        }
-
-        bool selected = e.Index == tabs.SelectedIndex;
-        using (SolidBrush background = new(selected ? SettingsWindow.Surface : SettingsWindow.Canvas))
-        {
-            e.Graphics.FillRectangle(background, e.Bounds);
-            if (selected)
-            {
-                using SolidBrush accent = new(SettingsWindow.Accent);
-                // A 3-pixel accent bar along the bottom edge marks the selected tab.
-                e.Graphics.FillRectangle(accent, e.Bounds.Left, e.Bounds.Bottom - 3, e.Bounds.Width, 3);
-            }
-
-            using Font font = new("Microsoft YaHei UI", 9F, selected ? FontStyle.Bold : FontStyle.Regular);
-            TextRenderer.DrawText(e.Graphics, tabs.TabPages[e.Index].Text, font, e.Bounds,
-                selected ? SettingsWindow.Ink : SettingsWindow.Muted,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         }
     }
 

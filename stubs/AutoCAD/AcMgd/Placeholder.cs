@@ -1,2 +1,0 @@
-// Stand-in for AutoCAD.
-namespace Autodesk.AutoCAD.ApplicationServices { }
