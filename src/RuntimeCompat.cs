@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -30,6 +31,17 @@ namespace CalriVik.AutoCADPlugin
             try { SendMessage(textBox.Handle, EM_SETCUEBANNER, new IntPtr(1), text); }
             catch { }
         }
+
+        // Control.DeviceDpi (.NET Framework 4.7) is missing from Mono's WinForms; there a form that
+        // scales by DPI reports the same value as its current auto-scale dimensions.
+        public static int DeviceDpi(ContainerControl control)
+        {
+            try { return ReadDeviceDpi(control); }
+            catch (MissingMemberException) { return (int)control.CurrentAutoScaleDimensions.Width; }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control) => control.DeviceDpi;
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr SendMessage(IntPtr hWnd, Int32 msg, IntPtr wParam, String lParam);

@@ -125,7 +125,7 @@ internal sealed partial class SettingsWindow : Form
         => Math.Max(0, (int)Math.Round(logicalPixels * Math.Max(96, dpi) / 96D));
 
     private int ScaleLogical(int logicalPixels)
-        => ScaleLogicalForDpi(logicalPixels, DeviceDpi);
+        => ScaleLogicalForDpi(logicalPixels, RuntimeCompat.DeviceDpi(this));
 
     private Padding ScaleLogical(Padding padding)
         => new(ScaleLogical(padding.Left), ScaleLogical(padding.Top), ScaleLogical(padding.Right), ScaleLogical(padding.Bottom));
