@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 using Application = System.Windows.Forms.Application;
+using Timer = System.Windows.Forms.Timer;
 
 namespace CalriVik.AutoCADPlugin.Tests
 {
@@ -26,51 +28,61 @@ namespace CalriVik.AutoCADPlugin.Tests
 
         private static Document Drawing => Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
 
-        // XYLPIME: the dialog runs modal; a timer does what the user would do in it.
+        // XYLPIME: the dialog runs modal on a UI thread of its own (under Mono a wheel disposed by
+        // an earlier test leaves quit messages on the test thread); timers do what the user would.
         [Fact]
         public void ImeDialogAddsRefusesDeletesRestoresAndSaves()
         {
             SetApplicationConfig(ConfigStore.CreateDefault());
             string refusedCaption = null;
             var seen = new List<string>();
-            bool busy = false;
-            using var timer = new Timer { Interval = 50 };
-            timer.Tick += delegate
+            var ui = new Thread(() =>
             {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "命令格式无效");
-                if (box != null) { refusedCaption = box.Text; box.Close(); return; }
-                var dialog = Application.OpenForms.OfType<ImeSettingsDialog>().FirstOrDefault();
-                if (dialog == null || busy) return;
-                busy = true;
-                timer.Stop();
-                var recommended = (CheckedListBox)Get(dialog, "_recommendedCommands");
-                var custom = (ListBox)Get(dialog, "_customCommands");
-                var input = (TextBox)Get(dialog, "_customCommand");
-                seen.Add("recommended " + recommended.Items.Count + "/" + recommended.CheckedItems.Count);
-                input.Text = "_.c:hzq-155";
-                Call(dialog, "AddCustomCommand");
-                input.Text = "MTEXT";
-                Call(dialog, "AddCustomCommand");
-                input.Text = "";
+                // A second timer answers the message box, as a timer does not tick inside its own handler.
+                using var closer = new Timer { Interval = 50 };
+                closer.Tick += delegate
+                {
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "命令格式无效");
+                    if (box != null) { refusedCaption = box.Text; box.Close(); }
+                };
+                using var timer = new Timer { Interval = 50 };
+                timer.Tick += delegate
+                {
+                    var dialog = Application.OpenForms.OfType<ImeSettingsDialog>().FirstOrDefault();
+                    if (dialog == null) return;
+                    timer.Stop();
+                    var recommended = (CheckedListBox)Get(dialog, "_recommendedCommands");
+                    var custom = (ListBox)Get(dialog, "_customCommands");
+                    var input = (TextBox)Get(dialog, "_customCommand");
+                    seen.Add("recommended " + recommended.Items.Count + "/" + recommended.CheckedItems.Count);
+                    input.Text = "_.c:hzq-155";
+                    Call(dialog, "AddCustomCommand");
+                    input.Text = "MTEXT";
+                    Call(dialog, "AddCustomCommand");
+                    input.Text = "";
+                    closer.Start();
+                    Call(dialog, "AddCustomCommand");
+                    closer.Stop();
+                    input.Text = "SUN-TEXT";
+                    Call(dialog, "AddCustomCommand");
+                    seen.Add("custom " + string.Join(",", custom.Items.Cast<object>()));
+                    custom.SelectedIndex = 1;
+                    Call(dialog, "DeleteCustomCommand");
+                    seen.Add("after delete " + string.Join(",", custom.Items.Cast<object>()));
+                    Call(dialog, "RestoreRecommended");
+                    seen.Add("after restore " + custom.Items.Count + " " + recommended.CheckedItems.Count);
+                    input.Text = "HZQ-155";
+                    Call(dialog, "AddCustomCommand");
+                    // No Chinese input method exists here, so saving needs the switch off.
+                    ((CheckBox)Get(dialog, "_enabled")).Checked = false;
+                    Call(dialog, "SaveAndClose");
+                };
                 timer.Start();
-                Call(dialog, "AddCustomCommand");
-                timer.Stop();
-                input.Text = "SUN-TEXT";
-                Call(dialog, "AddCustomCommand");
-                seen.Add("custom " + string.Join(",", custom.Items.Cast<object>()));
-                custom.SelectedIndex = 1;
-                Call(dialog, "DeleteCustomCommand");
-                seen.Add("after delete " + string.Join(",", custom.Items.Cast<object>()));
-                Call(dialog, "RestoreRecommended");
-                seen.Add("after restore " + custom.Items.Count + " " + recommended.CheckedItems.Count);
-                input.Text = "HZQ-155";
-                Call(dialog, "AddCustomCommand");
-                // No Chinese input method exists here, so saving needs the switch off.
-                ((CheckBox)Get(dialog, "_enabled")).Checked = false;
-                Call(dialog, "SaveAndClose");
-            };
-            timer.Start();
-            new CadPluginApplication().ShowImeSettings();
+                new CadPluginApplication().ShowImeSettings();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(60000));
 
             int count = ImeCommandCatalog.Recommended.Count;
             Assert.Equal(new[]
