@@ -65,8 +65,8 @@ namespace CalriVik.AutoCADPlugin
         }
 
         /// <summary>
-        /// The space after the command starts it and leaves its prompts to the user; a final Enter
-        /// instead ends a line that already carries its answers.
+        /// The space after the command starts it and leaves its further prompts to the user; with
+        /// addFinalEnter the line ends in Enter instead.
         /// </summary>
         internal static string BuildInteractiveCommandLine(string command, bool addFinalEnter)
         {
@@ -89,14 +89,12 @@ namespace CalriVik.AutoCADPlugin
             }
             if (item.Kind == ActionKinds.CustomCommand)
             {
-                var custom = _config().CustomCommands?.FirstOrDefault(entry => entry.Id == item.Value);
-                if (custom == null || string.IsNullOrWhiteSpace(custom.CommandName)) return "";
-                var arguments = custom.Arguments ?? new System.Collections.Generic.List<string>();
-                // Without arguments the command is left to its own prompts; with them each answer
-                // is ended by Enter, as in a script.
-                return arguments.Count == 0
-                    ? BuildInteractiveCommandLine(custom.CommandName, addFinalEnter: false)
-                    : BuildInteractiveCommandLine(string.Join("\n", new[] { custom.CommandName }.Concat(arguments)), addFinalEnter: true);
+                var custom = _config().CustomCommands.FirstOrDefault(entry => entry.Id == item.Value);
+                if (custom == null) return "";
+                // The arguments follow the name as the answers to its prompts, each ended by a
+                // space, as in a script line.
+                var parts = new[] { custom.CommandName }.Concat(custom.Arguments);
+                return BuildInteractiveCommandLine(string.Join(" ", parts), addFinalEnter: false);
             }
             return "";
         }

@@ -8,6 +8,9 @@ using Xunit;
 
 namespace CalriVik.AutoCADPlugin.Tests
 {
+    // Shares the collection with the tests that load the plug-in, which also send strings to the
+    // stand-in document and run a wheel thread.
+    [Collection("config-file")]
     public class WheelTests
     {
         private static string SendThroughExecutor(MenuItemConfig item, PluginConfig config)
@@ -19,7 +22,7 @@ namespace CalriVik.AutoCADPlugin.Tests
             {
                 new CadCommandExecutor(new CadCommandCatalog(), () => config).Queue(item);
                 // The executor posts to the thread that created it, so this thread pumps messages.
-                for (int i = 0; i < 500 && sent.Count == 0; i++) { Application.DoEvents(); Thread.Sleep(10); }
+                for (int i = 0; i < 500 && sent.Count == 0; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
                 lock (sent) return sent.Count > 0 ? sent[0] : null;
             }
             finally { Document.StringSent -= listener; }
@@ -39,7 +42,7 @@ namespace CalriVik.AutoCADPlugin.Tests
             var config = new PluginConfig();
             config.CustomCommands.Add(new CustomCommandConfig { Id = "c1", CommandName = "CIRCLE", Arguments = new List<string> { "0,0", "50" } });
             var item = new MenuItemConfig { Kind = ActionKinds.CustomCommand, Value = "c1" };
-            Assert.Equal("CIRCLE\n0,0\n50\n", SendThroughExecutor(item, config));
+            Assert.Equal("CIRCLE 0,0 50 ", SendThroughExecutor(item, config));
         }
 
         [Fact]
