@@ -20,6 +20,7 @@ namespace CalriVik.AutoCADPlugin
         private static readonly Color TransparentKey = Color.FromArgb(255, 0, 255);
 
         private readonly Action<MenuItemConfig> _onItemSelected;
+        private readonly ApplicationContext _context = new ApplicationContext();
         private Thread _thread;
         private Form _form;
         private RadialMenuControl _menu;
@@ -85,7 +86,8 @@ namespace CalriVik.AutoCADPlugin
             {
                 ready.Set();
             }
-            Application.Run();
+            Application.Run(_context);
+            _context.MainForm?.Dispose();
         }
 
         /// <summary>
@@ -152,10 +154,12 @@ namespace CalriVik.AutoCADPlugin
         {
             var form = _form;
             if (form == null || !form.IsHandleCreated) return;
+            // The loop ends through its context with the wheel as main form, so the quit message
+            // goes to the wheel's own thread (Mono otherwise posts it to the first UI thread).
             form.BeginInvoke(new Action(() =>
             {
-                form.Dispose();
-                Application.ExitThread();
+                _context.MainForm = form;
+                _context.ExitThread();
             }));
             _thread.Join(2000);
             _form = null;
