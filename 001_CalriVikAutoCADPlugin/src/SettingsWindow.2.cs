@@ -408,6 +408,8 @@ namespace CalriVik.AutoCADPlugin
                 ? "没有找到匹配命令"
                 : "展开分类，选择一个命令";
             UpdateCatalogStatus();
+            // The new nodes carry no checks, so a batch count shown before the rebuild is reset.
+            UpdateBatchStatus();
         }
 
         private void ShowCatalogDetails()
