@@ -21,12 +21,12 @@ namespace CalriVik.AutoCADPlugin {
 
     /// <summary>
     /// The fixed batch-import template (批量导入CAD快捷键模板.xlsx): one worksheet whose first row
-    /// holds the three column titles; each later row is a description, a command and a category.
+    /// holds the three column titles; each later row is a command, a description and a category.
     /// </summary>
     internal static class CommandImportService {
         private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private const string SheetPath = "xl/worksheets/sheet1.xml";
-        internal static readonly string[] Header = { "功能描述", "执行命令", "分类" };
+        internal static readonly string[] Header = { "执行命令", "功能描述", "归属分类" };
 
         public static void WriteTemplate(string path) {
             const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
@@ -77,8 +77,9 @@ namespace CalriVik.AutoCADPlugin {
                         continue;
                     }
                     if (values.All(string.IsNullOrEmpty)) continue;
-                    if (string.IsNullOrEmpty(values[0]) || string.IsNullOrEmpty(values[1])) { errors.Add($"第 {rowNumber} 行：缺少功能描述或执行命令"); continue; }
-                    rows.Add(new CommandImportRow { SourceRow = rowNumber, Name = values[0], CommandName = values[1], Category = values[2] ?? "" });
+                    // The command is required; an empty description falls back to the command name.
+                    if (string.IsNullOrEmpty(values[0])) { errors.Add($"第 {rowNumber} 行：缺少执行命令"); continue; }
+                    rows.Add(new CommandImportRow { SourceRow = rowNumber, Name = string.IsNullOrEmpty(values[1]) ? values[0] : values[1], CommandName = values[0], Category = values[2] ?? "" });
                 }
                 if (!headerSeen) throw new InvalidDataException("文件不是固定的批量导入模板：第一行为空。");
                 return new CommandImportResult { Rows = rows, Errors = errors };

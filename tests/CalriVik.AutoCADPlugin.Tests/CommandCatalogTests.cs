@@ -83,14 +83,14 @@ namespace CalriVik.AutoCADPlugin.Tests
             Assert.Empty(empty.Errors);
 
             // Fill it as a user would: a full row, a row without its command, a blank row and a
-            // row without a category.
+            // row with only its command.
             using (var zip = new ZipArchive(File.Open(path, FileMode.Open), ZipArchiveMode.Update))
             {
                 var entry = zip.GetEntry("xl/worksheets/sheet1.xml");
                 string sheet;
                 using (var reader = new StreamReader(entry.Open())) sheet = reader.ReadToEnd();
                 entry.Delete();
-                string rows = Row(2, "偏移一百", "OF100", "常用") + Row(3, "缺命令", "", "") + Row(4, "", "", "") + Row(5, "圆", "CIRCLE", "");
+                string rows = Row(2, "OF100", "偏移一百", "常用") + Row(3, "", "缺命令", "") + Row(4, "", "", "") + Row(5, "CIRCLE", "", "");
                 using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
                     writer.Write(sheet.Replace("</row></sheetData>", "</row>" + rows + "</sheetData>"));
             }
@@ -98,8 +98,8 @@ namespace CalriVik.AutoCADPlugin.Tests
             var filled = CommandImportService.Read(path);
             Assert.Equal(new[] { 2, 5 }, filled.Rows.Select(row => row.SourceRow));
             Assert.Equal(new[] { "偏移一百", "OF100", "常用" }, new[] { filled.Rows[0].Name, filled.Rows[0].CommandName, filled.Rows[0].Category });
-            Assert.Equal("", filled.Rows[1].Category);
-            Assert.Equal(new[] { "第 3 行：缺少功能描述或执行命令" }, filled.Errors);
+            Assert.Equal(new[] { "CIRCLE", "CIRCLE", "" }, new[] { filled.Rows[1].Name, filled.Rows[1].CommandName, filled.Rows[1].Category });
+            Assert.Equal(new[] { "第 3 行：缺少执行命令" }, filled.Errors);
         }
 
         private static string Row(int number, params string[] values)

@@ -75,6 +75,7 @@ namespace CalriVik.AutoCADPlugin.Tests
                 Settle();
                 Assert.Empty(picked);
                 host.Show(config, "cad.global", center, true, MouseButtons.Right);
+                Settle();
                 host.Commit(slot0);
                 Settle();
                 Assert.Equal("LINE", Assert.Single(picked).Value);
