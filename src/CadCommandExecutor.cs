@@ -38,25 +38,28 @@ namespace CalriVik.AutoCADPlugin
         }
 
         /// <summary>
-        /// Called from the wheel's own thread; the command is handed to the thread that created
-        /// the executor.
+        /// Called from the wheel's own thread; the item is resolved and sent on the thread that
+        /// created the executor, since the catalog may read AutoCAD.
         /// </summary>
         public void Queue(MenuItemConfig item)
         {
-            try
+            _uiThread.BeginInvoke(new Action(() =>
             {
-                string line = ResolveCommandLine(item);
-                if (line.Length == 0)
+                try
                 {
-                    Logger.Error($"轮盘命令无法解析：{item?.Kind} {item?.Value}");
-                    return;
+                    string line = ResolveCommandLine(item);
+                    if (line.Length == 0)
+                    {
+                        Logger.Error($"轮盘命令无法解析：{item?.Kind} {item?.Value}");
+                        return;
+                    }
+                    SendAfterModifierRelease(line);
                 }
-                _uiThread.BeginInvoke(new Action(() => SendAfterModifierRelease(line)));
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("轮盘命令执行失败。", ex);
-            }
+                catch (Exception ex)
+                {
+                    Logger.Error("轮盘命令执行失败。", ex);
+                }
+            }));
         }
 
         public void ExecuteForSelfTest(string command)

@@ -50,11 +50,11 @@ namespace CalriVik.AutoCADPlugin {
         }
 
         /// <summary>
-        /// Blank rows are skipped; a row missing its description or its command is reported in
-        /// Errors. A file whose first row is not the template's titles is refused.
+        /// Blank rows are skipped; a row missing its command is reported in Errors. A file whose
+        /// first row is not the template's titles is refused. The file may be open in Excel.
         /// </summary>
         public static CommandImportResult Read(string path) {
-            using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read)) {
+            using (var zip = new ZipArchive(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), ZipArchiveMode.Read)) {
                 var sharedEntry = zip.GetEntry("xl/sharedStrings.xml");
                 var shared = sharedEntry == null ? new List<string>() : LoadXml(sharedEntry).Root.Elements(Main + "si").Select(Text).ToList();
                 var sheetEntry = zip.GetEntry(SheetPath) ?? throw new InvalidDataException("文件不是固定的批量导入模板：找不到工作表。");

@@ -88,6 +88,7 @@ namespace CalriVik.AutoCADPlugin
             }
             Application.Run(_context);
             _context.MainForm?.Dispose();
+            _context.MainForm = null;
         }
 
         /// <summary>

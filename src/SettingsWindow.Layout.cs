@@ -35,16 +35,8 @@ internal sealed partial class SettingsWindow : Form
     }
 
     /// <summary>
-    /// The footer's "应用并保存": saves and applies through SaveAndApply, the path of the other
-    /// save actions, which tells the user it is done; a failed save is logged and shown instead.
+    /// The footer's "应用并保存": saves and applies through SaveAndApply, which tells the user it
+    /// is done.
     /// </summary>
-    private void SaveAndNotify()
-    {
-        try { SaveAndApply(); }
-        catch (Exception ex)
-        {
-            Logger.Error("保存设置失败。", ex);
-            MessageBox.Show(this, ex.Message, "保存失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-    }
+    private void SaveAndNotify() => SaveAndApply();
 }

@@ -12,19 +12,27 @@ namespace CalriVik.AutoCADPlugin.Tests
         public void LoadCreatesConfigAndUnloadReleasesAll()
         {
             if (File.Exists(ConfigStore.ConfigPath)) File.Delete(ConfigStore.ConfigPath);
+            long logStart = File.Exists(Logger.LogPath) ? new FileInfo(Logger.LogPath).Length : 0;
             var plugin = new CadPlugin();
             plugin.Initialize();
             try
             {
                 Assert.True(File.Exists(ConfigStore.ConfigPath));
                 Assert.True(CadMenuBar.IsVisible());
-                Assert.Contains("小阳CAD轮盘插件已加载", File.ReadAllText(Logger.LogPath));
+                Assert.Contains("小阳CAD轮盘插件已加载", LogSince(logStart));
             }
             finally
             {
                 plugin.Terminate();
             }
-            Assert.Contains("小阳CAD轮盘插件已卸载", File.ReadAllText(Logger.LogPath));
+            Assert.Contains("小阳CAD轮盘插件已卸载", LogSince(logStart));
+        }
+
+        private static string LogSince(long start)
+        {
+            using var stream = new FileStream(Logger.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            stream.Seek(start, SeekOrigin.Begin);
+            return new StreamReader(stream).ReadToEnd();
         }
 
         [Fact]
@@ -59,9 +67,12 @@ namespace CalriVik.AutoCADPlugin.Tests
                 "inputMethodResolutionCorrect", "emptyWhitelistPreservedWithoutDefaults", "settingsDpiScalingCorrect",
                 "topMenuEnsured", "popupCommandBindingValid", "userSystemVariablesUnchanged", "imeStarted", "wheelReady" })
                 Assert.True(true.Equals(report[term]), term);
-            // The mouse hook and the TSF profiles need Windows, so the verdict is false here.
-            Assert.False((bool)report["mouseTriggerInstalled"]);
-            Assert.False((bool)report["passed"]);
+            // Off Windows the mouse hook and the TSF profiles fail, so the verdict is false.
+            if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
+            {
+                Assert.False((bool)report["mouseTriggerInstalled"]);
+                Assert.False((bool)report["passed"]);
+            }
         }
     }
 }

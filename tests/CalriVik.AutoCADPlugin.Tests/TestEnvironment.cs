@@ -26,6 +26,9 @@ namespace CalriVik.AutoCADPlugin.Tests
             Directory.CreateDirectory(Root);
             foreach (string name in new[] { "APPDATA", "LOCALAPPDATA", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "HOME" })
                 Environment.SetEnvironmentVariable(name, Root);
+            // Where the runtime ignores these variables (.NET Framework on Windows), no test may run.
+            if (!PluginPaths.DataDirectory.StartsWith(Root, StringComparison.Ordinal))
+                throw new InvalidOperationException("The plug-in data folder is not under the test folder: " + PluginPaths.DataDirectory);
         }
     }
 }
