@@ -32,7 +32,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
-        public static Version Version { get; } = new Version(24, 3);
         public static Windows.Window MainWindow { get; } = new Windows.Window(() => MainForm);
         /// <summary>Stand-in hook: the host's main form, which MainWindow wraps.</summary>
         internal static Form MainForm { get; set; }
@@ -78,7 +77,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static Version Version => Core.Application.Version;
         public static Windows.Window MainWindow => Core.Application.MainWindow;
         /// <summary>The COM automation object (menu groups and the menu bar).</summary>
         public static object AcadApplication => Interop.AcadApplication.Instance;
@@ -98,8 +96,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document MdiActiveDocument { get; private set; } = new Document("Drawing1.dwg");
         public event EventHandler<DocumentCollectionEventArgs> DocumentActivated;
         public event EventHandler<DocumentCollectionEventArgs> DocumentToBeDestroyed;
-
-        internal void RaiseDocumentActivated() => DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(MdiActiveDocument));
 
         /// <summary>Stand-in: closes the active drawing (host shutdown).</summary>
         internal void CloseActive()
@@ -122,7 +118,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
-        public Windows.Window Window => Core.Application.MainWindow;
 
         public event EventHandler<CommandEventArgs> CommandWillStart;
         public event EventHandler<CommandEventArgs> CommandEnded;
@@ -144,10 +139,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void RaiseCommandWillStart(string name) => CommandWillStart?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseCommandEnded(string name) => CommandEnded?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseCommandFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
-        internal void RaiseCommandCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseLispWillStart(string firstLine) => LispWillStart?.Invoke(this, new LispWillStartEventArgs(firstLine));
         internal void RaiseLispEnded() => LispEnded?.Invoke(this, EventArgs.Empty);
-        internal void RaiseLispCancelled() => LispCancelled?.Invoke(this, EventArgs.Empty);
     }
 
     public sealed class CommandEventArgs : EventArgs
