@@ -9,7 +9,8 @@ namespace CalriVik.AutoCADPlugin
     /// <summary>
     /// Shows the wheel over the drawing: a borderless topmost window holding a RadialMenuControl,
     /// on the wheel's own UI thread with its own message loop, so drawing the wheel never waits
-    /// for the CAD main thread. Everything that touches the window is posted to that thread.
+    /// for the CAD main thread (under Mono, on the thread that starts it: see Start). Everything
+    /// that touches the window is posted to that thread.
     /// </summary>
     internal sealed class RadialOverlayHost : IDisposable
     {
@@ -18,6 +19,8 @@ namespace CalriVik.AutoCADPlugin
         /// painted in this key, becomes transparent.
         /// </summary>
         private static readonly Color TransparentKey = Color.FromArgb(255, 0, 255);
+
+        private static readonly bool SharedUiThread = Type.GetType("Mono.Runtime") != null;
 
         private readonly Action<MenuItemConfig> _onItemSelected;
         private readonly ApplicationContext _context = new ApplicationContext();
@@ -43,6 +46,15 @@ namespace CalriVik.AutoCADPlugin
         public void Start()
         {
             if (IsReady) return;
+            // Mono's X11 driver serves every UI thread through one X connection, and a second loop
+            // can take the events that the CAD thread waits for; there the wheel window lives on
+            // the calling thread and is served by its loop.
+            if (SharedUiThread)
+            {
+                _thread = Thread.CurrentThread;
+                CreateWindow();
+                return;
+            }
             using var ready = new ManualResetEventSlim();
             _thread = new Thread(() => Run(ready)) { IsBackground = true, Name = "XY radial overlay" };
             _thread.SetApartmentState(ApartmentState.STA);
@@ -51,6 +63,16 @@ namespace CalriVik.AutoCADPlugin
         }
 
         private void Run(ManualResetEventSlim ready)
+        {
+            CreateWindow();
+            ready.Set();
+            if (_form == null) return;
+            Application.Run(_context);
+            _context.MainForm?.Dispose();
+            _context.MainForm = null;
+        }
+
+        private void CreateWindow()
         {
             try
             {
@@ -80,15 +102,7 @@ namespace CalriVik.AutoCADPlugin
             catch (Exception ex)
             {
                 Logger.Error("轮盘窗口创建失败。", ex);
-                return;
             }
-            finally
-            {
-                ready.Set();
-            }
-            Application.Run(_context);
-            _context.MainForm?.Dispose();
-            _context.MainForm = null;
         }
 
         /// <summary>
@@ -155,8 +169,14 @@ namespace CalriVik.AutoCADPlugin
         {
             var form = _form;
             if (form == null || !form.IsHandleCreated) return;
+            if (SharedUiThread)
+            {
+                form.Dispose();
+                _form = null;
+                return;
+            }
             // The loop ends through its context with the wheel as main form, so the quit message
-            // goes to the wheel's own thread (Mono otherwise posts it to the first UI thread).
+            // goes to the wheel's own thread.
             form.BeginInvoke(new Action(() =>
             {
                 _context.MainForm = form;

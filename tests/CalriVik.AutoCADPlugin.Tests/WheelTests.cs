@@ -64,9 +64,10 @@ namespace CalriVik.AutoCADPlugin.Tests
                 void Settle()
                 {
                     // Prime is posted after the other calls, so its count shows they have run.
+                    // Under Mono the wheel lives on this thread, which then pumps its messages.
                     int count = host.PrimeCompletedCount;
                     host.Prime(config, "cad.global");
-                    for (int i = 0; i < 500 && host.PrimeCompletedCount == count; i++) Thread.Sleep(10);
+                    for (int i = 0; i < 500 && host.PrimeCompletedCount == count; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
                 }
                 host.Show(config, "cad.global", center, true, MouseButtons.Right);
                 host.Commit(slot2);
