@@ -5,11 +5,13 @@ using System.Linq;
 namespace CalriVik.AutoCADPlugin {
     /// <summary>
     /// The command catalog's categories: the built-in ones, filled automatically from a command's
-    /// global name, then the user's own (config.CommandCategories, "自定义命令" among them).
+    /// global name or the plug-in's menu group, then the user's own (config.CommandCategories,
+    /// "自定义命令" among them).
     /// </summary>
     internal static class CommandCategoryCatalog {
         internal const string ThirdParty = "第三方命令";
         internal const string Other = "其他命令";
+        internal const string Plugin = "小阳轮盘";
 
         // Category, exact global names, global-name prefixes. The first match wins.
         private static readonly (string Name, string[] Names, string[] Prefixes)[] Rules = {
@@ -23,12 +25,14 @@ namespace CalriVik.AutoCADPlugin {
             ("查询与工具", new[] { "DIST", "AREA", "LIST", "ID", "MEASUREGEOM", "QSELECT", "FILTER", "UNITS", "OPTIONS", "OSNAP", "DSETTINGS", "CUI", "APPLOAD", "NETLOAD" }, new string[0])
         };
 
-        private static readonly string[] BuiltIn = Rules.Select(rule => rule.Name).Concat(new[] { Other, ThirdParty }).ToArray();
+        private static readonly string[] BuiltIn = Rules.Select(rule => rule.Name).Concat(new[] { Plugin, Other, ThirdParty }).ToArray();
 
         public static string Categorize(CadCommandInfo command) {
             // Third-party is everything the native filter drops, so the category count matches
             // the restore's third-party count.
             if (!CadCommandCatalog.IsNativeOrPluginCommand(command)) return ThirdParty;
+            // The plug-in's own commands (menu group XYCADMENU) have a category of their own.
+            if (string.Equals(command.Group, "XYCADMENU", StringComparison.OrdinalIgnoreCase)) return Plugin;
             string name = CadCommandCatalog.NormalizeCommandName(command.GlobalName);
             foreach (var rule in Rules) {
                 if (rule.Names.Contains(name, StringComparer.OrdinalIgnoreCase) ||

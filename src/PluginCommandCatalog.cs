@@ -9,7 +9,7 @@ namespace CalriVik.AutoCADPlugin {
         public static IReadOnlyList<CadCommandInfo> All { get; } = new[] {
             ("XYLP", "打开轮盘"),
             ("XYLPSZ", "轮盘设置"),
-            ("XYLPIME", "输入法设置"),
+            ("XYLPIME", "输入法自动切换设置"),
             ("XYLPIMETOGGLE", "输入法自动切换开关"),
             ("XYREFRESHCMDS", "刷新命令库"),
             ("XYRESTORELOCALCMDS", "本地命令恢复"),

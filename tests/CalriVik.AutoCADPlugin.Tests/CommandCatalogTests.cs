@@ -56,7 +56,8 @@ namespace CalriVik.AutoCADPlugin.Tests
             Assert.Equal("绘图", CommandCategoryCatalog.Categorize(line));
             Assert.Equal("标注与文字", CommandCategoryCatalog.Categorize(CadCommandCatalog.CreatePgpOnlyCommand("DIMALIGNED", "acad.pgp", isCoreCommand: true)));
             Assert.Equal("第三方命令", CommandCategoryCatalog.Categorize(CadCommandCatalog.CreatePgpOnlyCommand("YX_Q", "acad.pgp", isCoreCommand: false)));
-            Assert.Equal("其他命令", CommandCategoryCatalog.Categorize(PluginCommandCatalog.All[0]));
+            Assert.Equal("小阳轮盘", CommandCategoryCatalog.Categorize(PluginCommandCatalog.All[0]));
+            Assert.Equal("其他命令", CommandCategoryCatalog.Categorize(new CadCommandInfo { GlobalName = "UNDO", Group = "ACAD", IsCoreCommand = true }));
             // The user's override wins; the user's categories follow the built-in ones.
             var config = new PluginConfig();
             config.CommandCategories.Add(" 自定义命令 ");
