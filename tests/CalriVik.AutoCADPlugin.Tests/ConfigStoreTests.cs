@@ -150,19 +150,11 @@ namespace CalriVik.AutoCADPlugin.Tests
         [Fact]
         public void NormalizeTextCommandLists()
         {
-            var empty = new PluginConfig { ImeSwitch = new ImeSwitchConfig { TextCommands = new List<string>() } };
-            ConfigStore.Normalize(empty);
-            Assert.Empty(empty.ImeSwitch.TextCommands);
-
+            // The self-test checks an empty list and an old English list.
             var unset = new PluginConfig { ImeSwitch = new ImeSwitchConfig { TextCommands = null } };
             ConfigStore.Normalize(unset);
             Assert.NotEmpty(unset.ImeSwitch.TextCommands);
             Assert.All(unset.ImeSwitch.TextCommands, command => Assert.Contains(command, ImeCommandCatalog.Recommended, StringComparer.OrdinalIgnoreCase));
-
-            var old = new PluginConfig { ImeSwitch = new ImeSwitchConfig { TextCommandsUseChinese = false, TextCommands = new List<string> { "MTEXT" } } };
-            ConfigStore.Normalize(old);
-            Assert.True(old.ImeSwitch.TextCommandsUseChinese);
-            Assert.Empty(old.ImeSwitch.TextCommands);
 
             var listed = new PluginConfig { ImeSwitch = new ImeSwitchConfig { TextCommands = new List<string> { "_mtext", "MTEXT", "中文", "dtext" } } };
             ConfigStore.Normalize(listed);

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -23,66 +21,56 @@ namespace CalriVik.AutoCADPlugin.Tests
 
         private static void Call(object owner, string name) => owner.GetType().GetMethod(name, Private).Invoke(owner, null);
 
-        private static void SetApplicationConfig(PluginConfig config) =>
-            typeof(CadPluginApplication).GetField("_config", Private).SetValue(null, config);
-
         private static Document Drawing => Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
 
-        // XYLPIME: the dialog runs modal on a UI thread of its own (under Mono a wheel disposed by
-        // an earlier test leaves quit messages on the test thread); timers do what the user would.
+        // XYLPIME: timers do in the modal dialog what the user would.
         [Fact]
         public void ImeDialogAddsRefusesDeletesRestoresAndSaves()
         {
-            SetApplicationConfig(ConfigStore.CreateDefault());
+            ConfigStore.Save(ConfigStore.CreateDefault());
             string refusedCaption = null;
             var seen = new List<string>();
-            var ui = new Thread(() =>
+            // A second timer answers the message box, as a timer does not tick inside its own handler.
+            using var closer = new Timer { Interval = 50 };
+            closer.Tick += delegate
             {
-                // A second timer answers the message box, as a timer does not tick inside its own handler.
-                using var closer = new Timer { Interval = 50 };
-                closer.Tick += delegate
-                {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "命令格式无效");
-                    if (box != null) { refusedCaption = box.Text; box.Close(); }
-                };
-                using var timer = new Timer { Interval = 50 };
-                timer.Tick += delegate
-                {
-                    var dialog = Application.OpenForms.OfType<ImeSettingsDialog>().FirstOrDefault();
-                    if (dialog == null) return;
-                    timer.Stop();
-                    var recommended = (CheckedListBox)Get(dialog, "_recommendedCommands");
-                    var custom = (ListBox)Get(dialog, "_customCommands");
-                    var input = (TextBox)Get(dialog, "_customCommand");
-                    seen.Add("recommended " + recommended.Items.Count + "/" + recommended.CheckedItems.Count);
-                    input.Text = "_.c:hzq-155";
-                    Call(dialog, "AddCustomCommand");
-                    input.Text = "MTEXT";
-                    Call(dialog, "AddCustomCommand");
-                    input.Text = "";
-                    closer.Start();
-                    Call(dialog, "AddCustomCommand");
-                    closer.Stop();
-                    input.Text = "SUN-TEXT";
-                    Call(dialog, "AddCustomCommand");
-                    seen.Add("custom " + string.Join(",", custom.Items.Cast<object>()));
-                    custom.SelectedIndex = 1;
-                    Call(dialog, "DeleteCustomCommand");
-                    seen.Add("after delete " + string.Join(",", custom.Items.Cast<object>()));
-                    Call(dialog, "RestoreRecommended");
-                    seen.Add("after restore " + custom.Items.Count + " " + recommended.CheckedItems.Count);
-                    input.Text = "HZQ-155";
-                    Call(dialog, "AddCustomCommand");
-                    // No Chinese input method exists here, so saving needs the switch off.
-                    ((CheckBox)Get(dialog, "_enabled")).Checked = false;
-                    Call(dialog, "SaveAndClose");
-                };
-                timer.Start();
-                new CadPluginApplication().ShowImeSettings();
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            Assert.True(ui.Join(60000));
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "命令格式无效");
+                if (box != null) { refusedCaption = box.Text; box.Close(); }
+            };
+            using var timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                var dialog = Application.OpenForms.OfType<ImeSettingsDialog>().FirstOrDefault();
+                if (dialog == null) return;
+                timer.Stop();
+                var recommended = (CheckedListBox)Get(dialog, "_recommendedCommands");
+                var custom = (ListBox)Get(dialog, "_customCommands");
+                var input = (TextBox)Get(dialog, "_customCommand");
+                seen.Add("recommended " + recommended.Items.Count + "/" + recommended.CheckedItems.Count);
+                input.Text = "_.c:hzq-155";
+                Call(dialog, "AddCustomCommand");
+                input.Text = "MTEXT";
+                Call(dialog, "AddCustomCommand");
+                input.Text = "";
+                closer.Start();
+                Call(dialog, "AddCustomCommand");
+                closer.Stop();
+                input.Text = "SUN-TEXT";
+                Call(dialog, "AddCustomCommand");
+                seen.Add("custom " + string.Join(",", custom.Items.Cast<object>()));
+                custom.SelectedIndex = 1;
+                Call(dialog, "DeleteCustomCommand");
+                seen.Add("after delete " + string.Join(",", custom.Items.Cast<object>()));
+                Call(dialog, "RestoreRecommended");
+                seen.Add("after restore " + custom.Items.Count + " " + recommended.CheckedItems.Count);
+                input.Text = "HZQ-155";
+                Call(dialog, "AddCustomCommand");
+                // No Chinese input method exists here, so saving needs the switch off.
+                ((CheckBox)Get(dialog, "_enabled")).Checked = false;
+                Call(dialog, "SaveAndClose");
+            };
+            timer.Start();
+            TestEnvironment.WhileLoaded(CadPlugin.ShowImeSettings);
 
             int count = ImeCommandCatalog.Recommended.Count;
             Assert.Equal(new[]
@@ -99,34 +87,21 @@ namespace CalriVik.AutoCADPlugin.Tests
         [Fact]
         public void ToggleSavesPrintsAndReachesTheService()
         {
-            SetApplicationConfig(ConfigStore.CreateDefault());
-            var service = new ImeAutoSwitchService(() => (PluginConfig)Get(typeof(CadPluginApplication), "_config"), () => IntPtr.Zero);
-            var field = typeof(CadPluginApplication).GetField("_imeSwitch", Private);
-            var output = new StringWriter();
-            var console = Console.Out;
-            try
+            ConfigStore.Save(ConfigStore.CreateDefault());
+            string printed = TestEnvironment.WhileLoaded(() =>
             {
-                service.Start();
-                field.SetValue(null, service);
-                Console.SetOut(output);
-                var application = new CadPluginApplication();
-                application.ToggleImeSwitch();
+                var service = (ImeAutoSwitchService)Get(typeof(CadPluginApplication), "_imeSwitch");
+                CadPlugin.ToggleImeSwitch();
                 Assert.False(ConfigStore.Load().ImeSwitch.Enabled);
                 int skipped = service.SkippedBackgroundCount;
-                application.ToggleImeSwitch();
+                CadPlugin.ToggleImeSwitch();
                 Assert.True(ConfigStore.Load().ImeSwitch.Enabled);
                 // Applying the switched-on config asks Windows for English at once; without
                 // user32 the CAD window never counts as foreground and the switch is skipped.
                 Assert.Equal(skipped + 1, service.SkippedBackgroundCount);
-            }
-            finally
-            {
-                Console.SetOut(console);
-                field.SetValue(null, null);
-                service.Dispose();
-            }
-            Assert.Contains("小阳CAD输入法自动切换：已停用。", output.ToString());
-            Assert.Contains("小阳CAD输入法自动切换：已启用。", output.ToString());
+            });
+            Assert.Contains("小阳CAD输入法自动切换：已停用。", printed);
+            Assert.Contains("小阳CAD输入法自动切换：已启用。", printed);
         }
 
         // Typing MTEXT, then LINE: Chinese, then English, each handed to ImeNativeBridge.
@@ -161,43 +136,27 @@ namespace CalriVik.AutoCADPlugin.Tests
             Assert.NotEmpty(outcome.ModeFailureStage);
         }
 
+        // The self-test checks the other cases of these rules.
         [Fact]
         public void ImeRules()
         {
             // Command names and lists.
             Assert.Equal("MY-TEXT", ImeCommandCatalog.Normalize("_.-C:my-text "));
-            Assert.True(ImeCommandCatalog.IsTextCommand(new ImeSwitchConfig(), "_.-MTEDIT"));
-            Assert.False(ImeCommandCatalog.IsTextCommand(new ImeSwitchConfig(), "RECTANG"));
             Assert.False(ImeCommandCatalog.IsTextCommand(new ImeSwitchConfig { TextCommands = new List<string>() }, "MTEXT"));
-            Assert.True(ImeCommandCatalog.IsTextCommand(new ImeSwitchConfig { TextCommands = new List<string> { "C:YX_Q" } }, "Q", new[] { "YX_Q" }));
-            Assert.Equal("MY-TEXT", ImeCommandCatalog.ExtractLispCommand(" (c:my-text ) "));
-            Assert.Equal("", ImeCommandCatalog.ExtractLispCommand("(defun c:YX_Q () (princ))"));
             Assert.Equal(new[] { "HZQ-155" }, ImeCommandCatalog.CustomCommands(new ImeSwitchConfig { TextCommands = new List<string> { "MTEXT", "hzq-155" } }));
 
-            // Existing text.
-            Assert.True(ImeTextEditPolicy.IsExistingTextEditCommand("_TEXTEDIT"));
-            Assert.False(ImeTextEditPolicy.IsExistingTextEditCommand("MTEXT"));
-            Assert.True(ImeTextEditPolicy.PreferChineseForExistingContents("100件"));
+            // Existing text and command preference.
             Assert.False(ImeTextEditPolicy.PreferChineseForExistingContents(new List<string> { "71.8*2*233", "ABC" }));
-            Assert.Null(ImeTextEditPolicy.PreferChineseForExistingContents());
-
-            // Command preference and retries.
-            Assert.Equal(true, ImeAutoSwitchService.ResolveCommandPreference(null, false, true, new ImeSwitchConfig()));
             Assert.Equal(false, ImeAutoSwitchService.ResolveCommandPreference(false, true, null, new ImeSwitchConfig()));
             Assert.Null(ImeAutoSwitchService.ResolveCommandPreference(null, false, null, new ImeSwitchConfig { OtherCommandsUseEnglish = false, DirectInputUsesEnglish = false }));
 
-            // The configured input method, by profile identity, with its fall-backs.
+            // The configured input method, by profile identity (in any case), else the system's.
             var system = new ImeLanguageChoice { LayoutId = "08040804", ProfileId = "TSF|SYSTEM", DisplayName = "系统", IsChinese = true, IsInputMethod = true };
             var chosen = new ImeLanguageChoice { LayoutId = "08040804", ProfileId = "TSF|EXACT", DisplayName = "已设置", IsChinese = true, IsInputMethod = true };
             var exact = ImeNativeBridge.ResolveLanguageFromChoices(new[] { system, chosen }, "00000804", "tsf|exact", system.SelectionId);
             Assert.Same(chosen, exact.Choice);
             Assert.False(exact.UsedFallback);
-            var missing = ImeNativeBridge.ResolveLanguageFromChoices(new[] { system }, "00000804", "TSF|MISSING", system.SelectionId);
-            Assert.Same(system, missing.Choice);
-            Assert.True(missing.UsedFallback);
-            Assert.Null(ImeNativeBridge.ResolveLanguageFromChoices(new[] { system }, "00000804", "TSF|MISSING", "KBD|04090409").Choice);
             Assert.Same(system, ImeNativeBridge.ResolveLanguageFromChoices(new[] { system }, "00000804", "", "").Choice);
-            Assert.Equal("KBD|E0200804", new ImeLanguageChoice { LayoutId = "E0200804" }.SelectionId);
 
             // Layout ids and conversion modes.
             Assert.Equal("00000804", ImeNativeBridge.NormalizeLayoutId("0x804", "X"));
@@ -208,21 +167,6 @@ namespace CalriVik.AutoCADPlugin.Tests
             Assert.False(ImeNativeBridge.IsRequestedInternalMode(false, true, 1u, true));
             Assert.True(ImeNativeBridge.IsRequestedInternalMode(false, true, 1u, false));
             Assert.False(ImeNativeBridge.IsRequestedInternalMode(false, false, 0u, false));
-            Assert.Equal(9u, ImeNativeBridge.BuildRequestedConversionMode(8u, true));
-
-            // Windows and threads.
-            Assert.True(ImeNativeBridge.IsCadWindowPolicy(false, true, true));
-            Assert.False(ImeNativeBridge.IsCadWindowPolicy(true, false, false));
-            Assert.False(ImeNativeBridge.AllowsForegroundProcess(0, 0));
-            Assert.True(ImeTsfModeBridge.IsTargetThread(7, 7));
-            Assert.False(ImeTsfModeBridge.IsTargetThread(0, 0));
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-            {
-                Assert.False(ImeNativeBridge.IsCurrentProcessForeground(new IntPtr(1)));
-                Assert.Equal(IntPtr.Zero, ImeNativeBridge.ResolveInputTarget(new IntPtr(1)));
-                Assert.False(ImeNativeBridge.TryGetThreadLocalInputSettings(out _));
-                Assert.Empty(ImeNativeBridge.GetInstalledLanguages(false));
-            }
         }
 
         // Editing existing text follows its content, picked before or after the command starts.

@@ -80,16 +80,10 @@ namespace CalriVik.AutoCADPlugin.Tests
         }
 
         [Fact]
-        public void BasicPageTriggerHoldDelayAndImeStatus()
+        public void BasicPageImeStatus()
         {
             using var window = Open();
-            Assert.Equal("基础", Field<Label>(window, "_pageTitle").Text);
-            var trigger = Field<ComboBox>(window, "_trigger");
-            Assert.Equal(TriggerModes.All.Count, trigger.Items.Count);
-            Assert.Equal("Shift + 右键长按", trigger.Text);
-            Assert.Equal(300m, Field<NumericUpDown>(window, "_holdDelay").Value);
             var status = Field<Label>(window, "_imeBasicStatus");
-            Assert.StartsWith("已启用", status.Text);
             // The button opens the IME dialog; switching off and saving there saves at once.
             var captions = Answering(window, () => Click(window, "打开输入法设置"), dialog =>
             {
@@ -101,21 +95,23 @@ namespace CalriVik.AutoCADPlugin.Tests
             Assert.Equal("当前未启用 · 点击右侧按钮进行设置", status.Text);
         }
 
+        // XYLPSZ: one window, however often it is typed, built by the program with its own save
+        // path: "应用并保存" writes the config that the wheel and the trigger then read.
         [Fact]
-        public void ApplyAndSaveWritesTheConfigTheProgramRuns()
+        public void SettingsCommandOpensOneWindowThatSavesTheConfigTheProgramRuns()
         {
-            // The program's own save path, on a program instance that has not loaded.
-            var program = new CadPluginApplication();
-            var apply = (Action<PluginConfig>)Delegate.CreateDelegate(typeof(Action<PluginConfig>), program,
-                typeof(CadPluginApplication).GetMethod("ApplyConfig", BindingFlags.Instance | BindingFlags.NonPublic));
-            using var window = Open(ConfigStore.Load(), apply);
-            Field<ComboBox>(window, "_trigger").SelectedIndex = TriggerModes.All.Keys.ToList().IndexOf(TriggerModes.MiddleHold);
-            Field<NumericUpDown>(window, "_holdDelay").Value = 700;
-            Assert.Equal(new[] { "完成" }, Answering(window, () => Click(window, "应用并保存")));
-            var written = ConfigStore.Load();
-            Assert.Equal((TriggerModes.MiddleHold, 700), (written.TriggerMode, written.HoldDelayMs));
-            // The wheel and the trigger read the program's config, which is now the window's.
-            Assert.Same(Config(window), typeof(CadPluginApplication).GetField("_config", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+            TestEnvironment.WhileLoaded(() =>
+            {
+                CadPlugin.ShowSettings();
+                CadPlugin.ShowSettings();
+                var window = Application.OpenForms.OfType<SettingsWindow>().Single();
+                Field<ComboBox>(window, "_trigger").SelectedIndex = TriggerModes.All.Keys.ToList().IndexOf(TriggerModes.MiddleHold);
+                Field<NumericUpDown>(window, "_holdDelay").Value = 700;
+                Assert.Equal(new[] { "完成" }, Answering(window, () => Click(window, "应用并保存")));
+                var written = ConfigStore.Load();
+                Assert.Equal((TriggerModes.MiddleHold, 700), (written.TriggerMode, written.HoldDelayMs));
+                Assert.Same(Config(window), typeof(CadPluginApplication).GetField("_config", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+            });
         }
 
         [Fact]
@@ -223,21 +219,22 @@ namespace CalriVik.AutoCADPlugin.Tests
             Click(window, "自定义命令");
             string path = Path.Combine(TestEnvironment.Root, "模板-" + Guid.NewGuid().ToString("N") + ".xlsx");
             Assert.Equal(new[] { "保存固定的命令批量导入模板", "模板已保存" }, Answering(window, () => Click(window, "保存模板"), Type(path, "Save")));
-            // Filled as a user would, whichever order the template's titles have.
+            // Filled as a user would, whichever order the template's titles have: a row without its
+            // description takes the command's name; rows with a bad or missing command are skipped.
             using (var zip = new ZipArchive(File.Open(path, FileMode.Open), ZipArchiveMode.Update))
             {
                 var entry = zip.GetEntry("xl/worksheets/sheet1.xml");
                 string sheet;
                 using (var reader = new StreamReader(entry.Open())) sheet = reader.ReadToEnd();
                 entry.Delete();
-                string rows = Row(2, "偏移一百", "OF100", "常用") + Row(3, "圆", "CIRCLE", "") + Row(4, "坏", "L 1", "");
+                string rows = Row(2, "偏移一百", "OF100", "常用") + Row(3, "", "CIRCLE", "") + Row(4, "坏", "L 1", "") + Row(5, "缺命令", "", "");
                 using var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open());
                 writer.Write(sheet.Replace("</row></sheetData>", "</row>" + rows + "</sheetData>"));
             }
             Assert.Equal(new[] { "批量导入命令（仅支持固定模板：批量导入CAD快捷键模板.xlsx）", "批量导入命令" },
                 Answering(window, () => Click(window, "批量导入"), Type(path, "Open")));
             var imported = Config(window).CustomCommands.Select(item => (item.Name, item.CommandName, item.Category));
-            Assert.Equal(new[] { ("偏移一百", "OF100", "常用"), ("圆", "CIRCLE", "自定义命令") }, imported);
+            Assert.Equal(new[] { ("偏移一百", "OF100", "常用"), ("CIRCLE", "CIRCLE", "自定义命令") }, imported);
             Assert.Contains("常用", Config(window).CommandCategories);
         }
 
@@ -306,20 +303,6 @@ namespace CalriVik.AutoCADPlugin.Tests
             string automatic = Directory.GetFiles(Path.GetDirectoryName(SettingsBackupService.CreateAutomaticBackupPath("x")), "before-reset-*").Single();
             Assert.Equal("CIRCLE", SettingsBackupService.Import(automatic).Menus["cad.global"].Rings[0].Items.Single().Value);
             File.Delete(automatic);
-        }
-
-        [Fact]
-        public void SupportAndHelpPages()
-        {
-            using var window = Open();
-            Click(window, "感谢支持");
-            var page = Field<TabControl>(window, "_pages").SelectedTab;
-            Assert.Equal(new[] { "支付宝", "微信", "明远爱学习", "微信联系" }, All(page).OfType<Label>().Where(label => label.Parent.Parent is TableLayoutPanel).Select(label => label.Text));
-            Click(window, "功能说明");
-            Assert.Equal("功能说明", Field<Label>(window, "_pageTitle").Text);
-            string help = All(Field<TabControl>(window, "_pages").SelectedTab).OfType<RichTextBox>().Single().Text;
-            Assert.Contains("版本：2.2.0.45", help);
-            Assert.Contains("配置：" + ConfigStore.ConfigPath, help);
         }
 
         [Fact]

@@ -30,5 +30,25 @@ namespace CalriVik.AutoCADPlugin.Tests
             if (!PluginPaths.DataDirectory.StartsWith(Root, StringComparison.Ordinal))
                 throw new InvalidOperationException("The plug-in data folder is not under the test folder: " + PluginPaths.DataDirectory);
         }
+
+        /// <summary>
+        /// Loads the plug-in as the host does, runs the commands, unloads it; returns what the
+        /// command line printed meanwhile (messages and alerts).
+        /// </summary>
+        internal static string WhileLoaded(Action commands)
+        {
+            var plugin = new CadPlugin();
+            var output = new StringWriter();
+            var console = Console.Out;
+            plugin.Initialize();
+            Console.SetOut(output);
+            try { commands(); }
+            finally
+            {
+                Console.SetOut(console);
+                plugin.Terminate();
+            }
+            return output.ToString();
+        }
     }
 }
