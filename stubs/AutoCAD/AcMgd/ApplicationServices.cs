@@ -25,8 +25,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 "ROAMABLEROOTPREFIX", RootFolder + Path.DirectorySeparatorChar, "CMDNAMES", "", "CMDACTIVE", (short)0,
                 "FILEDIA", (short)1, "CMDDIA", (short)1, "CMDECHO", (short)1, "NOMUTT", (short)0, "ORTHOMODE", (short)0,
                 "OSMODE", (short)4133, "SNAPMODE", (short)0, "POLARMODE", (short)0, "AUTOSNAP", (short)63, "DYNMODE", (short)3,
-                "PICKFIRST", (short)1, "PICKADD", (short)2, "MENUBAR", (short)1, "WSCURRENT", "草图与注释",
-                "ACADVER", "24.3s (LMS Tech)", "PRODUCT", "AutoCAD", "PROGRAM", "acad", "LOCALE", "CHS", "DWGNAME", "Drawing1.dwg"
+                "PICKFIRST", (short)1, "PICKADD", (short)2, "ACADVER", "24.3s (LMS Tech)", "PRODUCT", "AutoCAD"
             };
             for (int i = 0; i < values.Length; i += 2) Variables[(string)values[i]] = values[i + 1];
         }
@@ -53,7 +52,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 if (!Variables.ContainsKey(name ?? "")) throw new ArgumentException("eInvalidInput: " + name);
                 Variables[name] = value;
             }
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant()));
         }
 
         /// <summary>An alert is printed on the host's command line.</summary>
@@ -77,23 +76,17 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static Windows.Window MainWindow => Core.Application.MainWindow;
         /// <summary>The COM automation object (menu groups and the menu bar).</summary>
         public static object AcadApplication => Interop.AcadApplication.Instance;
         public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
-        public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged
-        {
-            add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value;
-        }
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
         public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog(Core.Application.MainForm);
         public static void ShowModelessDialog(Form formToShow) => formToShow.Show(Core.Application.MainForm);
     }
 
     public sealed class DocumentCollection
     {
-        public Document MdiActiveDocument { get; private set; } = new Document("Drawing1.dwg");
+        public Document MdiActiveDocument { get; private set; } = new Document();
         public event EventHandler<DocumentCollectionEventArgs> DocumentActivated;
         public event EventHandler<DocumentCollectionEventArgs> DocumentToBeDestroyed;
 
@@ -108,14 +101,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class Document
     {
-        internal Document(string name)
+        internal Document()
         {
-            Name = name;
             Database = new Database();
             Editor = new Editor();
         }
 
-        public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
 
@@ -163,8 +154,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
+        public SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 }

@@ -2,7 +2,6 @@
 // object-opened event, and the host's file search.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -27,16 +26,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBObject
     {
         public ObjectId ObjectId { get; internal set; }
-        public Database Database { get; internal set; }
-        public bool IsErased { get; internal set; }
+        public bool IsErased { get; }
     }
 
     public class DBText : DBObject
     {
         public string TextString { get; set; } = "";
     }
-
-    public class AttributeReference : DBText { }
 
     public class MText : DBObject
     {
@@ -52,17 +48,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AttributeCollection AttributeCollection { get; } = new AttributeCollection();
     }
 
+    /// <summary>The stand-in's block references carry no attributes.</summary>
     public sealed class AttributeCollection : IEnumerable
     {
-        private readonly List<ObjectId> _ids = new List<ObjectId>();
-        public int Count => _ids.Count;
-        public ObjectId AppendAttribute(AttributeReference attribute)
-        {
-            if (attribute.ObjectId.IsNull) attribute.ObjectId = new ObjectId(attribute);
-            _ids.Add(attribute.ObjectId);
-            return attribute.ObjectId;
-        }
-        public IEnumerator GetEnumerator() => _ids.GetEnumerator();
+        public IEnumerator GetEnumerator() => new ObjectId[0].GetEnumerator();
     }
 
     public sealed class ObjectEventArgs : EventArgs
@@ -73,7 +62,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Database
     {
-        private readonly List<DBObject> _objects = new List<DBObject>();
         public Database() { TransactionManager = new TransactionManager(this); }
         public TransactionManager TransactionManager { get; }
         public event EventHandler<ObjectEventArgs> ObjectOpenedForModify;
@@ -81,13 +69,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Stand-in hook: adds an object to the drawing (the host's TEXT and MTEXT).</summary>
         internal ObjectId Add(DBObject value)
         {
-            value.Database = this;
             value.ObjectId = new ObjectId(value);
-            _objects.Add(value);
             return value.ObjectId;
         }
-
-        internal IReadOnlyList<DBObject> Objects => _objects;
 
         internal DBObject Open(ObjectId id, OpenMode mode)
         {

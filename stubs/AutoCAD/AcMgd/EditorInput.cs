@@ -11,10 +11,7 @@ namespace Autodesk.AutoCAD.EditorInput
         private ObjectId[] _implied = new ObjectId[0];
 
         /// <summary>Writes to the command line (standard output).</summary>
-        public void WriteMessage(string message, params object[] parameter)
-        {
-            ApplicationServices.Core.CommandLine.Print(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
-        }
+        public void WriteMessage(string message) => ApplicationServices.Core.CommandLine.Print(message);
 
         public PromptSelectionResult SelectImplied()
         {
