@@ -41,7 +41,7 @@ namespace CalriVik.AutoCADPlugin
                 dynamic group = FindGroup(groups);
                 // A forced call unloads our own group and clears the cached handle and report
                 // flag. The reload below then starts from a clean state.
-                if (force && group != null)
+                if (force && group != null && FindMenu(group.Menus) != null)
                 {
                     // 只有使用该文件名构造出的 XYCADMENU，才视为本插件拥有的菜单组。
                     TryUnloadGroup(group);

@@ -81,9 +81,14 @@ namespace CalriVik.AutoCADPlugin
             }
             catch (Exception ex)
             {
-                // On failure the flag goes back to 0 so a later Initialize can try again. Objects
-                // created before the exception stay in their static fields and are replaced by
-                // that retry.
+                // On failure the flag goes back to 0 so a later Initialize can try again. What was
+                // started before the exception is released first, so that retry starts no second one.
+                StopTriggerRetry();
+                UnregisterMenuRepairEvents();
+                try { _imeSwitch?.Dispose(); } catch { }
+                try { _trigger?.Dispose(); } catch { }
+                try { _overlay?.Dispose(); } catch { }
+                _imeSwitch = null; _trigger = null; _overlay = null;
                 Interlocked.Exchange(ref _initialized, 0);
                 Logger.Error("插件初始化失败。", ex);
             }

@@ -194,6 +194,9 @@ namespace CalriVik.AutoCADPlugin
             // Upper casing is applied while typing. Stored names are still normalized again when
             // added and when saved.
             _customCommand.CharacterCasing = CharacterCasing.Upper;
+            // A single-line text box leaves Enter to the form's accept button; marking it an input
+            // key keeps it for the KeyDown handler below.
+            _customCommand.PreviewKeyDown += delegate(object sender, PreviewKeyDownEventArgs e) { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
             _customCommand.KeyDown += delegate(object sender, KeyEventArgs e)
             {
                 if (e.KeyCode != Keys.Enter) return;

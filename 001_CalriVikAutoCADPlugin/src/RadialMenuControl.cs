@@ -806,7 +806,8 @@ namespace CalriVik.AutoCADPlugin
                 var top = center.Y - lineHeight * fitted.Lines.Length / 2f;
                 var formatFlags = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoClipping |
                                  TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine |
-                                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
+                                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding |
+                                 TextFormatFlags.PreserveGraphicsClipping;
                 var state = graphics.Save();
                 // The clip is intersected with the cell path so text never spills into
                 // neighbouring slots; the prior clip is restored afterwards.
@@ -1180,7 +1181,8 @@ namespace CalriVik.AutoCADPlugin
         {
             TextRenderer.DrawText(graphics, text, font, bounds, color,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix |
-                TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding |
+                TextFormatFlags.PreserveGraphicsClipping);
         }
 
         private static bool IsLightColor(Color color)

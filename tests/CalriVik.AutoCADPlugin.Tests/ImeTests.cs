@@ -63,10 +63,14 @@ namespace CalriVik.AutoCADPlugin.Tests
                 seen.Add("after delete " + string.Join(",", custom.Items.Cast<object>()));
                 Call(dialog, "RestoreRecommended");
                 seen.Add("after restore " + custom.Items.Count + " " + recommended.CheckedItems.Count);
-                input.Text = "HZQ-155";
-                Call(dialog, "AddCustomCommand");
                 // No Chinese input method exists here, so saving needs the switch off.
                 ((CheckBox)Get(dialog, "_enabled")).Checked = false;
+                // Enter in the box adds the command and does not save: it goes the message loop's
+                // way, pre-processing first, then KeyDown.
+                input.Text = "HZQ-155";
+                var enter = Message.Create(input.Handle, 0x100, (IntPtr)Keys.Enter, IntPtr.Zero);
+                if (input.PreProcessControlMessage(ref enter) != PreProcessControlState.MessageProcessed)
+                    typeof(Control).GetMethod("OnKeyDown", Private).Invoke(input, new object[] { new KeyEventArgs(Keys.Enter) });
                 Call(dialog, "SaveAndClose");
             };
             timer.Start();
