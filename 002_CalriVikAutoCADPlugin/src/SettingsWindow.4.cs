@@ -108,6 +108,7 @@ internal sealed partial class SettingsWindow : Form
         // editing id and cannot be re-selected.
         BeginNewCustom();
         RefreshCustomList();
+        RefreshWheelGrid();
         RefreshPreview();
         _saved(_config);
         FilterCatalog();

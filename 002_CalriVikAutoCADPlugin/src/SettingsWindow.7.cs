@@ -421,7 +421,12 @@ internal sealed partial class SettingsWindow : Form
         try
         {
             _ringEditors.SuspendLayout();
+            // The old labels and editors are disposed, not only removed, so rebuilds keep no
+            // window handles or handlers. That waits for the current event to end, as the editor
+            // that raised it is among them.
+            var removed = _ringEditors.Controls.Cast<Control>().ToArray();
             _ringEditors.Controls.Clear();
+            if (IsHandleCreated) BeginInvoke(new Action(() => { foreach (var control in removed) control.Dispose(); }));
             _ringSlotEditors.Clear();
             _ringDiameterEditors.Clear();
 
