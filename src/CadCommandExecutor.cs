@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
-using UiApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace CalriVik.AutoCADPlugin
 {
@@ -83,7 +83,7 @@ namespace CalriVik.AutoCADPlugin
             {
                 string name = CadCommandCatalog.NormalizeCommandName(item.Value);
                 // The catalog's cached entry (by global name, or a PGP alias of it) gives the name
-                // the running CAD knows; a name it does not list is sent as stored.
+                // the running CAD knows; a name it does not list is sent in its normalized form.
                 var command = _catalog.GetAll().FirstOrDefault(entry =>
                     entry.GlobalName.Equals(name, StringComparison.OrdinalIgnoreCase) ||
                     entry.Aliases.Contains(name, StringComparer.OrdinalIgnoreCase));
@@ -138,7 +138,7 @@ namespace CalriVik.AutoCADPlugin
 
         private static void Send(string line)
         {
-            var document = UiApplication.DocumentManager.MdiActiveDocument;
+            var document = CoreApplication.DocumentManager.MdiActiveDocument;
             if (document == null)
             {
                 Logger.Error("当前没有活动图纸，轮盘命令未发送：" + line.Trim());

@@ -107,9 +107,9 @@ namespace CalriVik.AutoCADPlugin
         // layout id "00000804" matches the handle "08040804" and Chinese input methods.
         public static bool SameLayout(string first, string second)
         {
-            string a = NormalizeLayoutId(first, ""), b = NormalizeLayoutId(second, "");
-            if (a.Length == 0 || b.Length == 0) return false;
-            return a == b || a.Substring(4) == b.Substring(4);
+            string firstId = NormalizeLayoutId(first, ""), secondId = NormalizeLayoutId(second, "");
+            if (firstId.Length == 0 || secondId.Length == 0) return false;
+            return firstId == secondId || firstId.Substring(4) == secondId.Substring(4);
         }
 
         // Only an input method with its own identity (a TSF profile or an IME layout) is activated.
@@ -163,10 +163,10 @@ namespace CalriVik.AutoCADPlugin
             {
                 IntPtr foreground = GetForegroundWindow();
                 uint processId;
-                uint thread = GetWindowThreadProcessId(foreground, out processId);
+                uint threadId = GetWindowThreadProcessId(foreground, out processId);
                 if (!AllowsForegroundProcess(processId, (uint)Process.GetCurrentProcess().Id)) return IntPtr.Zero;
                 var info = new GuiThreadInfo { Size = Marshal.SizeOf(typeof(GuiThreadInfo)) };
-                IntPtr focus = GetGUIThreadInfo(thread, ref info) && info.Focus != IntPtr.Zero ? info.Focus : foreground;
+                IntPtr focus = GetGUIThreadInfo(threadId, ref info) && info.Focus != IntPtr.Zero ? info.Focus : foreground;
                 return IsCadWindowPolicy(focus == mainWindow, IsChild(mainWindow, focus), IsWindowEnabled(mainWindow)) ? focus : IntPtr.Zero;
             }
             catch (Exception)

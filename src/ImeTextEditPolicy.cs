@@ -27,7 +27,7 @@ namespace CalriVik.AutoCADPlugin
         {
             string text = string.Concat((contents ?? Enumerable.Empty<string>()).Where(item => item != null));
             if (text.Any(IsCjk)) return true;
-            return text.Any(ch => !char.IsWhiteSpace(ch)) ? false : (bool?)null;
+            return text.Any(ch => !char.IsWhiteSpace(ch)) ? false : null;
         }
 
         private static bool IsCjk(char ch)

@@ -13,7 +13,7 @@ namespace System.Runtime.CompilerServices
 namespace CalriVik.AutoCADPlugin
 {
     /// <summary>
-    /// net48 has no string.Contains(string, StringComparison); the files call it in that form.
+    /// net48 has no string.Contains(string, StringComparison); the plug-in calls it in that form.
     /// </summary>
     internal static class StringCompatExtensions
     {

@@ -6,7 +6,7 @@ namespace CalriVik.AutoCADPlugin {
     /// The plug-in's own nine commands, in its menu group XYCADMENU, which the native filter keeps.
     /// </summary>
     internal static class PluginCommandCatalog {
-        public static IReadOnlyList<CadCommandInfo> All { get; } = new[] {
+        public static IReadOnlyList<CadCommandInfo> All { get; } = new (string GlobalName, string DisplayName)[] {
             ("XYLP", "打开轮盘"),
             ("XYLPSZ", "轮盘设置"),
             ("XYLPIME", "输入法自动切换设置"),
@@ -17,11 +17,11 @@ namespace CalriVik.AutoCADPlugin {
             ("XYLPSTART", "启动菜单检查"),
             ("XYLPZJ", "运行自检")
         }.Select(command => new CadCommandInfo {
-            Id = "XYCADMENU:" + command.Item1,
-            DisplayName = command.Item2,
-            GlobalName = command.Item1,
-            Macro = CadMenuBar.BuildCommandMacro(command.Item1),
-            Help = "小阳CAD轮盘：" + command.Item2,
+            Id = "XYCADMENU:" + command.GlobalName,
+            DisplayName = command.DisplayName,
+            GlobalName = command.GlobalName,
+            Macro = CadMenuBar.BuildCommandMacro(command.GlobalName),
+            Help = "小阳CAD轮盘：" + command.DisplayName,
             Group = "XYCADMENU"
         }).ToArray();
     }

@@ -66,8 +66,8 @@ namespace CalriVik.AutoCADPlugin
             StringBuilder text = new StringBuilder();
             text.AppendLine("***MENUGROUP=" + MenuGroupName).AppendLine().AppendLine("***POP1").AppendLine("**XYCADMENU_POP");
             text.AppendLine("ID_XYCADMENU [" + MenuTitle + "]");
-            foreach (String[] item in items.Select(item => item.Split('|')))
-                text.AppendLine("ID_" + item[1] + " [" + item[0] + "]" + CadMenuBar.BuildCommandMacro(item[1]));
+            foreach (String[] labelAndCommand in items.Select(item => item.Split('|')))
+                text.AppendLine("ID_" + labelAndCommand[1] + " [" + labelAndCommand[0] + "]" + CadMenuBar.BuildCommandMacro(labelAndCommand[1]));
             String content = text.ToString();
             String path = VersionMenuSourcePath;
             if (File.Exists(path) && File.ReadAllText(path) == content) return false;

@@ -13,20 +13,20 @@ namespace CalriVik.AutoCADPlugin
         {
             List<RingConfig> rings = EnabledRings(scene);
             if (rings.Count == 0) return;
-            Int32 menu = scene.MenuSizePx;
-            Int32 inner = scene.CenterRadiusPx * 2;
-            Int32 step = Math.Max(1, Math.Min(16, Math.Max(rings.Count, menu - inner) / rings.Count));
+            Int32 menuDiameter = scene.MenuSizePx;
+            Int32 innerDiameter = scene.CenterRadiusPx * 2;
+            Int32 step = Math.Max(1, Math.Min(16, Math.Max(rings.Count, menuDiameter - innerDiameter) / rings.Count));
             Int32 totalWeight = rings.Sum(ring => Math.Max(1, ring.SizeWeight));
             Int32 weightOffset = 0;
-            Int32 previous = inner;
+            Int32 previous = innerDiameter;
             for (Int32 i = 0; i < rings.Count; i++)
             {
                 RingConfig ring = rings[i];
                 weightOffset += Math.Max(1, ring.SizeWeight);
                 // A ring without a diameter gets the one its weight gives, as the wheel draws it.
-                Int32 diameter = ring.DiameterPx > 0 ? ring.DiameterPx : inner + (menu - inner) * weightOffset / totalWeight;
-                if (i == rings.Count - 1) diameter = menu;
-                else diameter = Math.Max(previous + step, Math.Min(menu - step * (rings.Count - i - 1), diameter));
+                Int32 diameter = ring.DiameterPx > 0 ? ring.DiameterPx : innerDiameter + (menuDiameter - innerDiameter) * weightOffset / totalWeight;
+                if (i == rings.Count - 1) diameter = menuDiameter;
+                else diameter = Math.Max(previous + step, Math.Min(menuDiameter - step * (rings.Count - i - 1), diameter));
                 ring.DiameterPx = diameter;
                 previous = diameter;
             }

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace CalriVik.AutoCADPlugin
 {
-    // Small helpers the .NET Framework 4.8 base library does not offer.
+    // Small helpers that .NET Framework 4.8 or Mono's WinForms does not offer.
     internal static class RuntimeCompat
     {
         private const Int32 EM_SETCUEBANNER = 0x1501;

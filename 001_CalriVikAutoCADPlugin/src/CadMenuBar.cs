@@ -43,7 +43,7 @@ namespace CalriVik.AutoCADPlugin
                 // flag. The reload below then starts from a clean state.
                 if (force && group != null && FindMenu(group.Menus) != null)
                 {
-                    // 只有使用该文件名构造出的 XYCADMENU，才视为本插件拥有的菜单组。
+                    // 只有包含本插件「小阳CAD轮盘」顶级菜单的 XYCADMENU，才视为本插件拥有的菜单组。
                     TryUnloadGroup(group);
                     group = null;
                     _menu = null;
@@ -87,7 +87,7 @@ namespace CalriVik.AutoCADPlugin
                 }
 
                 bool visible = topMenu.OnMenuBar && EnsureHostMenuBarVisible();
-                // The "shown" message is logged once, until Remove or a forced reload resets
+                // The "shown" message is logged once, until ReleaseCachedMenu or a forced reload resets
                 // _reportedVisible.
                 if (visible && !_reportedVisible)
                 {
@@ -129,7 +129,7 @@ namespace CalriVik.AutoCADPlugin
         }
 
         /// <summary>使缓存的 COM 句柄和显示状态失效。</summary>
-        public static void Remove()
+        public static void ReleaseCachedMenu()
         {
             _menu = null;
             _reportedVisible = false;
@@ -139,12 +139,12 @@ namespace CalriVik.AutoCADPlugin
         {
             for (int i = 0; i < groups.Count; i++)
             {
-                object raw = groups.Item(i);
+                object group = groups.Item(i);
                 // Group names are compared without regard to case, so differently cased group
                 // names are treated as the same group.
-                if (string.Equals((string)((dynamic)raw).Name, MenuGroupName, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals((string)((dynamic)group).Name, MenuGroupName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return raw;
+                    return group;
                 }
             }
 
@@ -178,12 +178,12 @@ namespace CalriVik.AutoCADPlugin
         {
             for (int i = 0; i < menus.Count; i++)
             {
-                object raw = menus.Item(i);
+                object menu = menus.Item(i);
                 // Labels are normalized the same way as in the self-check, so an access-key suffix
                 // does not stop the menu from being found.
-                if (string.Equals(NormalizeMenuLabel((string)((dynamic)raw).NameNoMnemonic), MenuName, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(NormalizeMenuLabel((string)((dynamic)menu).NameNoMnemonic), MenuName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return raw;
+                    return menu;
                 }
             }
 

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Timer = System.Windows.Forms.Timer;
-using UiApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace CalriVik.AutoCADPlugin
 {
@@ -108,7 +108,7 @@ namespace CalriVik.AutoCADPlugin
             try { _imeSwitch?.Dispose(); } catch (Exception ex) { Logger.Error("释放输入法自动切换服务失败。", ex); }
             _imeSwitch = null;
             Logger.Info("卸载阶段：输入法自动切换服务已释放。");
-            CadMenuBar.Remove();
+            CadMenuBar.ReleaseCachedMenu();
             Logger.Info("卸载阶段：顶部菜单已释放。");
             try { _trigger?.Dispose(); } catch (Exception ex) { Logger.Error("释放鼠标触发器失败。", ex); }
             Logger.Info("卸载阶段：鼠标触发器已释放。");
@@ -142,7 +142,7 @@ namespace CalriVik.AutoCADPlugin
             catch (Exception ex)
             {
                 Logger.Error("打开设置窗口失败。", ex);
-                UiApplication.ShowAlertDialog("小阳CAD轮盘插件设置打开失败：" + ex.Message);
+                CoreApplication.ShowAlertDialog("小阳CAD轮盘插件设置打开失败：" + ex.Message);
             }
         }
 
@@ -162,7 +162,7 @@ namespace CalriVik.AutoCADPlugin
             catch (Exception ex)
             {
                 Logger.Error("打开输入法自动切换设置失败。", ex);
-                UiApplication.ShowAlertDialog("输入法自动切换设置打开失败：" + ex.Message);
+                CoreApplication.ShowAlertDialog("输入法自动切换设置打开失败：" + ex.Message);
             }
         }
 
@@ -177,10 +177,10 @@ namespace CalriVik.AutoCADPlugin
                 // The toggle is saved first and then pushed to the running IME service, so the new
                 // state also survives a restart.
                 ConfigStore.Save(_config); _imeSwitch?.ApplyConfiguration();
-                string message = _config.ImeSwitch.Enabled ? "已启用" : "已停用";
-                UiApplication.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\n小阳CAD输入法自动切换：{message}。输入 XYLPIME 可设置文字命令。");
+                string stateText = _config.ImeSwitch.Enabled ? "已启用" : "已停用";
+                CoreApplication.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\n小阳CAD输入法自动切换：{stateText}。输入 XYLPIME 可设置文字命令。");
             }
-            catch (Exception ex) { Logger.Error("切换输入法自动切换开关失败。", ex); UiApplication.ShowAlertDialog("输入法自动切换开关失败：" + ex.Message); }
+            catch (Exception ex) { Logger.Error("切换输入法自动切换开关失败。", ex); CoreApplication.ShowAlertDialog("输入法自动切换开关失败：" + ex.Message); }
         }
 
         public void RefreshCommands()
@@ -194,18 +194,18 @@ namespace CalriVik.AutoCADPlugin
                 string sources = string.Join("\n", _catalog.SourcePaths.Select(path => "  " + path));
                 // An empty PGP path means no acad.pgp was found, and the alert says so instead of
                 // showing a zero alias count.
-                string pgp = string.IsNullOrWhiteSpace(_catalog.PgpPath)
+                string pgpSummary = string.IsNullOrWhiteSpace(_catalog.PgpPath)
                     ? "未找到当前 acad.pgp"
                     : $"PGP 快捷键 {_catalog.PgpAliasCount} 个：{_catalog.PgpPath}";
-                UiApplication.ShowAlertDialog(
+                CoreApplication.ShowAlertDialog(
                     $"已重新读取当前 AutoCAD 命令目录：{commands.Count} 个功能。\n" +
-                    $"已加载 CUIX：{_catalog.SourcePaths.Count} 个；{pgp}\n" +
+                    $"已加载 CUIX：{_catalog.SourcePaths.Count} 个；{pgpSummary}\n" +
                     $"来源：\n{sources}");
             }
             catch (Exception ex)
             {
                 Logger.Error("刷新命令目录失败。", ex);
-                UiApplication.ShowAlertDialog("命令目录读取失败：" + ex.Message);
+                CoreApplication.ShowAlertDialog("命令目录读取失败：" + ex.Message);
             }
         }
 
@@ -220,19 +220,19 @@ namespace CalriVik.AutoCADPlugin
             {
                 // Without an active drawing there is no document context to read the local
                 // commands from.
-                if (UiApplication.DocumentManager.MdiActiveDocument == null)
+                if (CoreApplication.DocumentManager.MdiActiveDocument == null)
                 {
-                    UiApplication.ShowAlertDialog("当前没有可用图纸，无法重新读取本地命令目录。");
+                    CoreApplication.ShowAlertDialog("当前没有可用图纸，无法重新读取本地命令目录。");
                     return;
                 }
-                string activeCommand = Convert.ToString(UiApplication.GetSystemVariable("CMDNAMES"))?.Trim() ?? "";
+                string activeCommand = Convert.ToString(CoreApplication.GetSystemVariable("CMDNAMES"))?.Trim() ?? "";
                 // The restore is refused while another command runs, because the plugin will not
                 // cancel it. The restore command itself shows in CMDNAMES when the user started it
                 // from the command line, so that name is let through.
                 if (activeCommand.Length > 0 &&
                     activeCommand.IndexOf("XYRESTORELOCALCMDS", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    UiApplication.ShowAlertDialog(
+                    CoreApplication.ShowAlertDialog(
                         "当前有 CAD 命令正在运行。请先正常结束当前命令，再重新读取本地命令；插件不会替你取消命令。");
                     return;
                 }
@@ -243,7 +243,7 @@ namespace CalriVik.AutoCADPlugin
                 if (_settings != null && !_settings.IsDisposed)
                     _settings.ApplyLocalCommandRestoreResult(result);
                 else
-                    UiApplication.ShowAlertDialog(
+                    CoreApplication.ShowAlertDialog(
                         $"已重新读取本地命令 {result.CommandCount} 个，其中 CAD/小阳命令 {result.NativeCommandCount} 个、第三方命令 {result.ThirdPartyCommandCount} 个。\n" +
                         "当前 acad.pgp 仅被读取，未删除、改写或重载任何快捷键；轮盘配置和自定义命令保持不变。");
                 Logger.Info($"本地命令重新读取完成：共 {result.CommandCount} 个，CAD/小阳命令 {result.NativeCommandCount} 个，第三方命令 {result.ThirdPartyCommandCount} 个；PGP 只读。");
@@ -251,7 +251,7 @@ namespace CalriVik.AutoCADPlugin
             catch (Exception ex)
             {
                 Logger.Error("重新读取本地命令失败。", ex);
-                UiApplication.ShowAlertDialog("重新读取本地命令失败：" + ex.Message);
+                CoreApplication.ShowAlertDialog("重新读取本地命令失败：" + ex.Message);
             }
         }
 
@@ -272,7 +272,7 @@ namespace CalriVik.AutoCADPlugin
         {
             // In the core console the menu is never touched. The failure message is shown whether
             // the host is wrong or Ensure returns false.
-            UiApplication.ShowAlertDialog(IsFullAutoCadHost() && CadMenuBar.Ensure(force: true)
+            CoreApplication.ShowAlertDialog(IsFullAutoCadHost() && CadMenuBar.Ensure(force: true)
                 ? "“小阳CAD轮盘”顶部菜单已经显示。"
                 : "顶部菜单暂未就绪。插件不会卸载或重排其他 CUI；请在 CAD 空闲后再次运行 XYLPMENU。");
         }
@@ -290,33 +290,33 @@ namespace CalriVik.AutoCADPlugin
             string path = Path.Combine(PluginPaths.LogDirectory, "self-test.json");
             try
             {
-                // "atomic" means the core console. Hook, overlay, menu, catalog and IME checks are
+                // In the core console the hook, overlay, menu, catalog and IME checks are
                 // skipped or reported as null, and only the pure logic checks decide the result.
-                bool atomic = !IsFullAutoCadHost();
+                bool isCoreConsole = !IsFullAutoCadHost();
                 _overlay?.Start();
-                if (!atomic) _trigger?.Start();
+                if (!isCoreConsole) _trigger?.Start();
                 // System variables are captured before and after the whole test, including the
                 // REGEN run, to show the test left the user's settings unchanged.
                 var before = CaptureUserSystemVariables();
-                object fileDia = UiApplication.GetSystemVariable("FILEDIA");
-                object cmdDia = UiApplication.GetSystemVariable("CMDDIA");
+                object fileDia = CoreApplication.GetSystemVariable("FILEDIA");
+                object cmdDia = CoreApplication.GetSystemVariable("CMDDIA");
                 // FILEDIA and CMDDIA are also compared directly around the command run, because
                 // they are the dialog switches a command macro is most likely to change.
                 _executor.ExecuteForSelfTest("REGEN");
-                object fileDiaAfter = UiApplication.GetSystemVariable("FILEDIA");
-                object cmdDiaAfter = UiApplication.GetSystemVariable("CMDDIA");
+                object fileDiaAfter = CoreApplication.GetSystemVariable("FILEDIA");
+                object cmdDiaAfter = CoreApplication.GetSystemVariable("CMDDIA");
                 bool userVariablesUnchanged = Equals(fileDia, fileDiaAfter) && Equals(cmdDia, cmdDiaAfter);
                 // In the core console the command list is empty, so the commands.Count > 0
                 // condition in passed is waived there.
-                var commands = atomic ? Array.Empty<CadCommandInfo>() : _catalog.GetAll();
-                bool triggerInstalled = !atomic && (_trigger?.IsInstalled ?? false);
-                bool wheelReady = !atomic && (_overlay?.IsReady ?? false);
-                bool menuVisible = !atomic && CadMenuBar.IsVisible();
+                var commands = isCoreConsole ? Array.Empty<CadCommandInfo>() : _catalog.GetAll();
+                bool triggerInstalled = !isCoreConsole && (_trigger?.IsInstalled ?? false);
+                bool wheelReady = !isCoreConsole && (_overlay?.IsReady ?? false);
+                bool menuVisible = !isCoreConsole && CadMenuBar.IsVisible();
                 // The self-test forces a menu ensure, so running it also repairs a missing top
                 // menu. Visibility is read first so the report shows the state from before the
                 // repair.
-                bool menuEnsured = !atomic && CadMenuBar.Ensure(force: true);
-                bool menuCommandBindingValid = !atomic & menuEnsured && CadMenuBar.ValidateCommandMacros();
+                bool menuEnsured = !isCoreConsole && CadMenuBar.Ensure(force: true);
+                bool menuCommandBindingValid = !isCoreConsole & menuEnsured && CadMenuBar.ValidateCommandMacros();
                 var after = CaptureUserSystemVariables();
                 bool userVariablesRestored = SystemVariableSnapshotsEqual(before, after);
                 var dimension = new CadCommandInfo
@@ -361,7 +361,7 @@ namespace CalriVik.AutoCADPlugin
                 bool pgpOnlyCommandsUseAutomaticCategories =
                     CommandCategoryCatalog.Categorize(pgpOnlyDimension) == "标注与文字" &&
                     CommandCategoryCatalog.Categorize(pgpOnlyCustomCommand) == "第三方命令";
-                bool mixedDirectCatalogContainsRestoreMacro =
+                bool pluginCatalogContainsRestoreCommand =
                     PluginCommandCatalog.All.Any(command => command.GlobalName.Equals("XYRESTORELOCALCMDS", StringComparison.OrdinalIgnoreCase));
                 string interactivePayload = CadCommandExecutor.BuildInteractiveCommandLine("DIMLINEAR", addFinalEnter: false);
                 // The command line is built as the name followed by one space and no final Enter.
@@ -410,7 +410,7 @@ namespace CalriVik.AutoCADPlugin
                     ImeCommandCatalog.ExtractLispCommand(" (c:my-text ) ") == "MY-TEXT" &&
                     ImeCommandCatalog.ExtractLispCommand("C:YX_Q") == "YX_Q" &&
                     ImeCommandCatalog.ExtractLispCommand("(defun c:YX_Q () (princ))") == "";
-                bool focusPreferenceChoosesEnglish = ImeAutoSwitchService.ResolveCommandPreference(
+                bool commandPreferencePrecedenceCorrect = ImeAutoSwitchService.ResolveCommandPreference(
                     null, selectedForChinese: false, parentPreference: true, new ImeSwitchConfig()) is true &&
                     ImeAutoSwitchService.ResolveCommandPreference(false, selectedForChinese: false,
                         parentPreference: true, new ImeSwitchConfig()) is false &&
@@ -491,9 +491,9 @@ namespace CalriVik.AutoCADPlugin
                     ImeTsfModeBridge.UsesCurrentThreadCompartments &&
                     ImeTsfModeBridge.IsTargetThread(7, 7) &&
                     !ImeTsfModeBridge.IsTargetThread(7, 8);
-                // A pending mode reapply runs only in the cases this truth table allows, which
-                // keeps IME changes from being applied for a window in the background.
-                bool foregroundGuardPreventsBackgroundConfiguration =
+                // A pending mode reapply runs only when it agrees with the active command's preference;
+                // with no command active, only an English reapply runs, and only if idle English is on.
+                bool pendingReapplyPolicyCorrect =
                     ImeAutoSwitchService.ShouldRunPendingModeReapply(null, false, true) &&
                     !ImeAutoSwitchService.ShouldRunPendingModeReapply(null, true, true) &&
                     !ImeAutoSwitchService.ShouldRunPendingModeReapply(null, false, false) &&
@@ -504,14 +504,14 @@ namespace CalriVik.AutoCADPlugin
                     tsfEnumerationSource == "WindowsTsfApi" &&
                     ImeTsfProfileCatalog.FriendlyName(@"C:\Program Files\Sogou\SogouTSF.ime") == "搜狗输入法";
                 bool keyboardLayoutIsNotTsfProfile =
-                    ImeTsfProfileCatalog.IsSelectableInputMethodProfile(1, 2,
+                    ImeTsfProfileCatalog.IsSelectableInputMethodProfile(ImeTsfProfileCatalog.ProfileTypeInputProcessor, ImeTsfProfileCatalog.ProfileFlagEnabled,
                         Guid.Parse("11111111-1111-1111-1111-111111111111"), Guid.Parse("22222222-2222-2222-2222-222222222222")) &&
-                    !ImeTsfProfileCatalog.IsSelectableInputMethodProfile(1, 0,
+                    !ImeTsfProfileCatalog.IsSelectableInputMethodProfile(ImeTsfProfileCatalog.ProfileTypeInputProcessor, 0,
                         Guid.Parse("11111111-1111-1111-1111-111111111111"), Guid.Parse("22222222-2222-2222-2222-222222222222")) &&
-                    !ImeTsfProfileCatalog.IsSelectableInputMethodProfile(2, 2,
+                    !ImeTsfProfileCatalog.IsSelectableInputMethodProfile(ImeTsfProfileCatalog.ProfileTypeKeyboardLayout, ImeTsfProfileCatalog.ProfileFlagEnabled,
                         Guid.Parse("11111111-1111-1111-1111-111111111111"), Guid.Parse("22222222-2222-2222-2222-222222222222"));
                 bool tsfProfilesCorrect = tsfFriendlyNameCorrect && keyboardLayoutIsNotTsfProfile;
-                var normalizedDisabledConfiguration = new PluginConfig
+                var legacyTwoLayoutConfiguration = new PluginConfig
                 {
                     ImeSwitch = new ImeSwitchConfig
                     {
@@ -524,17 +524,17 @@ namespace CalriVik.AutoCADPlugin
                 // Normalize is run on sample configs to check how it rewrites them. A single
                 // configured language must become the input method for both the English and the
                 // Chinese slots, and its profile must be kept.
-                ConfigStore.Normalize(normalizedDisabledConfiguration);
+                ConfigStore.Normalize(legacyTwoLayoutConfiguration);
                 bool singleConfiguredLanguageUsesItsOwnProfile =
-                    normalizedDisabledConfiguration.ImeSwitch.InputMethodLayoutId == "00000804" &&
-                    normalizedDisabledConfiguration.ImeSwitch.EnglishLayoutId ==
-                        normalizedDisabledConfiguration.ImeSwitch.ChineseLayoutId &&
-                    normalizedDisabledConfiguration.ImeSwitch.EnglishProfileId ==
-                        normalizedDisabledConfiguration.ImeSwitch.ChineseProfileId &&
-                    normalizedDisabledConfiguration.ImeSwitch.InputMethodProfileId == "TSF|LEGACY" &&
-                    !normalizedDisabledConfiguration.ImeSwitch.RestoreOnShutdown;
+                    legacyTwoLayoutConfiguration.ImeSwitch.InputMethodLayoutId == "00000804" &&
+                    legacyTwoLayoutConfiguration.ImeSwitch.EnglishLayoutId ==
+                        legacyTwoLayoutConfiguration.ImeSwitch.ChineseLayoutId &&
+                    legacyTwoLayoutConfiguration.ImeSwitch.EnglishProfileId ==
+                        legacyTwoLayoutConfiguration.ImeSwitch.ChineseProfileId &&
+                    legacyTwoLayoutConfiguration.ImeSwitch.InputMethodProfileId == "TSF|LEGACY" &&
+                    !legacyTwoLayoutConfiguration.ImeSwitch.RestoreOnShutdown;
                 bool tsfProcessOnlyFlagsAndResultsSafe =
-                    ImeTsfProfileCatalog.HasProcessOnlyActivationFlags(0x00000004u | 0x10000000u) &&
+                    ImeTsfProfileCatalog.HasProcessOnlyActivationFlags(ImeTsfProfileCatalog.ProcessActivationFlags) &&
                     ImeTsfProfileCatalog.IsSuccessfulActivationResult(0) &&
                     !ImeTsfProfileCatalog.IsSuccessfulActivationResult(1) &&
                     !ImeNativeBridge.IsConcreteNativeImeIdentity(true, false) &&
@@ -600,29 +600,29 @@ namespace CalriVik.AutoCADPlugin
                     SettingsWindow.ScaleLogicalForDpi(36, 120) == 45 &&
                     SettingsWindow.ScaleLogicalForDpi(36, 144) == 54 &&
                     SettingsWindow.ScaleLogicalForDpi(36, 192) == 72;
-                bool imeStarted = !atomic && (_imeSwitch?.IsStarted ?? false);
-                bool activationCommandEventsReadyOrLazy = atomic || (_imeSwitch?.UsesLispCommandEvents ?? false);
-                string previewCommand = commands.FirstOrDefault(command => command.GlobalName.Equals("DIMLINEAR", StringComparison.OrdinalIgnoreCase))?.DisplayName;
+                bool imeStarted = !isCoreConsole && (_imeSwitch?.IsStarted ?? false);
+                bool activationCommandEventsReadyOrLazy = isCoreConsole || (_imeSwitch?.UsesLispCommandEvents ?? false);
+                string previewDimensionName = commands.FirstOrDefault(command => command.GlobalName.Equals("DIMLINEAR", StringComparison.OrdinalIgnoreCase))?.DisplayName;
                 // In the full host, "passed" also needs the hook installed, the wheel ready, the
                 // menu ensured with valid macros, and the IME service started. In the core console
                 // those terms are waived.
-                bool passed = (atomic || commands.Count > 0) && userVariablesUnchanged && userVariablesRestored &&
+                bool passed = (isCoreConsole || commands.Count > 0) && userVariablesUnchanged && userVariablesRestored &&
                     localizedAliasPreferred &&
                     nativeFilterRemovesPgpAndExternalCommands && pgpAndPluginCommandsAreThirdParty &&
-                    pgpOnlyCommandsUseAutomaticCategories && mixedDirectCatalogContainsRestoreMacro &&
+                    pgpOnlyCommandsUseAutomaticCategories && pluginCatalogContainsRestoreCommand &&
                     shortInteractiveCommandBuiltCorrectly && basicTriggerModifierMappingCorrect &&
                     activeCommandBypassWorking && configuredWheelCommandsUseCurrentResolution &&
-                    wholeTextCommandsOnlyCorrect && lispCommandExtractionWorks && focusPreferenceChoosesEnglish &&
+                    wholeTextCommandsOnlyCorrect && lispCommandExtractionWorks && commandPreferencePrecedenceCorrect &&
                     existingTextPolicyCorrect && inputMethodResolutionCorrect && fallbackTipPolicyCorrect &&
-                    modernTsfCompartmentsRequired && foregroundGuardPreventsBackgroundConfiguration &&
+                    modernTsfCompartmentsRequired && pendingReapplyPolicyCorrect &&
                     tsfProfilesCorrect && foregroundProcessGuardCorrect && singleConfiguredLanguageUsesItsOwnProfile &&
                     newInstallationDefaultsToChineseConfiguredMode &&
                     tsfProcessOnlyFlagsAndResultsSafe && nativeConversionRequestParsedSafely &&
                     emptyWhitelistPreservedWithoutDefaults && emptyChineseTargetIsUniversalWhitelist &&
                     cadWindowPolicyCorrect &&
                     win7LayeredWindowProfileCorrect && settingsDpiScalingCorrect &&
-                    (atomic || imeStarted) && activationCommandEventsReadyOrLazy &&
-                    (atomic || (triggerInstalled && wheelReady && menuEnsured && menuCommandBindingValid));
+                    (isCoreConsole || imeStarted) && activationCommandEventsReadyOrLazy &&
+                    (isCoreConsole || (triggerInstalled && wheelReady && menuEnsured && menuCommandBindingValid));
                 var pluginAssembly = typeof(CadPlugin).Assembly;
                 string pluginLocation = pluginAssembly.Location;
                 var report = new
@@ -632,7 +632,7 @@ namespace CalriVik.AutoCADPlugin
                     version = "2.2.0.45",
                     pluginAssemblyVersion = pluginAssembly.GetName().Version?.ToString(),
                     passed,
-                    host = atomic ? "AutoCADCoreConsole" : "AutoCAD",
+                    host = isCoreConsole ? "AutoCADCoreConsole" : "AutoCAD",
                     initialized = Volatile.Read(ref _initialized) == 1,
                     pluginLocation,
                     pluginLoadedFromApplicationPluginsFolder = pluginLocation.Contains(
@@ -642,20 +642,20 @@ namespace CalriVik.AutoCADPlugin
                     configExists = File.Exists(ConfigStore.ConfigPath),
                     logPath = Logger.LogPath,
                     errorLogPath = Logger.ErrorLogPath,
-                    loadedMainCui = atomic ? "Skipped in AutoCAD core console" : _catalog.CuiPath,
-                    loadedCuiSources = atomic ? null : _catalog.SourcePaths,
-                    loadedCuiCount = atomic ? (int?)null : _catalog.SourcePaths.Count,
-                    loadedPgp = atomic ? null : _catalog.PgpPath,
-                    loadedPgpAliasCount = atomic ? (int?)null : _catalog.PgpAliasCount,
-                    yanxiuCommandCount = atomic ? (int?)null : commands.Count(command => command.Group.Equals("YANXIU", StringComparison.OrdinalIgnoreCase)),
-                    yanxiuMold2DCommandCount = atomic ? (int?)null : commands.Count(command => command.Group.Equals("YANXIU_MOLD2D", StringComparison.OrdinalIgnoreCase)),
-                    thirdPartyCommandCount = atomic ? (int?)null : commands.Count(command =>
+                    loadedMainCui = isCoreConsole ? "Skipped in AutoCAD core console" : _catalog.CuiPath,
+                    loadedCuiSources = isCoreConsole ? null : _catalog.SourcePaths,
+                    loadedCuiCount = isCoreConsole ? (int?)null : _catalog.SourcePaths.Count,
+                    loadedPgp = isCoreConsole ? null : _catalog.PgpPath,
+                    loadedPgpAliasCount = isCoreConsole ? (int?)null : _catalog.PgpAliasCount,
+                    yanxiuCommandCount = isCoreConsole ? (int?)null : commands.Count(command => command.Group.Equals("YANXIU", StringComparison.OrdinalIgnoreCase)),
+                    yanxiuMold2DCommandCount = isCoreConsole ? (int?)null : commands.Count(command => command.Group.Equals("YANXIU_MOLD2D", StringComparison.OrdinalIgnoreCase)),
+                    thirdPartyCommandCount = isCoreConsole ? (int?)null : commands.Count(command =>
                         CommandCategoryCatalog.Categorize(command, _config) == "第三方命令"),
-                    pluginCommandCount = atomic ? (int?)null : commands.Count,
-                    directCallableCommandCount = atomic ? (int?)null : commands.Count(command => command.CanCallDirectly),
-                    uniqueDirectCommandCount = atomic ? (int?)null : commands.Where(command => command.CanCallDirectly).Select(command => command.GlobalName).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
-                    previewDimensionName = atomic ? null : previewCommand,
-                    commandCatalogLoaded = atomic ? (bool?)null : _catalog.IsLoaded,
+                    pluginCommandCount = isCoreConsole ? (int?)null : commands.Count,
+                    directCallableCommandCount = isCoreConsole ? (int?)null : commands.Count(command => command.CanCallDirectly),
+                    uniqueDirectCommandCount = isCoreConsole ? (int?)null : commands.Where(command => command.CanCallDirectly).Select(command => command.GlobalName).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
+                    previewDimensionName = isCoreConsole ? null : previewDimensionName,
+                    commandCatalogLoaded = isCoreConsole ? (bool?)null : _catalog.IsLoaded,
                     commandCatalogLoadingMode = "StartupAndManualReloadReadMainCuiLoadedPartialsAndPgp",
                     localizedAliasPreferencePass = localizedAliasPreferred,
                     nativeCommandFilterRemovesPgpAndExternalCommands = nativeFilterRemovesPgpAndExternalCommands,
@@ -666,7 +666,7 @@ namespace CalriVik.AutoCADPlugin
                     customMacroAndBuiltinAliasResolutionEnabled = true,
                     settingsDpiScalingCorrect,
                     settingsDpiBaseline = "96x96",
-                    mixedDirectCatalogContainsRestoreMacro,
+                    mixedDirectCatalogContainsRestoreMacro = pluginCatalogContainsRestoreCommand,
                     createdExternalWindows = false,
                     shortInteractiveCommandBuiltCorrectly,
                     basicTriggerModifierMappingCorrect,
@@ -678,16 +678,16 @@ namespace CalriVik.AutoCADPlugin
                     triggerCallsNextHookBeforeSuppression = MouseWheelTrigger.CallsNextHookBeforeSuppression,
                     triggerRequiresEnabledMainWindow = MouseWheelTrigger.RequiresEnabledForegroundMainWindow,
                     triggerRestrictedToCurrentMdiDrawingArea = true,
-                    wheelReady = atomic ? (bool?)null : wheelReady,
-                    wheelPrimed = atomic ? (bool?)null : _overlay?.PrimeCompletedCount > 0,
-                    lastPrimeMs = atomic ? null : _overlay?.LastPrimeMs,
-                    lastShowPipelineMs = atomic ? null : _overlay?.LastShowPipelineMs,
+                    wheelReady = isCoreConsole ? (bool?)null : wheelReady,
+                    wheelPrimed = isCoreConsole ? (bool?)null : _overlay?.PrimeCompletedCount > 0,
+                    lastPrimeMs = isCoreConsole ? null : _overlay?.LastPrimeMs,
+                    lastShowPipelineMs = isCoreConsole ? null : _overlay?.LastShowPipelineMs,
                     modifiedRegistry = false,
-                    mouseTriggerInstalled = atomic ? (bool?)null : triggerInstalled,
-                    mouseTriggerLastError = atomic ? null : _trigger?.LastError,
-                    topMenuEnsured = atomic ? (bool?)null : menuEnsured,
-                    topMenuVisibleBeforeSelfTest = atomic ? (bool?)null : menuVisible,
-                    popupCommandBindingValid = atomic ? (bool?)null : menuCommandBindingValid,
+                    mouseTriggerInstalled = isCoreConsole ? (bool?)null : triggerInstalled,
+                    mouseTriggerLastError = isCoreConsole ? null : _trigger?.LastError,
+                    topMenuEnsured = isCoreConsole ? (bool?)null : menuEnsured,
+                    topMenuVisibleBeforeSelfTest = isCoreConsole ? (bool?)null : menuVisible,
+                    popupCommandBindingValid = isCoreConsole ? (bool?)null : menuCommandBindingValid,
                     fileDiaBefore = fileDia,
                     fileDiaAfter,
                     cmdDiaBefore = cmdDia,
@@ -709,27 +709,27 @@ namespace CalriVik.AutoCADPlugin
                     commandDrivenUpCompatibleAnchoringEnabled = true,
                     safeCommandNameFilterCorrect =
                         CadCommandCatalog.IsSafeCommandName("SUN-173") && !CadCommandCatalog.IsSafeCommandName("中文命令"),
-                    imeStarted = atomic ? (bool?)null : imeStarted,
+                    imeStarted = isCoreConsole ? (bool?)null : imeStarted,
                     directInputUsesEnglish = _config.ImeSwitch?.DirectInputUsesEnglish ?? false,
                     textCommandWhitelistConfigured = _config.ImeSwitch?.TextCommands?.Count > 0,
-                    contentAwareImeSwitch = atomic ? (bool?)null : _imeSwitch?.UsesFocusAwareReapply,
-                    activationEventLoopStarted = atomic ? (bool?)null : activationCommandEventsReadyOrLazy,
-                    lastAppliedChinese = atomic ? (bool?)null : _imeSwitch?.LastAppliedChinese,
-                    appliedChineseCount = atomic ? (int?)null : _imeSwitch?.AppliedSwitchCount,
-                    skippedDuplicateCount = atomic ? (int?)null : _imeSwitch?.SkippedDuplicateCount,
-                    modeReapplyCount = atomic ? (int?)null : _imeSwitch?.ModeReapplyCount,
-                    modeDetectionCount = atomic ? (int?)null : _imeSwitch?.ModeDetectionCount,
-                    modeTransitionCount = atomic ? (int?)null : _imeSwitch?.ModeTransitionCount,
-                    profileActivationCount = atomic ? (int?)null : _imeSwitch?.ProfileActivationCount,
-                    profileActivationFailureCount = atomic ? (int?)null : _imeSwitch?.ProfileActivationFailureCount,
-                    raceBlockedCount = atomic ? (int?)null : _imeSwitch?.RaceBlockedCount,
-                    hasAppliedChinese = atomic ? (bool?)null : _imeSwitch?.HasAppliedChinese,
-                    hasAppliedEnglish = atomic ? (bool?)null : _imeSwitch?.HasAppliedEnglish,
-                    contentAwareChineseCommandCount = atomic ? (int?)null : _imeSwitch?.ContentAwareChineseCommandCount,
-                    contentAwareEnglishCommandCount = atomic ? (int?)null : _imeSwitch?.ContentAwareEnglishCommandCount,
+                    contentAwareImeSwitch = isCoreConsole ? (bool?)null : _imeSwitch?.UsesFocusAwareReapply,
+                    activationEventLoopStarted = isCoreConsole ? (bool?)null : activationCommandEventsReadyOrLazy,
+                    lastAppliedChinese = isCoreConsole ? (bool?)null : _imeSwitch?.LastAppliedChinese,
+                    appliedChineseCount = isCoreConsole ? (int?)null : _imeSwitch?.AppliedSwitchCount,
+                    skippedDuplicateCount = isCoreConsole ? (int?)null : _imeSwitch?.SkippedDuplicateCount,
+                    modeReapplyCount = isCoreConsole ? (int?)null : _imeSwitch?.ModeReapplyCount,
+                    modeDetectionCount = isCoreConsole ? (int?)null : _imeSwitch?.ModeDetectionCount,
+                    modeTransitionCount = isCoreConsole ? (int?)null : _imeSwitch?.ModeTransitionCount,
+                    profileActivationCount = isCoreConsole ? (int?)null : _imeSwitch?.ProfileActivationCount,
+                    profileActivationFailureCount = isCoreConsole ? (int?)null : _imeSwitch?.ProfileActivationFailureCount,
+                    raceBlockedCount = isCoreConsole ? (int?)null : _imeSwitch?.RaceBlockedCount,
+                    hasAppliedChinese = isCoreConsole ? (bool?)null : _imeSwitch?.HasAppliedChinese,
+                    hasAppliedEnglish = isCoreConsole ? (bool?)null : _imeSwitch?.HasAppliedEnglish,
+                    contentAwareChineseCommandCount = isCoreConsole ? (int?)null : _imeSwitch?.ContentAwareChineseCommandCount,
+                    contentAwareEnglishCommandCount = isCoreConsole ? (int?)null : _imeSwitch?.ContentAwareEnglishCommandCount,
                     wholeTextCommandsOnlyCorrect,
                     lispCommandExtractionWorks,
-                    focusPreferenceChoosesEnglish,
+                    focusPreferenceChoosesEnglish = commandPreferencePrecedenceCorrect,
                     existingTextPolicyCorrect,
                     existingTextPolicy = "Existing CJK text=Chinese; existing ASCII/numeric text=English; new text=user selection list",
                     inputMethodResolutionCorrect,
@@ -740,7 +740,7 @@ namespace CalriVik.AutoCADPlugin
                     tooltipSystemSoundDisabled = !new ImeSwitchConfig().ShowErrorReport,
                     shadowHintNonblockingNoActivate = ImeErrorReportWindow.IsNonBlockingNoActivate,
                     currentThreadCompartmentsUsed = modernTsfCompartmentsRequired,
-                    foregroundWindowGuardPass = foregroundGuardPreventsBackgroundConfiguration,
+                    foregroundWindowGuardPass = pendingReapplyPolicyCorrect,
                     tsfProfilesCorrect,
                     tsfEnumerationSource,
                     foregroundProcessGuardCorrect,
@@ -755,12 +755,12 @@ namespace CalriVik.AutoCADPlugin
                     emptyWhitelistPreservedWithoutDefaults,
                     emptyChineseTargetIsUniversalWhitelist,
                     pluginStartsNoOwnProcess = true,
-                    lastImeModeBackend = atomic ? null : _imeSwitch?.LastModeBackend,
+                    lastImeModeBackend = isCoreConsole ? null : _imeSwitch?.LastModeBackend,
                     crossThreadImeTransferApiEnabled = false,
                     localInputThreadSnapshotAvailable = localInputSnapshotAvailable,
                     localInputThreadSetting = localInputSnapshotAvailable ? localInputSetting : (bool?)null,
                     cadWindowPolicyPass = cadWindowPolicyCorrect,
-                    imeSkippedBackgroundCount = atomic ? (int?)null : _imeSwitch?.SkippedBackgroundCount,
+                    imeSkippedBackgroundCount = isCoreConsole ? (int?)null : _imeSwitch?.SkippedBackgroundCount,
                     win7LayeredWindowProfileCorrect,
                     legacySafeRendererUsed = RadialWindowCompatibility.UseLegacySafeRenderer,
                     installedLanguages = installedLanguagesForSnapshot.Select(language => new
@@ -785,7 +785,7 @@ namespace CalriVik.AutoCADPlugin
                 // The report always overwrites self-test.json in the log directory, so only the
                 // latest run is kept.
                 File.WriteAllText(path, JsonCompat.Serialize(report, true));
-                UiApplication.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\n小阳CAD轮盘插件自检{(passed ? "通过" : "未通过")}，报告：{path}");
+                CoreApplication.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\n小阳CAD轮盘插件自检{(passed ? "通过" : "未通过")}，报告：{path}");
             }
             catch (Exception ex)
             {
@@ -833,7 +833,7 @@ namespace CalriVik.AutoCADPlugin
         {
             // A zero handle is returned while the main window is not available, for example during
             // startup or shutdown.
-            try { return UiApplication.MainWindow.Handle; }
+            try { return CoreApplication.MainWindow.Handle; }
             catch { return IntPtr.Zero; }
         }
 
@@ -917,9 +917,9 @@ namespace CalriVik.AutoCADPlugin
             // The flag stops the handlers from being added twice, which would run each event
             // handler twice.
             if (_menuRepairEventsRegistered) return;
-            UiApplication.DocumentManager.DocumentActivated += OnDocumentActivated;
-            UiApplication.SystemVariableChanged += OnSystemVariableChanged;
-            UiApplication.Idle += OnApplicationIdle;
+            CoreApplication.DocumentManager.DocumentActivated += OnDocumentActivated;
+            CoreApplication.SystemVariableChanged += OnSystemVariableChanged;
+            CoreApplication.Idle += OnApplicationIdle;
             _menuRepairEventsRegistered = true;
         }
 
@@ -928,9 +928,9 @@ namespace CalriVik.AutoCADPlugin
             if (!_menuRepairEventsRegistered) return;
             // Each removal is guarded on its own, so one failure during host shutdown does not
             // leave the other handlers attached.
-            try { UiApplication.DocumentManager.DocumentActivated -= OnDocumentActivated; } catch { }
-            try { UiApplication.SystemVariableChanged -= OnSystemVariableChanged; } catch { }
-            try { UiApplication.Idle -= OnApplicationIdle; } catch { }
+            try { CoreApplication.DocumentManager.DocumentActivated -= OnDocumentActivated; } catch { }
+            try { CoreApplication.SystemVariableChanged -= OnSystemVariableChanged; } catch { }
+            try { CoreApplication.Idle -= OnApplicationIdle; } catch { }
             _menuRepairEventsRegistered = false;
         }
 
@@ -943,7 +943,7 @@ namespace CalriVik.AutoCADPlugin
 
         private static void OnSystemVariableChanged(object sender, SystemVariableChangedEventArgs e)
         {
-            // WSCURRENT 切换到原生工作空间时可能刷新顶部 CUI 菜单；轻类型检查自身是否被遗漏。
+            // WSCURRENT 切换工作空间或 MENUBAR 改变时可能刷新顶部 CUI 菜单；轻量检查本插件菜单是否被遗漏。
             if (e.Name.Equals("WSCURRENT", StringComparison.OrdinalIgnoreCase) ||
                 e.Name.Equals("MENUBAR", StringComparison.OrdinalIgnoreCase))
             {
@@ -971,8 +971,8 @@ namespace CalriVik.AutoCADPlugin
                 }
                 // 正在执行宏、脚本或命令时绝不插入，也不重建顶部菜单；等待完全空闲后再补缺失项。
                 // Idle 还会在菜单浏览和工具提示期间触发，因此还要直接确认没有 CAD 命令正在运行。
-                string commandNames = Convert.ToString(UiApplication.GetSystemVariable("CMDNAMES"))?.Trim() ?? "";
-                int commandActive = Convert.ToInt32(UiApplication.GetSystemVariable("CMDACTIVE"));
+                string commandNames = Convert.ToString(CoreApplication.GetSystemVariable("CMDNAMES"))?.Trim() ?? "";
+                int commandActive = Convert.ToInt32(CoreApplication.GetSystemVariable("CMDACTIVE"));
                 // A non-empty CMDNAMES or a non-zero CMDACTIVE means a command, macro or script is
                 // running. The check is put off by 2 seconds and the attempt counter is left
                 // unchanged.
@@ -1014,7 +1014,7 @@ namespace CalriVik.AutoCADPlugin
             var result = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (string name in names)
             {
-                try { result[name] = UiApplication.GetSystemVariable(name); }
+                try { result[name] = CoreApplication.GetSystemVariable(name); }
                 catch (Exception ex) { Logger.Trace($"读取系统变量 {name} 失败：{ex.Message}"); }
             }
             return result;

@@ -28,7 +28,7 @@ namespace CalriVik.AutoCADPlugin
             Font = new Font("Microsoft YaHei UI", 9f);
             BackColor = Color.FromArgb(242, 245, 248);
 
-            Label command = new Label
+            Label commandTitle = new Label
             {
                 Text = "执行命令：" + commandName,
                 AutoEllipsis = true,
@@ -77,10 +77,10 @@ namespace CalriVik.AutoCADPlugin
 
             Controls.Add(buttons);
             // Docked controls added later are laid out first, so adding in reverse order stacks
-            // command, note, then editor from the top, with buttons at the bottom.
+            // commandTitle, note, then editor from the top, with buttons at the bottom.
             Controls.Add(editor);
             Controls.Add(note);
-            Controls.Add(command);
+            Controls.Add(commandTitle);
             AcceptButton = save;
             CancelButton = cancel;
             // Selecting all on show lets typing replace the current name at once.

@@ -27,8 +27,8 @@ namespace CalriVik.AutoCADPlugin
                     PluginConfig config = JsonCompat.Deserialize<PluginConfig>(File.ReadAllText(ConfigPath)) ?? CreateDefault();
                     // Any profile that is not exactly one "cad.global" wheel counts as old-format;
                     // a null Menus also counts, so a file missing the key is rewritten once.
-                    Boolean migratedMultiWheelProfile = config.Menus == null || !config.Menus.ContainsKey("cad.global") || config.Menus.Count != 1;
-                    if (migratedMultiWheelProfile)
+                    Boolean needsMultiWheelMigration = config.Menus == null || !config.Menus.ContainsKey("cad.global") || config.Menus.Count != 1;
+                    if (needsMultiWheelMigration)
                     {
                         String backupPath = ConfigPath + ".multi-wheel-backup.json";
                         // The first backup is kept: later loads never overwrite it, so the oldest
@@ -38,7 +38,7 @@ namespace CalriVik.AutoCADPlugin
                     Normalize(config);
                     // Only migrated files are written back here; a normal load leaves the file
                     // untouched even if Normalize changed values in memory.
-                    if (migratedMultiWheelProfile) SaveCore(config);
+                    if (needsMultiWheelMigration) SaveCore(config);
                     return config;
                 }
                 catch (Exception exception)
@@ -93,15 +93,15 @@ namespace CalriVik.AutoCADPlugin
             // Newer InputMethod fields win; the older Chinese fields are read only when the new
             // ones are blank, then all six fields are overwritten with the same pair.
             String inputLayoutId = String.IsNullOrWhiteSpace(config.ImeSwitch.InputMethodLayoutId) ? config.ImeSwitch.ChineseLayoutId : config.ImeSwitch.InputMethodLayoutId;
-            String chineseProfileId = String.IsNullOrWhiteSpace(config.ImeSwitch.InputMethodProfileId) ? config.ImeSwitch.ChineseProfileId : config.ImeSwitch.InputMethodProfileId;
+            String inputProfileId = String.IsNullOrWhiteSpace(config.ImeSwitch.InputMethodProfileId) ? config.ImeSwitch.ChineseProfileId : config.ImeSwitch.InputMethodProfileId;
             inputLayoutId = ImeNativeBridge.NormalizeLayoutId(inputLayoutId, "00000804");
-            chineseProfileId = (chineseProfileId ?? "").Trim();
+            inputProfileId = (inputProfileId ?? "").Trim();
             config.ImeSwitch.InputMethodLayoutId = inputLayoutId;
-            config.ImeSwitch.InputMethodProfileId = chineseProfileId;
+            config.ImeSwitch.InputMethodProfileId = inputProfileId;
             config.ImeSwitch.EnglishLayoutId = inputLayoutId;
             config.ImeSwitch.ChineseLayoutId = inputLayoutId;
-            config.ImeSwitch.EnglishProfileId = chineseProfileId;
-            config.ImeSwitch.ChineseProfileId = chineseProfileId;
+            config.ImeSwitch.EnglishProfileId = inputProfileId;
+            config.ImeSwitch.ChineseProfileId = inputProfileId;
             config.ImeSwitch.RestoreOnShutdown = false;
             // An old profile without the Chinese flag loses its command list here; because the
             // flag is then forced true, this reset happens at most once per file.
@@ -122,19 +122,19 @@ namespace CalriVik.AutoCADPlugin
             config.CommandDisplayNameOverrides ??= new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
             // Whatever wheels were stored, only one survives below, always under the "cad.global"
             // key.
-            SceneMenuConfig source = SelectSingleWheel(config.Menus) ?? CreateScene("cad.global");
-            source.Key = "cad.global";
-            source.BackgroundImagePath ??= "";
-            source.BackgroundOpacityPercent = RuntimeCompat.Clamp(source.BackgroundOpacityPercent, 0, 100);
+            SceneMenuConfig wheel = SelectSingleWheel(config.Menus) ?? CreateScene("cad.global");
+            wheel.Key = "cad.global";
+            wheel.BackgroundImagePath ??= "";
+            wheel.BackgroundOpacityPercent = RuntimeCompat.Clamp(wheel.BackgroundOpacityPercent, 0, 100);
             // Zero or negative means "inherit from the global size", so the global values must be
             // normalized before this line.
-            source.MenuSizePx = source.MenuSizePx <= 0 ? config.MenuSizePx : RuntimeCompat.Clamp(source.MenuSizePx, 260, 900);
-            source.CenterRadiusPx = source.CenterRadiusPx <= 0 ? config.CenterRadiusPx : RuntimeCompat.Clamp(source.CenterRadiusPx, 20, source.MenuSizePx / 3);
-            source.Rings ??= new List<RingConfig>();
-            if (source.Rings.Count == 0) source.Rings.Add(new RingConfig());
+            wheel.MenuSizePx = wheel.MenuSizePx <= 0 ? config.MenuSizePx : RuntimeCompat.Clamp(wheel.MenuSizePx, 260, 900);
+            wheel.CenterRadiusPx = wheel.CenterRadiusPx <= 0 ? config.CenterRadiusPx : RuntimeCompat.Clamp(wheel.CenterRadiusPx, 20, wheel.MenuSizePx / 3);
+            wheel.Rings ??= new List<RingConfig>();
+            if (wheel.Rings.Count == 0) wheel.Rings.Add(new RingConfig());
             // At most four rings; ring indexes are renumbered by position, so a ring's stored
             // Index is not preserved.
-            source.Rings = source.Rings.Take(4).Select((ring, index) =>
+            wheel.Rings = wheel.Rings.Take(4).Select((ring, index) =>
             {
                 ring.Index = index;
                 // Slots are clamped before the item filter, so items whose slot is beyond the
@@ -162,10 +162,10 @@ namespace CalriVik.AutoCADPlugin
                 return ring;
             }).ToList();
             // Runs after rings are trimmed and clamped, so it sees at most four rings.
-            RingDiameterLayout.Normalize(source);
+            RingDiameterLayout.Normalize(wheel);
             config.Menus = new Dictionary<String, SceneMenuConfig>(StringComparer.OrdinalIgnoreCase)
             {
-                ["cad.global"] = source
+                ["cad.global"] = wheel
             };
             config.CustomCommands = config.CustomCommands
                 .Where(command => command != null && !String.IsNullOrWhiteSpace(command.CommandName))

@@ -85,14 +85,14 @@ namespace CalriVik.AutoCADPlugin
             Application.Idle += OnApplicationIdle;
             Attach(Application.DocumentManager.MdiActiveDocument);
             ApplyConfiguration();
-            Logger.Info("CAD 输入法自动切换服务已就绪；启用=" + Current.Enabled + "；仅切换同一输入法的中英文模式。");
+            Logger.Info("CAD 输入法自动切换服务已就绪；启用=" + CurrentConfig.Enabled + "；仅切换同一输入法的中英文模式。");
         }
 
         public void ApplyConfiguration()
         {
             if (!_started) return;
             Attach(Application.DocumentManager.MdiActiveDocument);
-            var config = Current;
+            var config = CurrentConfig;
             // A new configuration discards all command and LISP frames, so end events for commands
             // that were already running find no frame and are ignored.
             _activeTextCommandDepth = 0;
@@ -139,7 +139,7 @@ namespace CalriVik.AutoCADPlugin
             Logger.Info("CAD 输入法自动切换服务已释放。");
         }
 
-        private ImeSwitchConfig Current
+        private ImeSwitchConfig CurrentConfig
         {
             get { return _configProvider()?.ImeSwitch ?? new ImeSwitchConfig(); }
         }
@@ -155,7 +155,7 @@ namespace CalriVik.AutoCADPlugin
             _commandFrames.Clear();
             _lispExecutions.Clear();
             _pendingModeReapplyCount = 0;
-            var config = Current;
+            var config = CurrentConfig;
             if (config.Enabled && (config.DirectInputUsesEnglish || config.DocumentActivatedUsesEnglish)) Switch(false, "切换图纸/命令行直接输入待命");
         }
 
@@ -202,7 +202,7 @@ namespace CalriVik.AutoCADPlugin
         {
             System.Threading.Interlocked.Increment(ref _activeCadCommandDepth);
             var document = (sender as Document) ?? Application.DocumentManager.MdiActiveDocument;
-            var config = Current;
+            var config = CurrentConfig;
             // A frame is pushed even when switching is disabled or no command name can be read, so
             // that every LispEnded or LispCancelled event still pops exactly one entry for this
             // document and the pairing stays aligned.
@@ -211,20 +211,20 @@ namespace CalriVik.AutoCADPlugin
             if (command.Length == 0) { _lispExecutions.Add(new LispExecutionFrame(document, null, false)); return; }
             var selectedForChinese = ImeCommandCatalog.IsTextCommand(config, command, _equivalentCommandNamesProvider(command));
             if (selectedForChinese) Logger.Info("已匹配需要中文输入的 LISP/第三方命令：收到=" + e.FirstLine + "；规范=" + command + "。");
-            var parent = CurrentCommandPreference;
-            var preferred = ResolveCommandPreference(null, selectedForChinese, parent, config);
-            var frame = new CommandModeFrame(document, command, preferred, false);
+            var parentPreference = CurrentCommandPreference;
+            var preferredChinese = ResolveCommandPreference(null, selectedForChinese, parentPreference, config);
+            var frame = new CommandModeFrame(document, command, preferredChinese, false);
             _commandFrames.Add(frame);
             _lispExecutions.Add(new LispExecutionFrame(document, frame, selectedForChinese));
             RecalculateCommandDepths();
-            if (preferred == true)
+            if (preferredChinese == true)
             {
                 var reason = selectedForChinese ? "已勾选的 LISP/第三方命令" : "继承上层中文命令";
                 var applied = Switch(true, reason + "开始：" + command);
                 if (selectedForChinese && applied) Logger.Info("LISP/第三方命令输入法已应用中文模式：命令=" + command + "；后端=" + LastModeBackend + "。");
                 ScheduleModeReapply(true);
             }
-            else if (preferred == false) Switch(false, "普通 LISP/第三方命令开始：" + command);
+            else if (preferredChinese == false) Switch(false, "普通 LISP/第三方命令开始：" + command);
         }
 
         private void OnLispFinished(object sender, EventArgs e)
@@ -244,14 +244,14 @@ namespace CalriVik.AutoCADPlugin
             // Any retry still pending belongs to the frame that just ended; it is dropped before
             // the mode of the parent or idle state is applied.
             _pendingModeReapplyCount = 0;
-            var config = Current;
+            var config = CurrentConfig;
             if (!config.Enabled) return;
             var command = execution.ModeFrame.Command;
-            var parent = CurrentCommandPreference;
-            if (parent != null)
+            var parentPreference = CurrentCommandPreference;
+            if (parentPreference != null)
             {
-                Switch(parent.Value, "返回上层命令：" + command);
-                ScheduleModeReapply(parent.Value);
+                Switch(parentPreference.Value, "返回上层命令：" + command);
+                ScheduleModeReapply(parentPreference.Value);
                 return;
             }
             if (_commandFrames.Count == 0 && (config.DirectInputUsesEnglish || config.CommandEndUsesEnglish))
@@ -265,7 +265,7 @@ namespace CalriVik.AutoCADPlugin
         private void OnCommandWillStart(object sender, CommandEventArgs e)
         {
             System.Threading.Interlocked.Increment(ref _activeCadCommandDepth);
-            var config = Current;
+            var config = CurrentConfig;
             if (!config.Enabled) return;
             var command = ImeCommandCatalog.Normalize(e.GlobalCommandName);
             var document = (sender as Document) ?? Application.DocumentManager.MdiActiveDocument;
@@ -323,11 +323,11 @@ namespace CalriVik.AutoCADPlugin
         private void OnCommandFinished(object sender, CommandEventArgs e)
         {
             // Same clamp as for LISP: more finish events than start events, for example after
-            // ApplyConfiguration or a document switch reset the depth, must not leave the counter
+            // a document switch reset the depth, must not leave the counter
             // below zero.
             if (System.Threading.Interlocked.Decrement(ref _activeCadCommandDepth) < 0)
                 System.Threading.Interlocked.Exchange(ref _activeCadCommandDepth, 0);
-            var config = Current;
+            var config = CurrentConfig;
             if (!config.Enabled) return;
             var command = ImeCommandCatalog.Normalize(e.GlobalCommandName);
             var document = (sender as Document) ?? Application.DocumentManager.MdiActiveDocument;
@@ -337,11 +337,11 @@ namespace CalriVik.AutoCADPlugin
             if (TakeCommandFrame(document, command) == null) return;
             RecalculateCommandDepths();
             _pendingModeReapplyCount = 0;
-            var parent = CurrentCommandPreference;
-            if (parent != null)
+            var parentPreference = CurrentCommandPreference;
+            if (parentPreference != null)
             {
-                Switch(parent.Value, "返回上层命令：" + command);
-                ScheduleModeReapply(parent.Value);
+                Switch(parentPreference.Value, "返回上层命令：" + command);
+                ScheduleModeReapply(parentPreference.Value);
                 return;
             }
             // English is restored only when no command of any document is still running, so a
@@ -358,7 +358,7 @@ namespace CalriVik.AutoCADPlugin
             // This reacts only while the innermost command is an edit of existing text, and only
             // to objects of the active document's database. It lets the mode follow the text the
             // user picks after the command has started.
-            if (!Current.Enabled || e?.DBObject == null || _commandFrames.Count == 0) return;
+            if (!CurrentConfig.Enabled || e?.DBObject == null || _commandFrames.Count == 0) return;
             var frame = _commandFrames[_commandFrames.Count - 1];
             if (!frame.ContentAwareCandidate) return;
             var document = Application.DocumentManager.MdiActiveDocument;
@@ -388,7 +388,7 @@ namespace CalriVik.AutoCADPlugin
             // one every 100 ms.
             if (!_started || DateTime.UtcNow < _nextFocusCheckUtc) return;
             _nextFocusCheckUtc = DateTime.UtcNow.AddMilliseconds(100);
-            var config = Current;
+            var config = CurrentConfig;
             if (!config.Enabled) return;
             var mainWindow = _mainWindowProvider();
             // Another process is in front: the input target is forgotten so the next return to the
@@ -481,12 +481,12 @@ namespace CalriVik.AutoCADPlugin
             {
                 var selection = document.Editor.SelectImplied();
                 if (selection == null || selection.Status != PromptStatus.OK || selection.Value == null) return null;
-                var selectedOriginalObjects = selection.Value.GetObjectIds();
-                if (selectedOriginalObjects == null || selectedOriginalObjects.Length == 0) return null;
+                var selectedObjectIds = selection.Value.GetObjectIds();
+                if (selectedObjectIds == null || selectedObjectIds.Length == 0) return null;
                 var contents = new List<string>();
                 using (var transaction = document.Database.TransactionManager.StartTransaction())
                 {
-                    foreach (var objectId in selectedOriginalObjects)
+                    foreach (var objectId in selectedObjectIds)
                     {
                         if (objectId.IsNull || objectId.IsErased) continue;
                         var databaseObject = transaction.GetObject(
@@ -631,7 +631,7 @@ namespace CalriVik.AutoCADPlugin
         /// </summary>
         private bool Switch(bool chinese, string reason)
         {
-            var config = Current;
+            var config = CurrentConfig;
             var mainWindow = _mainWindowProvider();
             if (!ImeNativeBridge.IsCurrentProcessForeground(mainWindow))
             {
@@ -717,7 +717,7 @@ namespace CalriVik.AutoCADPlugin
 
         private void ShowErrorReportIfEnabled(string text)
         {
-            if (!Current.ShowErrorReport) return;
+            if (!CurrentConfig.ShowErrorReport) return;
             try
             {
                 // The window is reused until it is disposed or closed. Its closed handler clears

@@ -8,10 +8,10 @@ namespace CalriVik.AutoCADPlugin
 {
     internal sealed partial class ImeSettingsDialog : Form
     {
-        public ImeSettingsDialog(ImeSwitchConfig source, Action<ImeSwitchConfig> saved)
+        public ImeSettingsDialog(ImeSwitchConfig source, Action<ImeSwitchConfig> onSaved)
         {
             // A null callback becomes a no-op, so SaveAndClose never has to check it.
-            _saved = saved ?? (_ => { });
+            _onSaved = onSaved ?? (_ => { });
             Text = "CAD 输入法自动切换设置";
             StartPosition = FormStartPosition.CenterParent;
             MinimumSize = new Size(760, 680);
@@ -128,7 +128,7 @@ namespace CalriVik.AutoCADPlugin
             };
             grid.Controls.Add(CreateFieldLabel("同一个输入法"), 0, 0);
             grid.Controls.Add(_inputMethod, 1, 0);
-            var text = new Label
+            var usageNote = new Label
             {
                 Text = "英文和中文共用上面这个输入法；只在进入命令、编辑框或结束命令时切换一次，之后可手动切换，不会锁定。",
                 Dock = DockStyle.Fill,
@@ -136,7 +136,7 @@ namespace CalriVik.AutoCADPlugin
                 ForeColor = Muted,
                 TextAlign = ContentAlignment.MiddleLeft
             };
-            grid.Controls.Add(text, 1, 1);
+            grid.Controls.Add(usageNote, 1, 1);
             _inputMethodWarning.Dock = DockStyle.Fill;
             _inputMethodWarning.AutoSize = false;
             _inputMethodWarning.ForeColor = Color.FromArgb(190, 82, 35);
@@ -271,7 +271,7 @@ namespace CalriVik.AutoCADPlugin
             };
             // The callback runs before the dialog closes. A null callback was replaced by a no-op
             // in the constructor, so this call always has a target.
-            _saved(config);
+            _onSaved(config);
             DialogResult = DialogResult.OK;
             Close();
         }
@@ -318,22 +318,22 @@ namespace CalriVik.AutoCADPlugin
             // Installed input methods are queried again on every refresh, so the count follows
             // changes made in Windows while the dialog is open.
             var languages = ImeNativeBridge.GetInstalledLanguages(false);
-            bool hasLanguages = languages.Any(language => language.IsChinese && language.IsInputMethod);
-            string enabled = _enabled.Checked ? "已启用" : "已停用";
+            bool hasChineseInputMethod = languages.Any(language => language.IsChinese && language.IsInputMethod);
+            string enabledText = _enabled.Checked ? "已启用" : "已停用";
             // This counts checked recommended commands plus custom ones. Unchecked recommended
             // items do not count.
-            int commands = _recommendedCommands.CheckedItems.Count + _customCommands.Items.Count;
-            int count = languages.Count(language => language.IsChinese && language.IsInputMethod);
-            string language = hasLanguages
-                ? string.Format("同一输入法内部中英文模式 / {0} 个具体输入法", count)
+            int commandCount = _recommendedCommands.CheckedItems.Count + _customCommands.Items.Count;
+            int inputMethodCount = languages.Count(language => language.IsChinese && language.IsInputMethod);
+            string languageText = hasChineseInputMethod
+                ? string.Format("同一输入法内部中英文模式 / {0} 个具体输入法", inputMethodCount)
                 : "缺少可用的中文输入法";
             string direct = _directInputUsesEnglish.Checked ? "直接输入英文" : "直接输入保持当前模式";
-            string custom = commands > 0 ? string.Format("另配置 {0} 个中文输入命令", commands) : "未配置额外中文命令";
+            string commandText = commandCount > 0 ? string.Format("另配置 {0} 个中文输入命令", commandCount) : "未配置额外中文命令";
             string report = _showErrorReport.Checked ? "异常文本报告已开启" : "异常只记日志";
-            _status.Text = "状态：" + enabled + " · " + direct + " · " + language + " · " + custom + " · " + report + "。\n只操作当前 AutoCAD 输入控件；设置窗口或其他软件位于前台时不会切换。";
+            _status.Text = "状态：" + enabledText + " · " + direct + " · " + languageText + " · " + commandText + " · " + report + "。\n只操作当前 AutoCAD 输入控件；设置窗口或其他软件位于前台时不会切换。";
             // The status turns red-orange when no Chinese input method exists or the stored one is
             // missing.
-            _status.ForeColor = !hasLanguages || _configuredInputMethodUnavailable ? Color.FromArgb(190, 70, 45) : Muted;
+            _status.ForeColor = !hasChineseInputMethod || _configuredInputMethodUnavailable ? Color.FromArgb(190, 70, 45) : Muted;
         }
 
         // The stored profile is matched first, then the active profile, then

@@ -18,8 +18,8 @@ namespace CalriVik.AutoCADPlugin
                 RowCount = 1,
                 Height = 36
             };
-            // Fixed columns hold the buttons and the Percent column gives the effect combo box the
-            // remaining width. Column indexes must match the Controls.Add calls below.
+            // Fixed columns hold the bold check box, the buttons and the reset link; the Percent column gives
+            // the effect combo box the remaining width. Column indexes must match the Controls.Add calls below.
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 62F));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80F));
@@ -346,14 +346,13 @@ namespace CalriVik.AutoCADPlugin
                     .OrderBy(command => command.Name, StringComparer.CurrentCultureIgnoreCase)
                     .ThenBy(command => command.CommandName, StringComparer.OrdinalIgnoreCase)
                     .ToList();
-                // Despite its name, isBuiltInCategory is true for categories that
-                // CommandCategoryCatalog.IsBuiltIn rejects. Those categories keep their node even
-                // with zero matches, so user-made categories stay visible during a search. Other
-                // categories are dropped when empty.
-                var isBuiltInCategory = !CommandCategoryCatalog.IsBuiltIn(category);
+                // isUserCategory is true for categories that CommandCategoryCatalog.IsBuiltIn rejects.
+                // Those categories keep their node even with zero matches, so user-made categories stay
+                // visible during a search. Built-in categories are dropped when empty.
+                var isUserCategory = !CommandCategoryCatalog.IsBuiltIn(category);
                 if (categoryBuiltIns.Count == 0 &&
                     categoryCustom.Count == 0 &&
-                    !isBuiltInCategory)
+                    !isUserCategory)
                 {
                     continue;
                 }
@@ -367,7 +366,7 @@ namespace CalriVik.AutoCADPlugin
                     ForeColor = AccentDark,
                     Tag = new CategoryNodeTag(
                         category,
-                        isBuiltInCategory && !category.Equals("自定义命令", StringComparison.CurrentCultureIgnoreCase))
+                        isUserCategory && !category.Equals("自定义命令", StringComparison.CurrentCultureIgnoreCase))
                 };
                 foreach (var command in categoryBuiltIns)
                 {
@@ -463,11 +462,10 @@ namespace CalriVik.AutoCADPlugin
         {
             if (_catalogTree.SelectedNode?.Tag is CadCommandInfo command)
             {
-                var displayName = GetCommandDisplayName(command);
                 // Built-in commands are stored on the wheel by their global name, so later renames
                 // only touch the label. Custom commands are stored by their Id.
                 AssignToWheel(
-                    displayName,
+                    GetCommandDisplayName(command),
                     "cad-command",
                     command.GlobalName,
                     _catalogTarget);
@@ -540,9 +538,9 @@ namespace CalriVik.AutoCADPlugin
                 var updatedName = dialog.RestoreOriginalName
                     ? command.DisplayName
                     : dialog.CommandDisplayName;
-                // Wheel cells that already hold this command get the new label right away. The key
-                // type "cad-command" and the normalized id match what AssignToWheel and the
-                // overrides use.
+                // Wheel cells that already hold this command get the new label right away. "cad-command"
+                // is the kind AssignToWheel stores and id is the overrides' key; UpdateWheelLabels
+                // normalizes the stored values before comparing them with id.
                 UpdateWheelLabels("cad-command", id, updatedName);
                 SaveRenamedCommandAndRefresh(id, "");
             }

@@ -14,8 +14,7 @@ namespace CalriVik.AutoCADPlugin
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 // Restoring the original name turns the display name back into the command name.
-                string commandDisplayName = dialog.RestoreOriginalName ? command.CommandName : dialog.CommandDisplayName;
-                command.Name = commandDisplayName;
+                command.Name = dialog.RestoreOriginalName ? command.CommandName : dialog.CommandDisplayName;
                 UpdateWheelLabels("custom-command", command.Id, command.Name);
                 RefreshCustomList();
                 // An empty command name means only the custom-command branch of the node search
@@ -90,10 +89,10 @@ namespace CalriVik.AutoCADPlugin
                 _trigger.SelectedIndex = Math.Max(0, triggerIndex);
                 // Stored values are clamped to the control range, because assigning an
                 // out-of-range value to a NumericUpDown throws.
-                _holdDelay.Value = (decimal)RuntimeCompat.Clamp(_config.HoldDelayMs, (int)_holdDelay.Minimum, (int)_holdDelay.Maximum);
-                _menuSize.Value = (decimal)RuntimeCompat.Clamp(_config.MenuSizePx, (int)_menuSize.Minimum, (int)_menuSize.Maximum);
-                _centerRadius.Value = (decimal)RuntimeCompat.Clamp(_config.CenterRadiusPx, (int)_centerRadius.Minimum, (int)_centerRadius.Maximum);
-                _cellFontSize.Value = (decimal)RuntimeCompat.Clamp(_config.FontSizePx, (int)_cellFontSize.Minimum, (int)_cellFontSize.Maximum);
+                _holdDelay.Value = RuntimeCompat.Clamp(_config.HoldDelayMs, (int)_holdDelay.Minimum, (int)_holdDelay.Maximum);
+                _menuSize.Value = RuntimeCompat.Clamp(_config.MenuSizePx, (int)_menuSize.Minimum, (int)_menuSize.Maximum);
+                _centerRadius.Value = RuntimeCompat.Clamp(_config.CenterRadiusPx, (int)_centerRadius.Minimum, (int)_centerRadius.Maximum);
+                _cellFontSize.Value = RuntimeCompat.Clamp(_config.FontSizePx, (int)_cellFontSize.Minimum, (int)_cellFontSize.Maximum);
                 _menuOpacity.Value = RuntimeCompat.Clamp(_config.OpacityPercent, _menuOpacity.Minimum, _menuOpacity.Maximum);
                 _menuOpacityValue.Text = _menuOpacity.Value + "%";
                 _expandSearchCommandTree.Checked = _config.ExpandSearchCommandTree;
@@ -105,7 +104,7 @@ namespace CalriVik.AutoCADPlugin
                     _backgroundOpacityValue.Text = _backgroundOpacity.Value + "%";
                     // Counts only enabled rings, kept within 1..4. A menu with no enabled ring
                     // still shows 1.
-                    _ringCount.Value = (decimal)RuntimeCompat.Clamp(menu.Rings.Count(ring => ring.Enabled), 1, 4);
+                    _ringCount.Value = RuntimeCompat.Clamp(menu.Rings.Count(ring => ring.Enabled), 1, 4);
                     // The ring pickers cannot point past the ring count shown.
                     _catalogTarget.Ring.Maximum = _ringCount.Value;
                     _customTarget.Ring.Maximum = _ringCount.Value;
@@ -140,9 +139,8 @@ namespace CalriVik.AutoCADPlugin
             List<string> categories = CommandCategoryCatalog.GetAll(_config).ToList();
             _customCategory.DataSource = null;
             _customCategory.DataSource = categories;
-            string selected = categories.FirstOrDefault(category => category.Equals(preferred, StringComparison.CurrentCultureIgnoreCase))
-                              ?? "自定义命令";
-            _customCategory.SelectedItem = selected;
+            _customCategory.SelectedItem = categories.FirstOrDefault(category => category.Equals(preferred, StringComparison.CurrentCultureIgnoreCase))
+                                           ?? "自定义命令";
         }
         private void LoadSelectedCustom()
         {
@@ -200,7 +198,7 @@ namespace CalriVik.AutoCADPlugin
             RefreshCustomList();
             RefreshWheelGrid();
             RefreshPreview();
-            _saved(_config);
+            _saveConfig(_config);
             FilterCatalog();
             return true;
         }

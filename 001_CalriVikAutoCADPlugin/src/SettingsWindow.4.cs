@@ -30,8 +30,8 @@ namespace CalriVik.AutoCADPlugin
           MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         return;
       }
-      var message = string.Format("确定批量删除 {0} 个自定义分类和 {1} 个自定义命令吗？\n\n勾选分类时，该分类内的自定义命令会一并删除。", (object) selectedCategories.Count,
-        (object) selectedIds.Count);
+      var message = string.Format("确定批量删除 {0} 个自定义分类和 {1} 个自定义命令吗？\n\n勾选分类时，该分类内的自定义命令会一并删除。", selectedCategories.Count,
+        selectedIds.Count);
       if (MessageBox.Show(this, message, "批量删除",
             MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes)
         return;
@@ -51,10 +51,10 @@ namespace CalriVik.AutoCADPlugin
       // The editing ID is cleared before saving, so the editor does not keep a command that may
       // have just been removed.
       _editingCustomId = "";
-      _saved(_config);
+      _saveConfig(_config);
       BeginNewCustom();
       RefreshCustomList(); RefreshWheelGrid(); RefreshPreview(); FilterCatalog();
-      MessageBox.Show(this, string.Format("已删除 {0} 个分类、{1} 个命令。", (object) selectedCategories.Count, (object) selectedIds.Count),
+      MessageBox.Show(this, string.Format("已删除 {0} 个分类、{1} 个命令。", selectedCategories.Count, selectedIds.Count),
         "批量删除完成", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
     }
 
@@ -137,7 +137,7 @@ namespace CalriVik.AutoCADPlugin
     {
       // Appearance settings are copied into the config first, so the save includes them.
       ApplyAppearanceToConfig();
-      _saved(_config);
+      _saveConfig(_config);
       MessageBox.Show(this, "配置已保存并立即应用。", "完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
     private void RemoveSelectedWheelItem()
@@ -149,7 +149,7 @@ namespace CalriVik.AutoCADPlugin
       if (ring == null) return;
       // This removes every item in that ring sharing the selected slot, not just the first one.
       ring.Items.RemoveAll((MenuItemConfig item) => item.Slot == row.SlotIndex);
-      _saved(_config);
+      _saveConfig(_config);
       RefreshWheelGrid(); RefreshPreview();
     }
     private void ChooseBackground()

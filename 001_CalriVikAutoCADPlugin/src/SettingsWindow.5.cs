@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
-using WinFormsPoint = System.Drawing.Point;
-using WinFormsSize = System.Drawing.Size;
 
 namespace CalriVik.AutoCADPlugin
 {
@@ -50,7 +48,7 @@ namespace CalriVik.AutoCADPlugin
         {
             // The config is persisted first. The reload that follows re-evaluates which reset
             // buttons apply, now that overrides have changed.
-            _saved(_config);
+            _saveConfig(_config);
             LoadSelectedCellAppearance();
             RefreshWheelGrid();
             RefreshPreview();

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using WinIoPath = System.IO.Path;
 
 namespace CalriVik.AutoCADPlugin;
 

@@ -201,18 +201,18 @@ namespace CalriVik.AutoCADPlugin
                         if (!Guid.TryParse(tipName, out tipGuid))
                             continue;
 
-                        using (RegistryKey tipKey = userTipRoot.OpenSubKey(tipName + @"\LanguageProfile"))
+                        using (RegistryKey languageProfileRoot = userTipRoot.OpenSubKey(tipName + @"\LanguageProfile"))
                         {
-                            if (tipKey == null)
+                            if (languageProfileRoot == null)
                                 continue;
 
-                            foreach (string languageName in tipKey.GetSubKeyNames())
+                            foreach (string languageName in languageProfileRoot.GetSubKeyNames())
                             {
                                 ushort languageId;
                                 if (!TryParseLanguageId(languageName, out languageId))
                                     continue;
 
-                                using (RegistryKey languageKey = tipKey.OpenSubKey(languageName))
+                                using (RegistryKey languageKey = languageProfileRoot.OpenSubKey(languageName))
                                 {
                                     if (languageKey == null)
                                         continue;
@@ -226,8 +226,8 @@ namespace CalriVik.AutoCADPlugin
                                         using (RegistryKey profileKey = languageKey.OpenSubKey(profileName))
                                         {
                                             // IsEnabled treats a missing key as disabled and a key
-                                            // without an "Enable" value as enabled, so profiles
-                                            // only filtered out by an explicit zero still appear.
+                                            // without an "Enable" value as enabled, so a profile is
+                                            // dropped only when "Enable" is zero or not an integer.
                                             if (!IsEnabled(profileKey))
                                                 continue;
 
@@ -378,16 +378,15 @@ namespace CalriVik.AutoCADPlugin
                 if (rc != 0)
                     return false;
 
-                // ProfileType 1 and 2 are the same values as ProfileTypeInputProcessor and
-                // ProfileTypeKeyboardLayout. The language id uses four hex digits here, for
+                // The language id uses four hex digits here, for
                 // example "0804", unlike the eight-digit registry form.
-                if (profile.ProfileType == 1 && profile.TipClsid != Guid.Empty && profile.ProfileGuid != Guid.Empty)
+                if (profile.ProfileType == ProfileTypeInputProcessor && profile.TipClsid != Guid.Empty && profile.ProfileGuid != Guid.Empty)
                 {
                     selectionId = "TSF|" + profile.TipClsid.ToString("D") + "|" +
                         profile.LanguageId.ToString("X4") + "|" + profile.ProfileGuid.ToString("D");
                     return true;
                 }
-                if (profile.ProfileType == 2 && profile.KeyboardLayout != IntPtr.Zero)
+                if (profile.ProfileType == ProfileTypeKeyboardLayout && profile.KeyboardLayout != IntPtr.Zero)
                 {
                     // The HKL is truncated to its low 32 bits and written as eight hex digits, so
                     // a handle whose value is 0x04090409 becomes "KBD|04090409".
@@ -509,8 +508,7 @@ namespace CalriVik.AutoCADPlugin
                 StringBuilder output = new StringBuilder(512);
                 // The capacity passed to SHLoadIndirectString is the buffer size in characters. On
                 // any failure the raw "@..." text is returned unchanged.
-                int capacity = output.Capacity;
-                int rc = SHLoadIndirectString(value, output, capacity, IntPtr.Zero);
+                int rc = SHLoadIndirectString(value, output, output.Capacity, IntPtr.Zero);
                 return rc == 0 ? output.ToString().Trim() : value;
             }
             catch

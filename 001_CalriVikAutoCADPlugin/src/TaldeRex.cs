@@ -20,7 +20,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Windows;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
-#region CalriVik/TaldeRex.cs
 
 namespace CalriVik.AutoCADPlugin {
     internal sealed class CadCommandCatalog {
@@ -40,13 +39,13 @@ namespace CalriVik.AutoCADPlugin {
 
         private readonly object _sync = new object();
         private IReadOnlyList<CadCommandInfo> _cached = Array.Empty<CadCommandInfo>();
-        private IReadOnlyDictionary<string, string> _aliasesByAlias = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private IReadOnlyDictionary<string, string> _commandsByAlias = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private IReadOnlyDictionary<string, IReadOnlyList<string>> _aliasesByCommand = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
 
         public string CuiPath { get; private set; } = "";
         public string PgpPath { get; private set; } = "";
         public IReadOnlyList<string> SourcePaths { get; private set; } = Array.Empty<string>();
-        public int PgpAliasCount { get { lock (_sync) return _aliasesByAlias.Count; } }
+        public int PgpAliasCount { get { lock (_sync) return _commandsByAlias.Count; } }
         public DateTime RefreshedAt { get; private set; }
         /// <summary>
         /// RefreshedAt keeps its default until a snapshot succeeds, because a throwing read leaves
@@ -98,7 +97,7 @@ namespace CalriVik.AutoCADPlugin {
             if (name.Length == 0) return Array.Empty<string>();
             lock (_sync) {
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { name };
-                if (_aliasesByAlias.TryGetValue(name, out string target)) {
+                if (_commandsByAlias.TryGetValue(name, out string target)) {
                     names.Add(target);
                     if (_aliasesByCommand.TryGetValue(target, out IReadOnlyList<string> targetAliases)) foreach (string alias in targetAliases) names.Add(alias);
                 }
@@ -108,7 +107,7 @@ namespace CalriVik.AutoCADPlugin {
         }
 
         public IReadOnlyDictionary<string, string> GetPgpAliases() {
-            lock (_sync) return _aliasesByAlias.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
+            lock (_sync) return _commandsByAlias.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         }
 
         private IReadOnlyList<CadCommandInfo> ReadCommandSnapshot(bool includeLoadedPartials) {
@@ -138,12 +137,12 @@ namespace CalriVik.AutoCADPlugin {
 
             SourcePaths = sources.ToArray();
             PgpPath = ResolveActivePgpPath(CuiPath);
-            _aliasesByAlias = ReadPgpAliases(PgpPath);
+            _commandsByAlias = ReadPgpAliases(PgpPath);
             // Inverts alias→command into command→aliases, so each command maps to its distinct
             // aliases sorted ordinally ignoring case. For example, C→CIRCLE and CI→CIRCLE become
-            // CIRCLE→[C, CI]. This must run after _aliasesByAlias is replaced, or AttachAliases
+            // CIRCLE→[C, CI]. This must run after _commandsByAlias is replaced, or AttachAliases
             // would use the previous snapshot.
-            _aliasesByCommand = _aliasesByAlias.GroupBy(pair => pair.Value, pair => pair.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IReadOnlyList<string>)group.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(alias => alias, StringComparer.OrdinalIgnoreCase).ToArray(), StringComparer.OrdinalIgnoreCase);
+            _aliasesByCommand = _commandsByAlias.GroupBy(pair => pair.Value, pair => pair.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IReadOnlyList<string>)group.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(alias => alias, StringComparer.OrdinalIgnoreCase).ToArray(), StringComparer.OrdinalIgnoreCase);
 
             // Menu and plugin entries that share a global name (case-insensitive) collapse to one
             // entry. An entry with an empty global name, from a macro with no command token, is
@@ -487,4 +486,3 @@ namespace CalriVik.AutoCADPlugin {
         public IReadOnlyList<CadCommandInfo> Commands { get; init; } = Array.Empty<CadCommandInfo>();
     }
 }
-#endregion

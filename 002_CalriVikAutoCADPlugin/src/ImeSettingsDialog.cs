@@ -18,7 +18,7 @@ namespace CalriVik.AutoCADPlugin
         private static readonly Color Accent = Color.FromArgb(0, 146, 174);
         private static readonly Color Header = Color.FromArgb(28, 38, 49);
 
-        private readonly Action<ImeSwitchConfig> _saved;
+        private readonly Action<ImeSwitchConfig> _onSaved;
         private bool _loadingLanguage;
         private bool _configuredInputMethodUnavailable;
         private readonly CheckBox _enabled = new CheckBox();
@@ -149,7 +149,7 @@ namespace CalriVik.AutoCADPlugin
             {
                 _recommendedCommands.SetItemChecked(recommendedIndex, true);
             }
-            else if (!_customCommands.Items.Cast<object>().Any(item => item.ToString()!.Equals(command, StringComparison.OrdinalIgnoreCase)))
+            else if (!_customCommands.Items.Cast<object>().Any(item => item.ToString().Equals(command, StringComparison.OrdinalIgnoreCase)))
             {
                 _customCommands.Items.Add(command);
             }

@@ -193,17 +193,17 @@ internal sealed partial class SettingsWindow : Form
 
         Button refresh = new Button { Name = "CatalogAction", Text = "刷新", Dock = DockStyle.Fill };
         refresh.Click += (_, _) => LoadCatalog(true);
-        Button restoreLocalLists = new Button
+        Button restoreLocalCommands = new Button
         {
             Name = "CatalogAction",
             Text = "重新读取本地命令",
             Dock = DockStyle.Fill
         };
-        restoreLocalLists.Click += (_, _) => RequestLocalCommandRestore();
+        restoreLocalCommands.Click += (_, _) => RequestLocalCommandRestore();
         Button newCategory = new Button { Name = "CatalogAction", Text = "新建分类", Dock = DockStyle.Fill };
         newCategory.Click += (_, _) => AddCategory();
-        Button deleteCategory = new Button { Name = "CatalogAction", Text = "删除", Dock = DockStyle.Fill, Tag = "danger" };
-        deleteCategory.Click += (_, _) => DeleteCatalogSelection();
+        Button deleteSelection = new Button { Name = "CatalogAction", Text = "删除", Dock = DockStyle.Fill, Tag = "danger" };
+        deleteSelection.Click += (_, _) => DeleteCatalogSelection();
         Button rename = new Button { Name = "CatalogAction", Text = "改名", Dock = DockStyle.Fill };
         rename.Click += (_, _) => RenameSelectedCatalogCommand();
         _batchToggle.Text = "批量操作";
@@ -214,11 +214,11 @@ internal sealed partial class SettingsWindow : Form
         // _batchMode.
         _batchToggle.Click += (_, _) => SetBatchMode(!_batchMode);
         searchRow.Controls.Add(_search);
-        actions.Controls.Add(deleteCategory, 0, 0);
+        actions.Controls.Add(deleteSelection, 0, 0);
         actions.Controls.Add(rename, 1, 0);
         actions.Controls.Add(_batchToggle, 2, 0);
         actions.Controls.Add(newCategory, 3, 0);
-        actions.Controls.Add(restoreLocalLists, 4, 0);
+        actions.Controls.Add(restoreLocalCommands, 4, 0);
         actions.Controls.Add(refresh, 5, 0);
         searchOptions.Controls.Add(_expandSearchCommandTree);
         catalogHeader.Controls.Add(searchRow, 0, 0);
@@ -364,25 +364,25 @@ internal sealed partial class SettingsWindow : Form
         customFileRow.SetColumnSpan(importHint, 2);
         AddEditorRow(editor, 0, "已保存命令", customFileRow);
         AddEditorRow(editor, 1, "功能描述", _customName);
-        TableLayoutPanel category = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
-        category.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        category.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
+        TableLayoutPanel categoryRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+        categoryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        categoryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
         _customCategory.DropDownStyle = ComboBoxStyle.DropDownList;
         _customCategory.Dock = DockStyle.Fill;
         Button newCategory = new Button { Text = "新建分类", Dock = DockStyle.Fill };
         newCategory.Click += (_, _) =>
         {
-            string id = AddCategory();
-            // An empty id means no category was created, so the current category selection is left
+            string categoryName = AddCategory();
+            // An empty name means no category was created, so the current category selection is left
             // unchanged.
-            if (id.Length > 0)
+            if (categoryName.Length > 0)
             {
-                _customCategory.SelectedItem = id;
+                _customCategory.SelectedItem = categoryName;
             }
         };
-        category.Controls.Add(_customCategory, 0, 0);
-        category.Controls.Add(newCategory, 1, 0);
-        AddEditorRow(editor, 2, "归属分类", category);
+        categoryRow.Controls.Add(_customCategory, 0, 0);
+        categoryRow.Controls.Add(newCategory, 1, 0);
+        AddEditorRow(editor, 2, "归属分类", categoryRow);
 
         AddEditorRow(editor, 3, "执行命令", _commandName);
         // Command names are forced to upper case and the input method is disabled. This keeps
@@ -390,7 +390,7 @@ internal sealed partial class SettingsWindow : Form
         // full-width or Chinese characters.
         _commandName.CharacterCasing = CharacterCasing.Upper;
         _commandName.ImeMode = ImeMode.Disable;
-        Label importNote = new Label
+        Label commandNameHint = new Label
         {
             Text = "只填写英文命令名，例如 S3、SUN-173、S197。滑向轮盘格并松开后直接触发，不经过插件文本框、模拟键盘或输入法。",
             Dock = DockStyle.Fill,
@@ -399,8 +399,8 @@ internal sealed partial class SettingsWindow : Form
             TextAlign = ContentAlignment.MiddleLeft,
             Tag = "muted"
         };
-        editor.Controls.Add(importNote, 0, 4);
-        editor.SetColumnSpan(importNote, 2);
+        editor.Controls.Add(commandNameHint, 0, 4);
+        editor.SetColumnSpan(commandNameHint, 2);
         Panel saveRow = BuildAssignmentBar("应用并添加到轮盘", _customTarget, () =>
         {
             // A command is placed on the wheel only after it saves successfully, so a failed save
@@ -472,15 +472,15 @@ internal sealed partial class SettingsWindow : Form
         AddEditorRow(editor, 3, "背景图片", BuildBackgroundPicker());
         AddEditorRow(editor, 4, "背景透明度", BuildBackgroundOpacityEditor());
 
-        Button duplicates = new Button
+        Button checkShortcuts = new Button
         {
             Text = "检查全部快捷命令重复 / 占用",
             Dock = DockStyle.Left,
             AutoSize = true,
             Tag = "primary"
         };
-        duplicates.Click += (_, _) => ShowShortcutUsageReport();
-        AddEditorRow(editor, 5, "快捷命令检查", duplicates);
+        checkShortcuts.Click += (_, _) => ShowShortcutUsageReport();
+        AddEditorRow(editor, 5, "快捷命令检查", checkShortcuts);
         AddEditorRow(editor, 6, "输入法自动切换", BuildImeBasicEditor());
 
         Label hint = new Label

@@ -125,7 +125,7 @@ namespace CalriVik.AutoCADPlugin
             using var dialog = new ImeSettingsDialog(_config.ImeSwitch, updated =>
             {
                 _config.ImeSwitch = updated;
-                _saved(_config);
+                _saveConfig(_config);
                 UpdateImeBasicStatus();
             });
             dialog.ShowDialog(this);
@@ -140,11 +140,11 @@ namespace CalriVik.AutoCADPlugin
             // throwing, and the command count falls back to 0 in the same case.
             var enabled = _config.ImeSwitch?.Enabled == true;
             var count = _config.ImeSwitch?.TextCommands?.Count ?? 0;
-            var directInput = _config.ImeSwitch?.DirectInputUsesEnglish == true
+            var preferenceText = _config.ImeSwitch?.DirectInputUsesEnglish == true
                 ? "直接输入英文 / 勾选命令中文"
                 : "勾选命令中文";
             _imeBasicStatus.Text = enabled
-                ? $"已启用 · {directInput} · {count} 个中文输入命令"
+                ? $"已启用 · {preferenceText} · {count} 个中文输入命令"
                 : "当前未启用 · 点击右侧按钮进行设置";
             _imeBasicStatus.ForeColor = enabled ? AccentDark : Muted;
         }

@@ -37,7 +37,7 @@ internal sealed partial class SettingsWindow : Form
     {
         // The config is saved before the tree is rebuilt, because FilterCatalog replaces every
         // node and the old selection is lost; it is re-selected afterwards.
-        _saved(_config);
+        _saveConfig(_config);
         RefreshWheelGrid();
         RefreshPreview();
         FilterCatalog();
@@ -87,7 +87,7 @@ internal sealed partial class SettingsWindow : Form
             FontBold = previous?.FontBold,
             TextEffect = previous?.TextEffect ?? ""
         });
-        _saved(_config);
+        _saveConfig(_config);
         RefreshWheelGrid();
         RefreshPreview();
         LoadSelectedCellAppearance();
@@ -110,7 +110,7 @@ internal sealed partial class SettingsWindow : Form
         RefreshCustomList();
         RefreshWheelGrid();
         RefreshPreview();
-        _saved(_config);
+        _saveConfig(_config);
         FilterCatalog();
     }
 }

@@ -23,7 +23,7 @@ internal sealed partial class SettingsWindow : Form
             return category;
         }
         _config.CommandCategories.Add(category);
-        _saved(_config);
+        _saveConfig(_config);
         RefreshCategoryOptions(category);
         FilterCatalog();
         SelectCategoryNode(category);
@@ -84,7 +84,7 @@ internal sealed partial class SettingsWindow : Form
         // `RemoveAll` with a case-insensitive match also clears any duplicate spellings of the
         // same name.
         _config.CommandCategories.RemoveAll(item => item.Equals(category.Name, StringComparison.CurrentCultureIgnoreCase));
-        _saved(_config);
+        _saveConfig(_config);
         RefreshCategoryOptions("自定义命令");
         FilterCatalog();
     }
@@ -190,7 +190,7 @@ internal sealed partial class SettingsWindow : Form
         // The target is registered as a user category only if it is neither built-in nor already
         // listed, compared case-insensitively. This avoids duplicate entries.
         if (!CommandCategoryCatalog.IsBuiltIn(target) && !_config.CommandCategories.Contains(target, StringComparer.CurrentCultureIgnoreCase)) _config.CommandCategories.Add(target);
-        _saved(_config);
+        _saveConfig(_config);
         RefreshCategoryOptions(target);
         FilterCatalog();
         MessageBox.Show(this, $"已将 {cadChanged} 个 CAD 命令、{customChanged} 个自定义命令归入“{target}”。", "批量分类完成", MessageBoxButtons.OK, MessageBoxIcon.Information);

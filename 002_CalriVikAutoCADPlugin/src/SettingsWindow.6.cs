@@ -27,7 +27,7 @@ internal sealed partial class SettingsWindow : Form
 
         // Only names that pass IsSafeCommandName are counted here. Unsafe names still appear in
         // uniqueCommands but can never be reported as duplicates.
-        var duplicates = _config.CustomCommands
+        var commandNameCounts = _config.CustomCommands
             .Where(command => CadCommandCatalog.IsSafeCommandName(command.CommandName))
             .GroupBy(command => CadCommandCatalog.NormalizeCommandName(command.CommandName), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
@@ -43,20 +43,20 @@ internal sealed partial class SettingsWindow : Form
         // Names already defined in CUI or PGP come last (2). Within each band the order is
         // alphabetical, ignoring case.
         uniqueCommands = uniqueCommands
-            .OrderBy(name => duplicates.TryGetValue(name, out var count) && count > 1 ? 0 :
+            .OrderBy(name => commandNameCounts.TryGetValue(name, out var count) && count > 1 ? 0 :
                              pluginCommands.Contains(name) ? 0 :
                              builtIn.ContainsKey(name) || pgpAliases.ContainsKey(name) ? 2 : 1)
             .ThenBy(name => name, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        var duplicateNames = uniqueCommands.Count(name => duplicates.TryGetValue(name, out var count) && count > 1);
-        var pluginConflicts = uniqueCommands.Count(pluginCommands.Contains);
-        var builtInMatches = uniqueCommands.Count(builtIn.ContainsKey);
-        var pgpMatches = uniqueCommands.Count(pgpAliases.ContainsKey);
+        var duplicateNameCount = uniqueCommands.Count(name => commandNameCounts.TryGetValue(name, out var count) && count > 1);
+        var pluginConflictCount = uniqueCommands.Count(pluginCommands.Contains);
+        var builtInMatchCount = uniqueCommands.Count(builtIn.ContainsKey);
+        var pgpMatchCount = uniqueCommands.Count(pgpAliases.ContainsKey);
         var report = new System.Text.StringBuilder();
         report.AppendLine("青松CAD轮盘插件 · 快捷命令重复 / 占用查询");
         report.AppendLine($"查询范围：自定义命令 {uniqueCommands.Count} 个；CUI 命令 {builtIn.Count} 个；PGP 文件 {pgpSources.Count} 个");
-        report.AppendLine($"结果摘要：重复名称 {duplicateNames} 个；插件保留命令冲突 {pluginConflicts} 个；CUI 已定义 {builtInMatches} 个；PGP 别名 {pgpMatches} 个");
+        report.AppendLine($"结果摘要：重复名称 {duplicateNameCount} 个；插件保留命令冲突 {pluginConflictCount} 个；CUI 已定义 {builtInMatchCount} 个；PGP 别名 {pgpMatchCount} 个");
         report.AppendLine("说明：只显示已发现的重复、占用或已有定义；没有命中 CUI/PGP 的命令已自动省略。");
 
         report.AppendLine(new string('─', 64));
@@ -66,12 +66,12 @@ internal sealed partial class SettingsWindow : Form
             );
         }
 
-        var issueItems = 0;
+        var reportedNameCount = 0;
 
         foreach (var name in uniqueCommands)
         {
             var issues = new List<string>();
-            if (duplicates.TryGetValue(name, out var duplicateCount) && duplicateCount > 1)
+            if (commandNameCounts.TryGetValue(name, out var duplicateCount) && duplicateCount > 1)
             {
                 issues.Add($"【重复】自定义列表中有 {duplicateCount} 条使用同一执行命令");
             }
@@ -86,9 +86,9 @@ internal sealed partial class SettingsWindow : Form
                 issues.Add($"【已定义】AutoCAD CUI：{builtInCommand.DisplayName} [{builtInCommand.GlobalName}]");
             }
 
-            if (pgpAliases.TryGetValue(name, out var aliases))
+            if (pgpAliases.TryGetValue(name, out var aliasTargets))
             {
-                foreach (var target in aliases.Distinct(StringComparer.OrdinalIgnoreCase))
+                foreach (var target in aliasTargets.Distinct(StringComparer.OrdinalIgnoreCase))
                 {
                     issues.Add($"【PGP 别名】{name} → {target}");
                 }
@@ -124,7 +124,7 @@ internal sealed partial class SettingsWindow : Form
                 issues.Add("【轮盘位置】" + string.Join("、", usages) + (usages.Count > 1 ? "（多处使用）" : ""));
             }
 
-            issueItems++;
+            reportedNameCount++;
             report.AppendLine(name);
             foreach (var issue in issues)
             {
@@ -135,7 +135,7 @@ internal sealed partial class SettingsWindow : Form
 
         // This line is printed only when there were names to check and none produced a finding.
         // The empty-list message above covers the zero-name case.
-        if (uniqueCommands.Count > 0 && issueItems == 0)
+        if (uniqueCommands.Count > 0 && reportedNameCount == 0)
         {
             report.AppendLine("未发现重复、插件保留命令冲突、CUI 已定义命令或 PGP 别名。\n"
             );
@@ -170,11 +170,11 @@ internal sealed partial class SettingsWindow : Form
         var aliases = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in _catalog.GetPgpAliases())
         {
-            if (!aliases.TryGetValue(pair.Key, out var result))
+            if (!aliases.TryGetValue(pair.Key, out var targets))
             {
-                aliases[pair.Key] = result = new List<string>();
+                aliases[pair.Key] = targets = new List<string>();
             }
-            result.Add(pair.Value);
+            targets.Add(pair.Value);
         }
         return aliases;
     }
@@ -225,11 +225,11 @@ internal sealed partial class SettingsWindow : Form
                 // Rows are matched to existing commands by command name, ignoring case. A later
                 // row in the same file with the same name overwrites the earlier one and is
                 // counted as updated.
-                var existing = _config.CustomCommands.FirstOrDefault(item => item.CommandName.Equals(commandName, StringComparison.OrdinalIgnoreCase));
-                if (existing == null)
+                var command = _config.CustomCommands.FirstOrDefault(item => item.CommandName.Equals(commandName, StringComparison.OrdinalIgnoreCase));
+                if (command == null)
                 {
-                    existing = new CustomCommandConfig();
-                    _config.CustomCommands.Add(existing);
+                    command = new CustomCommandConfig();
+                    _config.CustomCommands.Add(command);
                     added++;
                 }
                 else
@@ -240,15 +240,15 @@ internal sealed partial class SettingsWindow : Form
                 // Both new and updated commands are reset to the template's defaults. Arguments,
                 // icon and icon-only display are cleared, and the command runs silently, so
                 // earlier settings on an updated command are lost.
-                existing.Name = row.Name.Trim();
-                existing.CommandName = commandName;
-                existing.Category = category;
-                existing.Arguments = new List<string>();
-                existing.IconPath = "";
-                existing.ShowIconOnly = false;
-                existing.Silent = true;
-                existing.DisableDialogs = false;
-                lastImported = existing;
+                command.Name = row.Name.Trim();
+                command.CommandName = commandName;
+                command.Category = category;
+                command.Arguments = new List<string>();
+                command.IconPath = "";
+                command.ShowIconOnly = false;
+                command.Silent = true;
+                command.DisableDialogs = false;
+                lastImported = command;
             }
 
             // Editing moves to the last imported command. If every row was skipped, the current
@@ -256,7 +256,7 @@ internal sealed partial class SettingsWindow : Form
             _editingCustomId = lastImported?.Id ?? _editingCustomId;
             // The configuration is saved before the lists and preview are rebuilt, so what they
             // show matches what was stored.
-            _saved(_config);
+            _saveConfig(_config);
             RefreshCustomList();
             FilterCatalog();
             RefreshPreview();
@@ -298,7 +298,7 @@ internal sealed partial class SettingsWindow : Form
                 // A custom-command cell whose id no longer exists shows a generic placeholder
                 // instead of failing.
                 var command = item.Kind == "custom-command"
-                    ? _config.CustomCommands.FirstOrDefault(value => value.Id == item.Value)?.CommandName ?? "自定义命令"
+                    ? _config.CustomCommands.FirstOrDefault(custom => custom.Id == item.Value)?.CommandName ?? "自定义命令"
                     : item.Value;
                 // Each row carries the zero-based ring and slot for lookups, plus one-based
                 // numbers for display.

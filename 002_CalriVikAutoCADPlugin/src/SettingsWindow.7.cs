@@ -101,7 +101,7 @@ internal sealed partial class SettingsWindow : Form
         // FontSizePx 0 stands for auto-fit. The fixed size is stored only when auto-fit is off.
         item.FontSizePx = _autoFitCellFont.Checked ? 0 : (int)_cellFontSize.Value;
         _cellFontSize.Enabled = !_autoFitCellFont.Checked;
-        _saved(_config);
+        _saveConfig(_config);
 
         RefreshWheelGrid();
         RefreshPreview();
@@ -151,7 +151,7 @@ internal sealed partial class SettingsWindow : Form
             return;
         }
 
-        _saved(_config);
+        _saveConfig(_config);
         RefreshWheelGrid();
         RefreshPreview();
         LoadSelectedCellAppearance();
@@ -199,7 +199,7 @@ internal sealed partial class SettingsWindow : Form
             ring.Items.Clear();
         }
 
-        _saved(_config);
+        _saveConfig(_config);
         RefreshWheelGrid();
         RefreshPreview();
         // After clearing, the first cell is empty, so selection moves to the start of the wheel.
@@ -283,7 +283,7 @@ internal sealed partial class SettingsWindow : Form
             // reset because the previously edited id may not exist in the new settings.
             _config = SettingsBackupService.Import(dialog.FileName);
             _editingCustomId = "";
-            _saved(_config);
+            _saveConfig(_config);
 
             ReloadAllSettingsUi();
             MessageBox.Show(
@@ -328,7 +328,7 @@ internal sealed partial class SettingsWindow : Form
             // and shown.
             ConfigStore.Normalize(_config);
             _editingCustomId = "";
-            _saved(_config);
+            _saveConfig(_config);
 
             ReloadAllSettingsUi();
             MessageBox.Show(

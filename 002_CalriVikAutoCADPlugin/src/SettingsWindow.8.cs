@@ -12,9 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Microsoft.Win32;
 using AutoCADApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using DbText = Autodesk.AutoCAD.DatabaseServices.DBText;
-using DbMText = Autodesk.AutoCAD.DatabaseServices.MText;
-using AutodeskPoint3d = Autodesk.AutoCAD.Geometry.Point3d;
 
 namespace CalriVik.AutoCADPlugin
 {
@@ -55,9 +52,9 @@ namespace CalriVik.AutoCADPlugin
         private static void AddEditorRow(TableLayoutPanel table, int row, string label, Control control)
         {
             while (table.RowCount <= row) table.RowCount++;
-            Label text = new Label { Text = label, Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+            Label caption = new Label { Text = label, Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
             control.Dock = DockStyle.Fill;
-            table.Controls.Add(text, 0, row);
+            table.Controls.Add(caption, 0, row);
             table.Controls.Add(control, 1, row);
         }
 

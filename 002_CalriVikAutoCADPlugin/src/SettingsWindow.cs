@@ -9,7 +9,7 @@ namespace CalriVik.AutoCADPlugin;
 internal sealed partial class SettingsWindow : Form
 {
     private readonly CadCommandCatalog _catalog;
-    private readonly Action<PluginConfig> _saved;
+    private readonly Action<PluginConfig> _saveConfig;
     private readonly Action? _requestLocalCommandRestore;
     private IReadOnlyList<CadCommandInfo> _allCommands = Array.Empty<CadCommandInfo>();
     private PluginConfig _config;
@@ -81,9 +81,9 @@ internal sealed partial class SettingsWindow : Form
     private bool _checkingCatalogTree, _batchMode;
     private bool _updatingCellAppearance, _updatingRingLayout, _loadingUi;
 
-    public SettingsWindow(PluginConfig config, CadCommandCatalog catalog, Action<PluginConfig> saved, bool loadCatalog = true, Action? requestLocalCommandRestore = null)
+    public SettingsWindow(PluginConfig config, CadCommandCatalog catalog, Action<PluginConfig> saveConfig, bool loadCatalog = true, Action? requestLocalCommandRestore = null)
     {
-        _config = config; _catalog = catalog; _saved = saved;
+        _config = config; _catalog = catalog; _saveConfig = saveConfig;
         _requestLocalCommandRestore = requestLocalCommandRestore;
         Text = "明远CAD轮盘插件设置 · " + CadHostInfo.DisplayName;
         StartPosition = FormStartPosition.Manual;
@@ -170,9 +170,9 @@ internal sealed partial class SettingsWindow : Form
         var sidebar = new Panel { Dock = DockStyle.Left, Width = 176, BackColor = Header, Tag = "header" };
         var brand = new Panel { Dock = DockStyle.Top, Height = 112, Padding = new Padding(18, 18, 12, 8), BackColor = Header, Tag = "header" };
         var brandTitle = new Label { Text = "明远CAD轮盘插件", Dock = DockStyle.Top, Height = 28, Font = new Font("Microsoft YaHei UI", 11F, FontStyle.Bold), ForeColor = Color.White, Tag = "header-title" };
-        var brandName = new Label { Text = CadHostInfo.DisplayName + "\n全局命令轮盘", Dock = DockStyle.Top, Height = 48, ForeColor = Color.FromArgb(201, 213, 222), Tag = "header-subtitle" };
+        var brandSubtitle = new Label { Text = CadHostInfo.DisplayName + "\n全局命令轮盘", Dock = DockStyle.Top, Height = 48, ForeColor = Color.FromArgb(201, 213, 222), Tag = "header-subtitle" };
         // The title is added last so it docks above the subtitle.
-        brand.Controls.Add(brandName); brand.Controls.Add(brandTitle);
+        brand.Controls.Add(brandSubtitle); brand.Controls.Add(brandTitle);
         // Top-docked controls stack in reverse order of adding. The buttons are added from the
         // last page to the first, and the brand panel last, so the brand ends up at the very top
         // with page 0 under it.
@@ -220,14 +220,14 @@ internal sealed partial class SettingsWindow : Form
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(0, 12, 0, 10), BackColor = Canvas };
         var save = new Button { Text = "应用并保存", AutoSize = true, Dock = DockStyle.Right, Tag = "primary" };
         save.Click += (_, _) => SaveAndNotify();
-        var cancel = new Button { Text = "关闭", AutoSize = true, Dock = DockStyle.Right, Margin = new Padding(8, 0, 0, 0) };
-        cancel.Click += (_, _) => Close();
-        var phase = new Label
+        var close = new Button { Text = "关闭", AutoSize = true, Dock = DockStyle.Right, Margin = new Padding(8, 0, 0, 0) };
+        close.Click += (_, _) => Close();
+        var configPathLabel = new Label
         {
             Text = "配置：" + ConfigStore.ConfigPath, AutoEllipsis = true, Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft, ForeColor = Muted, Tag = "muted"
         };
-        footer.Controls.Add(phase); footer.Controls.Add(cancel); footer.Controls.Add(save);
+        footer.Controls.Add(configPathLabel); footer.Controls.Add(close); footer.Controls.Add(save);
         // The Fill control is added first so the Top and Bottom docked controls claim their edges,
         // and the pages get whatever space is left.
         center.Controls.Add(_pages); center.Controls.Add(footer); center.Controls.Add(_pageTitle);

@@ -35,11 +35,11 @@ namespace Autodesk.AutoCAD.Customization
             foreach (var groupElement in root.Elements("MacroGroup"))
             {
                 var group = new MacroGroup((string)groupElement.Attribute("Name") ?? "");
-                foreach (var macroElement in groupElement.Elements("MenuMacro"))
+                foreach (var menuMacroElement in groupElement.Elements("MenuMacro"))
                 {
-                    var menuMacro = new MenuMacro((string)macroElement.Attribute("UID") ?? "");
-                    foreach (var m in macroElement.Elements("Macro"))
-                        menuMacro.Macros.Add(new Macro((string)m.Attribute("Name"), (string)m.Attribute("Command"), (string)m.Attribute("CLICommand"), (string)m.Attribute("HelpString")));
+                    var menuMacro = new MenuMacro((string)menuMacroElement.Attribute("UID") ?? "");
+                    foreach (var macroElement in menuMacroElement.Elements("Macro"))
+                        menuMacro.Macros.Add(new Macro((string)macroElement.Attribute("Name"), (string)macroElement.Attribute("Command"), (string)macroElement.Attribute("CLICommand"), (string)macroElement.Attribute("HelpString")));
                     group.MenuMacros.Add(menuMacro);
                 }
                 MenuGroup.MacroGroups.Add(group);
