@@ -363,9 +363,8 @@ namespace CalriVik.AutoCADPlugin
                     CommandCategoryCatalog.Categorize(pgpOnlyCustomCommand) == "第三方命令";
                 bool pluginCatalogContainsRestoreCommand =
                     PluginCommandCatalog.All.Any(command => command.GlobalName.Equals("XYRESTORELOCALCMDS", StringComparison.OrdinalIgnoreCase));
-                string interactivePayload = CadCommandExecutor.BuildInteractiveCommandLine("DIMLINEAR", addFinalEnter: false);
                 // The command line is built as the name followed by one space and no final Enter.
-                bool shortInteractiveCommandBuiltCorrectly = interactivePayload == "DIMLINEAR ";
+                bool shortInteractiveCommandBuiltCorrectly = CadCommandExecutor.BuildInteractiveCommandLine("DIMLINEAR", addFinalEnter: false) == "DIMLINEAR ";
                 bool basicTriggerModifierMappingCorrect =
                     MouseWheelTrigger.RequiredModifierKeyForMode("shift-right-hold") == NativeInput.VK_SHIFT &&
                     MouseWheelTrigger.RequiredModifierKeyForMode("alt-right-hold") == NativeInput.VK_MENU &&
@@ -712,21 +711,21 @@ namespace CalriVik.AutoCADPlugin
                     imeStarted = isCoreConsole ? (bool?)null : imeStarted,
                     directInputUsesEnglish = _config.ImeSwitch?.DirectInputUsesEnglish ?? false,
                     textCommandWhitelistConfigured = _config.ImeSwitch?.TextCommands?.Count > 0,
-                    contentAwareImeSwitch = isCoreConsole ? (bool?)null : _imeSwitch?.UsesFocusAwareReapply,
+                    contentAwareImeSwitch = isCoreConsole ? null : _imeSwitch?.UsesFocusAwareReapply,
                     activationEventLoopStarted = isCoreConsole ? (bool?)null : activationCommandEventsReadyOrLazy,
-                    lastAppliedChinese = isCoreConsole ? (bool?)null : _imeSwitch?.LastAppliedChinese,
-                    appliedChineseCount = isCoreConsole ? (int?)null : _imeSwitch?.AppliedSwitchCount,
-                    skippedDuplicateCount = isCoreConsole ? (int?)null : _imeSwitch?.SkippedDuplicateCount,
-                    modeReapplyCount = isCoreConsole ? (int?)null : _imeSwitch?.ModeReapplyCount,
-                    modeDetectionCount = isCoreConsole ? (int?)null : _imeSwitch?.ModeDetectionCount,
-                    modeTransitionCount = isCoreConsole ? (int?)null : _imeSwitch?.ModeTransitionCount,
-                    profileActivationCount = isCoreConsole ? (int?)null : _imeSwitch?.ProfileActivationCount,
-                    profileActivationFailureCount = isCoreConsole ? (int?)null : _imeSwitch?.ProfileActivationFailureCount,
-                    raceBlockedCount = isCoreConsole ? (int?)null : _imeSwitch?.RaceBlockedCount,
-                    hasAppliedChinese = isCoreConsole ? (bool?)null : _imeSwitch?.HasAppliedChinese,
-                    hasAppliedEnglish = isCoreConsole ? (bool?)null : _imeSwitch?.HasAppliedEnglish,
-                    contentAwareChineseCommandCount = isCoreConsole ? (int?)null : _imeSwitch?.ContentAwareChineseCommandCount,
-                    contentAwareEnglishCommandCount = isCoreConsole ? (int?)null : _imeSwitch?.ContentAwareEnglishCommandCount,
+                    lastAppliedChinese = isCoreConsole ? null : _imeSwitch?.LastAppliedChinese,
+                    appliedChineseCount = isCoreConsole ? null : _imeSwitch?.AppliedSwitchCount,
+                    skippedDuplicateCount = isCoreConsole ? null : _imeSwitch?.SkippedDuplicateCount,
+                    modeReapplyCount = isCoreConsole ? null : _imeSwitch?.ModeReapplyCount,
+                    modeDetectionCount = isCoreConsole ? null : _imeSwitch?.ModeDetectionCount,
+                    modeTransitionCount = isCoreConsole ? null : _imeSwitch?.ModeTransitionCount,
+                    profileActivationCount = isCoreConsole ? null : _imeSwitch?.ProfileActivationCount,
+                    profileActivationFailureCount = isCoreConsole ? null : _imeSwitch?.ProfileActivationFailureCount,
+                    raceBlockedCount = isCoreConsole ? null : _imeSwitch?.RaceBlockedCount,
+                    hasAppliedChinese = isCoreConsole ? null : _imeSwitch?.HasAppliedChinese,
+                    hasAppliedEnglish = isCoreConsole ? null : _imeSwitch?.HasAppliedEnglish,
+                    contentAwareChineseCommandCount = isCoreConsole ? null : _imeSwitch?.ContentAwareChineseCommandCount,
+                    contentAwareEnglishCommandCount = isCoreConsole ? null : _imeSwitch?.ContentAwareEnglishCommandCount,
                     wholeTextCommandsOnlyCorrect,
                     lispCommandExtractionWorks,
                     focusPreferenceChoosesEnglish = commandPreferencePrecedenceCorrect,
@@ -760,7 +759,7 @@ namespace CalriVik.AutoCADPlugin
                     localInputThreadSnapshotAvailable = localInputSnapshotAvailable,
                     localInputThreadSetting = localInputSnapshotAvailable ? localInputSetting : (bool?)null,
                     cadWindowPolicyPass = cadWindowPolicyCorrect,
-                    imeSkippedBackgroundCount = isCoreConsole ? (int?)null : _imeSwitch?.SkippedBackgroundCount,
+                    imeSkippedBackgroundCount = isCoreConsole ? null : _imeSwitch?.SkippedBackgroundCount,
                     win7LayeredWindowProfileCorrect,
                     legacySafeRendererUsed = RadialWindowCompatibility.UseLegacySafeRenderer,
                     installedLanguages = installedLanguagesForSnapshot.Select(language => new
@@ -893,9 +892,8 @@ namespace CalriVik.AutoCADPlugin
             // Every new schedule resets the attempt count, so each document or workspace event
             // gets a fresh budget of six tries.
             _menuRepairAttempts = 0;
-            var now = DateTime.UtcNow;
             // A negative delay is clamped to zero, which makes the check due on the next Idle.
-            _nextMenuIdleCheck = now.Add(delay < TimeSpan.Zero ? TimeSpan.Zero : delay);
+            _nextMenuIdleCheck = DateTime.UtcNow.Add(delay < TimeSpan.Zero ? TimeSpan.Zero : delay);
         }
 
         private static void TryImmediateGentleMenuRepair()

@@ -641,9 +641,7 @@ namespace CalriVik.AutoCADPlugin
             }
             var target = ImeNativeBridge.ResolveInputTarget(mainWindow);
             if (target == IntPtr.Zero) { _skippedBackgroundCount++; return false; }
-            var layout = config.InputMethodLayoutId;
-            var profile = config.InputMethodProfileId;
-            var outcome = ImeNativeBridge.TrySwitch(layout, profile, chinese, mainWindow);
+            var outcome = ImeNativeBridge.TrySwitch(config.InputMethodLayoutId, config.InputMethodProfileId, chinese, mainWindow);
             ReportInputMethodFallback(outcome);
             if (outcome.ProfileActivationAttempted)
             {

@@ -229,8 +229,8 @@ namespace CalriVik.AutoCADPlugin
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            // In drag mode right and middle buttons do not cancel; the release in OnMouseUp
-            // decides instead.
+            // In drag mode right and middle buttons do not cancel; their release is handled by the
+            // overlay host, which calls CommitAt.
             if ((e.Button == MouseButtons.Right || e.Button == MouseButtons.Middle) && !_dragMode)
             {
                 CancelRequested?.Invoke(this, EventArgs.Empty);
@@ -302,8 +302,8 @@ namespace CalriVik.AutoCADPlugin
             using var line = new Pen(WheelLine, 1f);
             using var innerLine = new Pen(WheelLine, 0.8f);
             using var accentLine = new Pen(WheelAccent, 1.4f);
-            using var hoverFill = new SolidBrush(Color.FromArgb(85, 0, 140, 162));
-            using var selectedFill = new SolidBrush(Color.FromArgb(155, 0, 140, 162));
+            using var hoverFill = new SolidBrush(Color.FromArgb(85, WheelAccent));
+            using var selectedFill = new SolidBrush(Color.FromArgb(155, WheelAccent));
 
             foreach (var layout in layouts)
             {
@@ -365,7 +365,7 @@ namespace CalriVik.AutoCADPlugin
                 return;
             }
 
-            var ring = _scene.Rings.FirstOrDefault(item => item.Index == ringIndex && item.Enabled);
+            var ring = _scene.Rings.FirstOrDefault(r => r.Index == ringIndex && r.Enabled);
             if (ring == null || slot < 0 || slot >= ring.Slots)
             {
                 return;
@@ -400,9 +400,7 @@ namespace CalriVik.AutoCADPlugin
             // radius 30 gives 19.8px.
             var centerFontSize = Math.Max(11f, Math.Min(22f, centerRadius * 0.66f));
             using var font = CreateWheelFont(_config.FontFamily, centerFontSize, _config.FontBold);
-            using var textBrush = new SolidBrush(ParseTextColor(_config.TextColor));
-            var centerTextRect = Rectangle.Round(rect);
-            TextRenderer.DrawText(g, "取消", font, centerTextRect, _hover.IsCenter ? Color.FromArgb(0, 140, 162) : ParseTextColor(_config.TextColor),
+            TextRenderer.DrawText(g, "取消", font, Rectangle.Round(rect), _hover.IsCenter ? WheelAccent : ParseTextColor(_config.TextColor),
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix |
                 TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
@@ -517,14 +515,14 @@ namespace CalriVik.AutoCADPlugin
             {
                 return HitResult.None;
             }
-            var max = bounds.Width / 2.0;
+            var menuRadius = bounds.Width / 2.0;
             // Points beyond the outer radius of the menu circle are a miss even though they lie
             // inside the control's rectangle.
-            if (dist > max)
+            if (dist > menuRadius)
             {
                 return HitResult.None;
             }
-            var layout = BuildRingLayouts(bounds, rings).FirstOrDefault(item => dist >= item.InnerRadius && dist <= item.OuterRadius);
+            var layout = BuildRingLayouts(bounds, rings).FirstOrDefault(candidate => dist >= candidate.InnerRadius && dist <= candidate.OuterRadius);
             if (layout == null)
             {
                 return HitResult.None;
@@ -606,7 +604,7 @@ namespace CalriVik.AutoCADPlugin
             var outerRadius = bounds.Width / 2f;
             var innerRadius = Math.Max(1f, EffectiveCenterRadiusPx());
             // Rings are spread over the band between the center disc and the outer edge.
-            var available = Math.Max(1f, innerRadius);
+            var bandInnerRadius = Math.Max(1f, innerRadius);
             var scale = bounds.Width / Math.Max(1f, EffectiveMenuSizePx());
             // Weights below 1 count as 1, so a zero or negative weight still gets a share and the
             // total is never zero.
@@ -619,7 +617,7 @@ namespace CalriVik.AutoCADPlugin
                 // Without a configured diameter, ring boundaries are spaced by cumulative weight.
                 // Example: weights 1 and 3, center radius 60, outer 200: the first ring ends at 60
                 // + 140 * 1/4 = 95 and the second at 200.
-                var proportionalOuter = available + (outerRadius - available) * weightOffset / totalWeight;
+                var proportionalOuter = bandInnerRadius + (outerRadius - bandInnerRadius) * weightOffset / totalWeight;
                 // A configured DiameterPx is in logical menu pixels and is scaled to the displayed
                 // size, so a 400px diameter on a menu shown at half size gives an outer radius of
                 // 100.
@@ -644,12 +642,12 @@ namespace CalriVik.AutoCADPlugin
 
         private int EffectiveCenterRadiusPx()
         {
-            var menu = EffectiveMenuSizePx();
+            var menuSizePx = EffectiveMenuSizePx();
             var configured = _scene.CenterRadiusPx > 0 ? _scene.CenterRadiusPx : _config.CenterRadiusPx;
             // Center radius is kept between 20px and a third of the menu size, and in preview it
             // is scaled with the displayed menu, never below 8px.
-            var logicalRadius = Math.Max(20, Math.Min(menu / 3, configured));
-            return ScaleMenuForPreview ? Math.Max(8, (int)Math.Round(logicalRadius * DisplayMenuSizePx() / (double)menu)) : logicalRadius;
+            var logicalRadius = Math.Max(20, Math.Min(menuSizePx / 3, configured));
+            return ScaleMenuForPreview ? Math.Max(8, (int)Math.Round(logicalRadius * DisplayMenuSizePx() / (double)menuSizePx)) : logicalRadius;
         }
 
         private static void DrawCircle(Graphics g, Pen pen, PointF center, float radius)
@@ -683,7 +681,7 @@ namespace CalriVik.AutoCADPlugin
             return new PointF(center.X + (float)Math.Cos(rad) * radius, center.Y + (float)Math.Sin(rad) * radius);
         }
 
-        private void DrawFittedText(Graphics graphics, string label, Color color, bool fontBold, string textEffect, PointF center, float radius, float ringWidth, int slots, int itemFontSizePx, string fontFamily, GraphicsPath cellPath, System.Drawing.PointF wheelCenter, float innerRadius, float outerRadius, float cellAngle)
+        private void DrawFittedText(Graphics graphics, string label, Color color, bool fontBold, string textEffect, PointF itemCenter, float radius, float ringWidth, int slots, int itemFontSizePx, string fontFamily, GraphicsPath cellPath, System.Drawing.PointF wheelCenter, float innerRadius, float outerRadius, float cellAngle)
         {
             label = (label ?? "").Trim();
             if (label.Length == 0) return;
@@ -712,7 +710,7 @@ namespace CalriVik.AutoCADPlugin
                 : Math.Max(defaultFontSize, Math.Min(22f, availableH * 0.55f));
             // Final ceiling is scaled for preview and kept under 82% of the available height, but
             // never below the minimum.
-            var fontMax2 = Math.Max(fontMin, Math.Min(fontMax * previewScale, availableH * 0.82f));
+            var scaledFontMax = Math.Max(fontMin, Math.Min(fontMax * previewScale, availableH * 0.82f));
             // The key holds every input that changes the result, including absolute wheel position
             // and cell angle, so layouts are shared between controls only for identical geometry.
             var cacheKey = BuildTextLayoutCacheKey(label, fontFamily, fontBold, textEffect, itemFontSizePx, slots, previewScale, availableW, availableH, wheelCenter, innerRadius, outerRadius, cellAngle);
@@ -725,23 +723,23 @@ namespace CalriVik.AutoCADPlugin
                 bool fullText = false;
                 bool placed = false;
                 float fontSize = Math.Max(3f, 8f * previewScale);
-                PointF lineCenter = center;
+                PointF lineCenter = itemCenter;
                 // Sizes are searched in half-pixel steps: a step number divided by 2 gives the
                 // font size.
-                const int laytoutfontstep = 2;
-                const float layoutPadding = 3.5f;
-                var layoutPaddingDevice = Math.Max(2.5f, layoutPadding * previewScale);
-                // The search floor is the padding value as a size. Example: at scale 1 the padding
-                // is 3.5px, so the search starts at step 7.
-                int fontMinStep = Math.Max(1, (int)Math.Ceiling(layoutPaddingDevice * laytoutfontstep));
-                int fontMaxStep = Math.Max(fontMinStep, (int)Math.Floor(fontMax2 * laytoutfontstep));
+                const int fontStepsPerPixel = 2;
+                const float minSearchFontSize = 3.5f;
+                var minSearchFontSizeDevice = Math.Max(2.5f, minSearchFontSize * previewScale);
+                // The search starts at the minimum search font size. Example: at scale 1 that is
+                // 3.5px, so the search starts at step 7.
+                int fontMinStep = Math.Max(1, (int)Math.Ceiling(minSearchFontSizeDevice * fontStepsPerPixel));
+                int fontMaxStep = Math.Max(fontMinStep, (int)Math.Floor(scaledFontMax * fontStepsPerPixel));
                 int largestFittingStep = -1;
                 // Binary search for the largest size that wraps the whole label and places it
                 // inside the cell, assuming that smaller sizes fit whenever a larger one does.
                 while (fontMinStep <= fontMaxStep)
                 {
                     int candidateStep = (fontMinStep + fontMaxStep) / 2;
-                    float size = candidateStep / (float)laytoutfontstep;
+                    float size = candidateStep / (float)fontStepsPerPixel;
                     if (TryBuildTextLayoutAtSize(graphics, label, fontFamily, fontBold, size, availableW, availableH, cellPath, wheelCenter, innerRadius, outerRadius, cellAngle, out var candidateLines, out var candidateMeasured, out var candidateFullText, out var candidateLineCenter))
                     {
                         largestFittingStep = candidateStep;
@@ -762,8 +760,8 @@ namespace CalriVik.AutoCADPlugin
                 // label is drawn at that size from the slot center.
                 if (largestFittingStep < 0)
                 {
-                    placed = TryBuildTextLayoutAtSize(graphics, label, fontFamily, fontBold, layoutPaddingDevice, availableW, availableH, cellPath, wheelCenter, innerRadius, outerRadius, cellAngle, out lines, out measured, out fullText, out lineCenter);
-                    fontSize = layoutPaddingDevice;
+                    placed = TryBuildTextLayoutAtSize(graphics, label, fontFamily, fontBold, minSearchFontSizeDevice, availableW, availableH, cellPath, wheelCenter, innerRadius, outerRadius, cellAngle, out lines, out measured, out fullText, out lineCenter);
+                    fontSize = minSearchFontSizeDevice;
                 }
                 var fitsMeasuredBounds = fullText && placed &&
                                          measured.Width <= availableW &&
@@ -773,7 +771,7 @@ namespace CalriVik.AutoCADPlugin
                     Lines = lines,
                     FontSizePx = fontSize,
                     LogicalFontSizePx = fontSize / Math.Max(0.01f, previewScale),
-                    Center = placed ? lineCenter : center,
+                    Center = placed ? lineCenter : itemCenter,
                     FullText = fullText,
                     FitsBounds = fitsMeasuredBounds
                 };
@@ -797,13 +795,13 @@ namespace CalriVik.AutoCADPlugin
                 FitsBounds = fitted.FitsBounds,
                 LineCount = fitted.Lines.Length
             });
-            center = fitted.Center;
+            itemCenter = fitted.Center;
             var font = CreateWheelFont(fontFamily, fitted.FontSizePx, fontBold);
             try
             {
                 var lineHeight = MeasureTextHeight(graphics, font);
                 // Lines are stacked around the placed center, half the block above it.
-                var top = center.Y - lineHeight * fitted.Lines.Length / 2f;
+                var top = itemCenter.Y - lineHeight * fitted.Lines.Length / 2f;
                 var formatFlags = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoClipping |
                                  TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine |
                                  TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding |
@@ -814,7 +812,7 @@ namespace CalriVik.AutoCADPlugin
                 graphics.SetClip(cellPath, CombineMode.Intersect);
                 for (int i = 0; i < fitted.Lines.Length; i++)
                 {
-                    var lineRect = Rectangle.Round(new RectangleF(center.X - availableW / 2f, top + i * lineHeight, availableW, lineHeight + 1f));
+                    var lineRect = Rectangle.Round(new RectangleF(itemCenter.X - availableW / 2f, top + i * lineHeight, availableW, lineHeight + 1f));
                     DrawStyledText(graphics, fitted.Lines[i], font, lineRect, color, textEffect, formatFlags);
                 }
                 graphics.Restore(state);
@@ -883,9 +881,9 @@ namespace CalriVik.AutoCADPlugin
         private static bool TryPlaceText(GraphicsPath cellPath, PointF wheelCenter, float innerRadius, float outerRadius,
             float angle, SizeF textSize, float fontSize, out PointF placedCenter)
         {
-            var horizontalPadding = Math.Max(1.2f, fontSize * 0.12f);
-            var width = textSize.Width + horizontalPadding * 2f;
-            var height = textSize.Height + horizontalPadding * 2f;
+            var placementPadding = Math.Max(1.2f, fontSize * 0.12f);
+            var width = textSize.Width + placementPadding * 2f;
+            var height = textSize.Height + placementPadding * 2f;
             // Radial positions are tried from near the middle of the band outward in alternation,
             // so text is placed as central as the curved cell allows.
             foreach (var fraction in TextPlacementFractions)
@@ -972,7 +970,7 @@ namespace CalriVik.AutoCADPlugin
             // mid-word.
             var tokens = TokenizeForWrap(text)
                 .SelectMany(token => token != "\n" && MeasureTextWidth(graphics, token, font) > availableWidth
-                    ? token.Select(ch => ch.ToString()) as IEnumerable<string>
+                    ? token.Select(ch => ch.ToString())
                     : new[] { token });
 
             foreach (var token in tokens)

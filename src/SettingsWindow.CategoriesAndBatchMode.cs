@@ -201,7 +201,7 @@ internal sealed partial class SettingsWindow : Form
         using var dialog = new Form { Text = "选择目标分类", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, ClientSize = new Size(420, 150), Font = Font, BackColor = Surface };
         var label = new Label { Text = "目标分类", Left = 18, Top = 22, Width = 76, Height = 28, TextAlign = ContentAlignment.MiddleLeft };
         var combo = new ComboBox { Left = 98, Top = 22, Width = 300, DropDownStyle = ComboBoxStyle.DropDownList };
-        combo.Items.AddRange(CommandCategoryCatalog.GetAll(_config).Cast<object>().ToArray());
+        combo.Items.AddRange(CommandCategoryCatalog.GetAll(_config).ToArray());
         if (combo.Items.Count > 0) combo.SelectedIndex = 0;
         var ok = new Button { Text = "确定", Left = 228, Top = 88, Width = 80, DialogResult = DialogResult.OK, Tag = "primary" };
         var cancel = new Button { Text = "取消", Left = 318, Top = 88, Width = 80, DialogResult = DialogResult.Cancel };

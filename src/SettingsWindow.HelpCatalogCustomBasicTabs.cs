@@ -48,7 +48,7 @@ internal sealed partial class SettingsWindow : Form
                 "  2. 在“命令分类”中双击分类展开/收起，再选择具体命令；命令名优先采用当前 CAD 主 CUI及已加载局部 CUIX 中的中文功能名。选中命令后可点“改名”，只改变显示名称，不改变实际执行命令。\n" +
                 "  3. 点击“添加到所选格子”。文字使用真实像素字号，按扇形空间完整、均衡换行；布局会逐点校验文字矩形位于当前格内，并按格数保持可读字号下限，不跨格、不压入中心圆、不超出外圈。\n" +
                 "  4. 启动及手动刷新都会读取当前 CAD 主 CUI、已加载局部 CUIX 和当前 PGP，再建立命令缓存；轮盘点击只用缓存，不实时扫描。燕秀、YX_Q 等已知外部命令仍归入第三方命令。\n" +
-                $"     点击“重新读取本地命令”或执行 XYRESTORELOCALCMDS，只会重建上述只读命令快照；不会删除、改写或重载 {"acad.pgp"}，也不改第三方 CUI/LISP/FAS/VLX、系统变量、用户轮盘和自定义命令。\n" +
+                "     点击“重新读取本地命令”或执行 XYRESTORELOCALCMDS，只会重建上述只读命令快照；不会删除、改写或重载 acad.pgp，也不改第三方 CUI/LISP/FAS/VLX、系统变量、用户轮盘和自定义命令。\n" +
                 $"  5. 无参数命令会进入 {hostName} 原生交互流程，保留对象捕捉、动态输入和后续选点提示；带参数自定义命令按用户保存的脚本配置执行。\n" +
                 $"     命令执行对 {hostName} 系统变量只读不写，不临时修改或恢复 ORTHOMODE、OSMODE、FILEDIA、CMDDIA、CMDECHO、NOMUTT 等值。\n" +
                 "  6. “轮盘设置”中的总尺寸和各圈尺寸都使用直径 px，所有圈以鼠标位置为共同圆心；最外圈直径与总直径同步。轮盘文字默认宋体，字体和颜色可设置当前格或统一全部格。\n" +
@@ -60,7 +60,7 @@ internal sealed partial class SettingsWindow : Form
                 "  TXT 数据请先复制到新建的 Excel 表格，使用“数据 → 分列”拆成三列，再复制到固定模板后导入。\n" +
                 "  Excel 正在打开模板时也可导入，但请先保存工作簿，插件读取的是最近一次已保存内容。\n\n" +
                 "四、重复 / 占用查询\n" +
-                $"  “基础”页的“检查全部快捷命令重复/占用”会检查全部自定义命令：重名、插件保留命令、当前 {hostName} CUI 命令、当前版本 {"acad.pgp"} 别名及轮盘位置。\n" +
+                $"  “基础”页的“检查全部快捷命令重复/占用”会检查全部自定义命令：重名、插件保留命令、当前 {hostName} CUI 命令、当前版本 acad.pgp 别名及轮盘位置。\n" +
                 "  查询结果只列出已发现的重复、占用或已有定义；CUI/PGP 均未找到的命令不会显示。\n\n" +
                 "五、分类与批量操作\n" +
                 "  分类单击只选择，左键双击展开或收起。点击“批量操作”后才显示复选框；可全选、反选、批量分类或删除自定义项目。\n" +
@@ -80,7 +80,7 @@ internal sealed partial class SettingsWindow : Form
                 "八、版本兼容\n" +
                 supportRangeText +
                 "  命令分类、主/已加载局部 CUIX 和 PGP 均读取当前正在运行的 " + hostName + " 配置，不会跨版本混读快捷键，也不会实时扫描。\n\n" +
-                $"九、文件与故障排查\n" +
+                "九、文件与故障排查\n" +
                 $"  配置：{ConfigStore.ConfigPath}\n" +
                 $"  运行日志：{Logger.LogPath}\n" +
                 $"  错误日志：{Logger.ErrorLogPath}\n" +
@@ -233,8 +233,8 @@ internal sealed partial class SettingsWindow : Form
         _catalogTree.HideSelection = false;
         _catalogTree.ShowLines = true;
         _catalogTree.ShowPlusMinus = true;
-        // Root nodes are categories, so no lines are drawn to the root. The plus/minus glyphs
-        // still show which categories can expand.
+        // Root nodes are categories. With root lines off, neither lines nor plus/minus glyphs are
+        // drawn at the root, so categories are expanded and collapsed by double-clicking.
         _catalogTree.ShowRootLines = false;
         _catalogTree.CheckBoxes = false;
         _catalogTree.ItemHeight = 30;
@@ -265,7 +265,7 @@ internal sealed partial class SettingsWindow : Form
             _catalogTarget,
             () => AssignSelectedCatalogItem());
 
-        // BuildBatchBar creates _batchBar, so it must run before that bar is added to the page
+        // BuildBatchBar docks and fills _batchBar, so it must run before that bar is added to the page
         // below.
         BuildBatchBar();
 

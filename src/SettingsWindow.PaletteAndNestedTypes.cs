@@ -38,8 +38,8 @@ namespace CalriVik.AutoCADPlugin
         }
 
         /// <summary>
-        /// Holds both an index and a separate value for ring and slot, so a row's position in the
-        /// list and the numbers shown to the user can differ.
+        /// Carries the zero-based ring and slot (RingIndex, SlotIndex) that find the cell in the
+        /// config, and the one-based Ring and Slot numbers shown in the grid.
         /// </summary>
         private sealed record WheelRow(int RingIndex, int SlotIndex, int Ring, int Slot, string Label, string Command);
 

@@ -211,8 +211,7 @@ internal sealed partial class SettingsWindow : Form
 
                 var commandName = CadCommandCatalog.NormalizeCommandName(row.CommandName);
                 var category = CommandCategoryCatalog.NormalizeName(row.Category);
-                var usesSelectedCategory = category.Length == 0;
-                if (usesSelectedCategory) category = selectedCategory;
+                if (category.Length == 0) category = selectedCategory;
                 // Categories that are neither built in nor already configured are created here.
                 // The comparison ignores case under the current culture, so different casings of
                 // one name do not create a second category.
